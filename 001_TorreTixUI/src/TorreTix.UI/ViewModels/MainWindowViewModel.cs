@@ -1,0 +1,251 @@
+using System.ComponentModel;
+using System.Windows.Input;
+using System.Windows.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using TorreTix.Core.Enums;
+
+namespace TorreTix.UI.ViewModels;
+
+public partial class MainWindowViewModel : ObservableObject
+{
+    [ObservableProperty]
+    private string _title = "TorreTix";
+
+    [ObservableProperty]
+    private ActivitySection _activeSection = ActivitySection.Editor;
+
+    [ObservableProperty]
+    private object? _currentView;
+
+    [ObservableProperty]
+    private string _toastMessage = string.Empty;
+
+    [ObservableProperty]
+    private bool _showToast;
+
+    [ObservableProperty]
+    private string _cloudSyncState = "Idle";
+
+    [ObservableProperty]
+    private string _cloudSyncTooltip = "No cloud sync activity";
+
+    private readonly DispatcherTimer _toastTimer;
+    private readonly Lazy<EditorViewModel> _editorViewModel;
+    private readonly Lazy<SpintaxViewModel> _spintaxViewModel;
+    private readonly Lazy<EmailMarketingViewModel> _emailMarketingViewModel;
+    private readonly Lazy<ResumeBuilderViewModel> _resumeBuilderViewModel;
+    private readonly Lazy<ThesaurusViewModel> _thesaurusViewModel;
+    private readonly Lazy<PdfViewModel> _pdfViewModel;
+    private readonly Lazy<NewsViewModel> _newsViewModel;
+    private readonly Lazy<BrowserViewModel> _browserViewModel;
+    private readonly Lazy<AiViewModel> _aiViewModel;
+    private readonly Lazy<WordPressViewModel> _wordPressViewModel;
+    private readonly Lazy<ScraperViewModel> _scraperViewModel;
+    private readonly Lazy<TemplateManagerViewModel> _templateManagerViewModel;
+    private readonly Lazy<SettingsViewModel> _settingsViewModel;
+
+    public EditorViewModel EditorViewModel => _editorViewModel.Value;
+    public SpintaxViewModel SpintaxViewModel => _spintaxViewModel.Value;
+    public EmailMarketingViewModel EmailMarketingViewModel => _emailMarketingViewModel.Value;
+    public ResumeBuilderViewModel ResumeBuilderViewModel => _resumeBuilderViewModel.Value;
+    public ThesaurusViewModel ThesaurusViewModel => _thesaurusViewModel.Value;
+    public PdfViewModel PdfViewModel => _pdfViewModel.Value;
+    public NewsViewModel NewsViewModel => _newsViewModel.Value;
+    public BrowserViewModel BrowserViewModel => _browserViewModel.Value;
+    public AiViewModel AiViewModel => _aiViewModel.Value;
+    public WordPressViewModel WordPressViewModel => _wordPressViewModel.Value;
+    public ScraperViewModel ScraperViewModel => _scraperViewModel.Value;
+    public TemplateManagerViewModel TemplateManagerViewModel => _templateManagerViewModel.Value;
+    public SettingsViewModel SettingsViewModel => _settingsViewModel.Value;
+
+    // Track which sections have had their cross-cutting event handlers wired,
+    // so each section's handlers are attached only when the user opens it.
+    private readonly HashSet<ActivitySection> _bridgedSections = new();
+
+    public MainWindowViewModel(
+        EditorViewModel editorViewModel,
+        SpintaxViewModel spintaxViewModel,
+        EmailMarketingViewModel emailMarketingViewModel,
+        ResumeBuilderViewModel resumeBuilderViewModel,
+        ThesaurusViewModel thesaurusViewModel,
+        PdfViewModel pdfViewModel,
+        NewsViewModel newsViewModel,
+        BrowserViewModel browserViewModel,
+        AiViewModel aiViewModel,
+        WordPressViewModel wordPressViewModel,
+        ScraperViewModel scraperViewModel,
+        TemplateManagerViewModel templateManagerViewModel,
+        SettingsViewModel settingsViewModel)
+    {
+        _editorViewModel = new Lazy<EditorViewModel>(() => editorViewModel);
+        _spintaxViewModel = new Lazy<SpintaxViewModel>(() => spintaxViewModel);
+        _emailMarketingViewModel = new Lazy<EmailMarketingViewModel>(() => emailMarketingViewModel);
+        _resumeBuilderViewModel = new Lazy<ResumeBuilderViewModel>(() => resumeBuilderViewModel);
+        _thesaurusViewModel = new Lazy<ThesaurusViewModel>(() => thesaurusViewModel);
+        _pdfViewModel = new Lazy<PdfViewModel>(() => pdfViewModel);
+        _newsViewModel = new Lazy<NewsViewModel>(() => newsViewModel);
+        _browserViewModel = new Lazy<BrowserViewModel>(() => browserViewModel);
+        _aiViewModel = new Lazy<AiViewModel>(() => aiViewModel);
+        _wordPressViewModel = new Lazy<WordPressViewModel>(() => wordPressViewModel);
+        _scraperViewModel = new Lazy<ScraperViewModel>(() => scraperViewModel);
+        _templateManagerViewModel = new Lazy<TemplateManagerViewModel>(() => templateManagerViewModel);
+        _settingsViewModel = new Lazy<SettingsViewModel>(() => BridgeSettings(settingsViewModel));
+
+        _toastTimer = InitToastTimer();
+        WireBridges();
+        NavigateToSection(ActivitySection.Editor);
+    }
+
+    private DispatcherTimer InitToastTimer()
+    {
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+        timer.Tick += (s, e) =>
+        {
+            timer.Stop();
+            ShowToast = false;
+        };
+        return timer;
+    }
+
+    private void WireBridges()
+    {
+        // Editor title -> main window title (editor is always wired up front).
+        EditorViewModel.PropertyChanged += (s, e) =>
+        {
+            if (e.PropertyName == nameof(EditorViewModel.WindowTitle))
+                Title = EditorViewModel.WindowTitle;
+        };
+
+        // Editor AI requests are wired up front; the AI view model is only
+        // touched once such a request fires.
+        EditorViewModel.AiActionRequested += (s, args) =>
+        {
+            AiViewModel.SetInputFromEditor(args.Item1, args.Item2);
+            NavigateToSection(ActivitySection.AiTools);
+        };
+    }
+
+    private SettingsViewModel BridgeSettings(SettingsViewModel settings)
+    {
+        settings.EditorSettingsSaved += (_, _) => EditorViewModel.ReloadEditorPreferences();
+        settings.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(SettingsViewModel.IsSpellCheckEnabled))
+                EditorViewModel.IsSpellCheckEnabled = settings.IsSpellCheckEnabled;
+            else if (e.PropertyName == nameof(SettingsViewModel.IsGrammarCheckEnabled))
+                EditorViewModel.IsGrammarCheckEnabled = settings.IsGrammarCheckEnabled;
+        };
+        return settings;
+    }
+
+    // Wires a section's event handlers exactly once, the first time navigation
+    // reaches it. Safe to call on every NavigateToSection: cheap HashSet lookup
+    // after the first visit.
+    private void EnsureBridgesFor(ActivitySection section)
+    {
+        if (!_bridgedSections.Add(section))
+            return;
+
+        switch (section)
+        {
+            case ActivitySection.AiTools:
+                AiViewModel.InsertToEditorRequested += (s, text) => SendTextToEditor(text, "AI");
+                break;
+            case ActivitySection.News:
+                NewsViewModel.SendToEditorRequested += (s, text) => SendTextToEditor(text, "News");
+                NewsViewModel.OpenInBrowserRequested += (s, url) =>
+                {
+                    BrowserViewModel.OpenUrl(url);
+                    NavigateToSection(ActivitySection.Browser);
+                };
+                break;
+            case ActivitySection.Browser:
+                BrowserViewModel.SendToEditorRequested += (s, text) => SendTextToEditor(text, "Browser");
+                break;
+            case ActivitySection.Thesaurus:
+                ThesaurusViewModel.SendToEditorRequested += (s, text) => SendTextToEditor(text, "Thesaurus");
+                break;
+            case ActivitySection.Spintax:
+                SpintaxViewModel.SendToEditorRequested += (s, text) => SendTextToEditor(text, "Spintax Studio");
+                SpintaxViewModel.ImportFromEditorRequested += (s, _) =>
+                {
+                    var current = EditorViewModel.SelectedTab?.Content ?? string.Empty;
+                    SpintaxViewModel.PendingImportText = current;
+                    NavigateToSection(ActivitySection.Spintax);
+                };
+                break;
+            case ActivitySection.Scraper:
+                ScraperViewModel.SendToEditorRequested += (s, text) => SendTextToEditor(text, "Scraper");
+                break;
+            case ActivitySection.Pdf:
+                PdfViewModel.SendToEditorRequested += (s, text) => SendTextToEditor(text, "PDF");
+                break;
+            case ActivitySection.Resume:
+                ResumeBuilderViewModel.SendToEditorRequested += (s, text) => SendTextToEditor(text, "Resume");
+                break;
+            case ActivitySection.Templates:
+                TemplateManagerViewModel.UseTemplateRequested += (s, template) =>
+                {
+                    EditorViewModel.NewFromTemplateCommand.Execute(template);
+                    NavigateToSection(ActivitySection.Editor);
+                };
+                break;
+            case ActivitySection.Settings:
+                // The Settings event bridges (editor preferences + spell/grammar) are
+                // wired lazily inside the _settingsViewModel factory above.
+                break;
+            case ActivitySection.Editor:
+                break;
+        }
+    }
+
+    private void SendTextToEditor(string text, string sourceName)
+    {
+        if (!EditorViewModel.HasDocument)
+            ((ICommand)EditorViewModel.NewDocumentCommand).Execute(null);
+        EditorViewModel.PendingInsertText = text;
+        NavigateToSection(ActivitySection.Editor);
+        ShowToastNotification($"Text inserted from {sourceName}");
+    }
+
+    private void ShowToastNotification(string message)
+    {
+        _toastTimer.Stop();
+        ToastMessage = message;
+        ShowToast = true;
+        _toastTimer.Start();
+    }
+
+    public event EventHandler? CommandPaletteRequested;
+
+    [RelayCommand]
+    private void OpenCommandPalette()
+    {
+        CommandPaletteRequested?.Invoke(this, EventArgs.Empty);
+    }
+
+    [RelayCommand]
+    private void NavigateToSection(ActivitySection section)
+    {
+        ActiveSection = section;
+        EnsureBridgesFor(section);
+        CurrentView = section switch
+        {
+            ActivitySection.Editor => EditorViewModel,
+            ActivitySection.Spintax => SpintaxViewModel,
+            ActivitySection.EmailMarketing => EmailMarketingViewModel,
+            ActivitySection.Resume => ResumeBuilderViewModel,
+            ActivitySection.Thesaurus => ThesaurusViewModel,
+            ActivitySection.Pdf => PdfViewModel,
+            ActivitySection.News => NewsViewModel,
+            ActivitySection.Browser => BrowserViewModel,
+            ActivitySection.AiTools => AiViewModel,
+            ActivitySection.WordPress => WordPressViewModel,
+            ActivitySection.Scraper => ScraperViewModel,
+            ActivitySection.Templates => TemplateManagerViewModel,
+            ActivitySection.Settings => SettingsViewModel,
+            _ => EditorViewModel
+        };
+    }
+}

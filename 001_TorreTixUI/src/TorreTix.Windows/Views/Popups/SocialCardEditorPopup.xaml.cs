@@ -1,0 +1,40 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using TorreTix.UI.ViewModels;
+
+namespace TorreTix.UI.Views.Popups;
+
+public partial class SocialCardEditorPopup : UserControl
+{
+    public SocialCardEditorPopup(SocialCardEditorViewModel viewModel)
+    {
+        InitializeComponent();
+        DataContext = viewModel;
+    }
+
+    private void Close_Click(object sender, RoutedEventArgs e)
+    {
+        ClosePopup();
+    }
+
+    private void ClosePopup()
+    {
+        DependencyObject? parent = VisualTreeHelper.GetParent(this);
+        while (parent != null)
+        {
+            if (parent is System.Windows.Controls.Primitives.Popup popup)
+            {
+                popup.IsOpen = false;
+                return;
+            }
+            if (parent is Window window)
+            {
+                window.Close();
+                return;
+            }
+            parent = VisualTreeHelper.GetParent(parent);
+        }
+        Visibility = Visibility.Collapsed;
+    }
+}

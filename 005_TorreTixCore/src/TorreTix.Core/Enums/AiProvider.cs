@@ -1,0 +1,9 @@
+namespace TorreTix.Core.Enums;
+
+public enum AiProvider
+{
+    BuiltIn,
+    Ollama,
+    OpenAi,
+    Anthropic
+}

@@ -1,0 +1,9 @@
+namespace TorreTix.Core.Enums;
+
+public enum AnnotationColor
+{
+    Yellow,
+    Green,
+    Blue,
+    Pink
+}

@@ -1,0 +1,11 @@
+namespace TorreTix.Core.Enums;
+
+public enum DocumentTemplateCategory
+{
+    BlogPost,
+    EmailNewsletter,
+    PressRelease,
+    ProductDescription,
+    MeetingNotes,
+    Custom
+}

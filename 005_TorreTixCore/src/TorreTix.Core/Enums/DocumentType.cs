@@ -1,0 +1,10 @@
+namespace TorreTix.Core.Enums;
+
+public enum DocumentType
+{
+    RichText,
+    Markdown,
+    HtmlCode,
+    Spintax,
+    PlainText
+}

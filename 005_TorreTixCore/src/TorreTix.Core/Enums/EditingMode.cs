@@ -1,0 +1,8 @@
+namespace TorreTix.Core.Enums;
+
+public enum EditingMode
+{
+    Wysiwyg,
+    Markdown,
+    Code
+}

@@ -1,0 +1,9 @@
+namespace TorreTix.Core.Enums;
+
+public enum EmailEditorTab
+{
+    Setup,
+    Body,
+    Preview,
+    Send
+}

@@ -1,0 +1,11 @@
+namespace TorreTix.Core.Enums;
+
+public enum EmailTemplateType
+{
+    Blank,
+    Newsletter,
+    Promotional,
+    FollowUp,
+    Welcome,
+    ReEngagement
+}

@@ -1,0 +1,6 @@
+namespace TorreTix.Core.Enums;
+
+public enum PluginType
+{
+    EmailSender
+}

@@ -1,0 +1,8 @@
+namespace TorreTix.Core.Enums;
+
+public enum PomodoroPhase
+{
+    Idle,
+    Work,
+    Break
+}

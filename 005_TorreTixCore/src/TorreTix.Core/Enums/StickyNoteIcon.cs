@@ -1,0 +1,9 @@
+namespace TorreTix.Core.Enums;
+
+public enum StickyNoteIcon
+{
+    Comment,
+    Note,
+    Key,
+    Help
+}

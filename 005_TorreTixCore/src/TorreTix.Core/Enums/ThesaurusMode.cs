@@ -1,0 +1,7 @@
+namespace TorreTix.Core.Enums;
+
+public enum ThesaurusMode
+{
+    WordLookup,
+    ReverseDictionary
+}

@@ -1,0 +1,15 @@
+namespace TorreTix.Core.Enums;
+
+public enum WordPressPostFormat
+{
+    Standard,
+    Aside,
+    Gallery,
+    Link,
+    Image,
+    Quote,
+    Status,
+    Video,
+    Audio,
+    Chat
+}

@@ -1,0 +1,9 @@
+namespace TorreTix.Core.Enums;
+
+public enum WordPressPostStatus
+{
+    Draft,
+    Publish,
+    Pending,
+    Private
+}

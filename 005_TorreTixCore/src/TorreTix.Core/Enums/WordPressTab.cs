@@ -1,0 +1,7 @@
+namespace TorreTix.Core.Enums;
+
+public enum WordPressTab
+{
+    Main,
+    Publish
+}

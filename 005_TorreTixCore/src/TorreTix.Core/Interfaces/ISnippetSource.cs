@@ -1,0 +1,6 @@
+namespace TorreTix.Core.Interfaces;
+
+public interface ISnippetSource
+{
+    Task<SnippetLookupResult?> LookupAsync(string trigger);
+}

@@ -1,0 +1,9 @@
+namespace TorreTix.Core.Services;
+
+public enum ConflictResolution
+{
+    KeepLocal,
+    KeepRemote,
+    KeepBoth,
+    Merged
+}

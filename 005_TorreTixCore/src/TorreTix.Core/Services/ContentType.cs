@@ -1,0 +1,10 @@
+namespace TorreTix.Core.Services;
+
+public enum ContentType
+{
+    General,
+    Technical,
+    Fiction,
+    News,
+    Academic
+}

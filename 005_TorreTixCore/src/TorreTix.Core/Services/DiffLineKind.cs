@@ -1,0 +1,8 @@
+namespace TorreTix.Core.Services;
+
+public enum DiffLineKind
+{
+    Unchanged,
+    Removed,
+    Added
+}

@@ -1,0 +1,11 @@
+namespace TorreTix.Core.Services;
+
+public enum ExportFormat
+{
+    PlainText,
+    Markdown,
+    Html,
+    Docx,
+    Pdf,
+    Rtf
+}

@@ -1,0 +1,6 @@
+namespace TorreTix.Spintax.Parser.Ast;
+
+public class VariableNode : SpintaxNode
+{
+    public string Name { get; init; } = string.Empty;
+}
