@@ -13,20 +13,20 @@ public class BacklinkEntity
     public int WorkspaceId { get; set; }
 
     /// <summary>
-    /// Absolute path of the source file that contains the <c>[[link]]</c>.
+    /// Workspace-relative path of the source file that contains the <c>[[link]]</c>.
     /// </summary>
     [Required]
     [MaxLength(2048)]
     public string SourceFilePath { get; set; } = string.Empty;
 
     /// <summary>
-    /// Absolute path of the target file, if the link has been resolved.
+    /// Workspace-relative path of the target file, if the link has been resolved.
     /// </summary>
     [MaxLength(2048)]
     public string? TargetFilePath { get; set; }
 
     /// <summary>
-    /// The raw wikilink text, e.g. <c>[[My Note]]</c> or <c>[[My Note|alias]]</c>.
+    /// The link target without brackets or alias, e.g. <c>My Note</c> for <c>[[My Note|alias]]</c>.
     /// </summary>
     [Required]
     [MaxLength(1024)]

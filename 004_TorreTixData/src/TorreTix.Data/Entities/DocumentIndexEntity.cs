@@ -15,7 +15,7 @@ public class DocumentIndexEntity
     public int WorkspaceId { get; set; }
 
     /// <summary>
-    /// Absolute file path.
+    /// Path relative to the workspace root, '/'-separated.
     /// </summary>
     [Required]
     [MaxLength(2048)]
