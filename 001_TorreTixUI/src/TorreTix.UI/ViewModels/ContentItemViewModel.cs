@@ -65,7 +65,7 @@ public partial class ContentItemViewModel : ObservableObject
             Title = item.Title,
             Description = item.Description ?? "",
             Link = item.Url,
-            Source = item.Source,
+            Source = item.SourceName,
             Author = item.Author ?? "",
             PublishedAt = item.PublishedAt,
             IsRead = false,

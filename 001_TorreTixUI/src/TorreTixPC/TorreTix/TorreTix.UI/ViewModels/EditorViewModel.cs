@@ -749,7 +749,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             var elapsedSeconds = (int)(DateTime.UtcNow - _pomodoroPhaseStartTime).TotalSeconds;
             try
             {
-                await _sessionRepository.EndSessionAsync(sessionId, wordsWritten, elapsedSeconds, completed: false);
+                await _sessionRepository.EndSessionAsync(sessionId, wordsWritten, elapsedSeconds, wasCompleted: false);
             }
             catch
             {
