@@ -133,7 +133,8 @@ public class LicenseService : ILicenseService
         var lastValidated = _settings.Get<string>("LicenseLastValidated", null);
         if (TryParseUtc(lastValidated, out var lastValidatedTime)
             && (DateTime.UtcNow - lastValidatedTime).TotalHours < ValidationIntervalHours
-            && IsProLicensed)
+            && IsProLicensed
+            && ExpiresAt > DateTime.UtcNow)
         {
             return new LicenseValidationResult(true, LicenseTier, ExpiresAt, null);
         }
@@ -175,7 +176,8 @@ public class LicenseService : ILicenseService
             }
 
             var error = result.TryGetProperty("error", out var err) ? err.GetString() : "Validation failed";
-            if (ExpiresAt.HasValue && ExpiresAt.Value > DateTime.UtcNow)
+            // Grace only when the server gave no verdict; an explicit valid:false ends the licence.
+            if (valid.ValueKind == JsonValueKind.Undefined && ExpiresAt.HasValue && ExpiresAt.Value > DateTime.UtcNow)
             {
                 if (TryParseUtc(lastValidated, out var lastVal)
                     && (DateTime.UtcNow - lastVal).TotalDays < GracePeriodDays
