@@ -15,4 +15,8 @@ public static class AppConstants
 
     public const int DefaultAutoSaveIntervalSeconds = 60;
     public const int MaxNestingDepth = 10;
+
+    public const int DefaultPomodoroWorkMinutes = 25;
+    public const int DefaultPomodoroBreakMinutes = 5;
+    public const double ZoomDefaultLevel = 1.0;
 }

@@ -6,5 +6,6 @@ public enum DocumentType
     Markdown,
     HtmlCode,
     Spintax,
-    PlainText
+    PlainText,
+    Custom
 }

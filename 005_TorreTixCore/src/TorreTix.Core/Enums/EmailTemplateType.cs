@@ -7,5 +7,6 @@ public enum EmailTemplateType
     Promotional,
     FollowUp,
     Welcome,
-    ReEngagement
+    ReEngagement,
+    ColdOutreach
 }

@@ -22,5 +22,6 @@ public enum LlmTask
     InlineCompletion,
     DescribeImage,
     OcrImage,
-    AnalyzeChart
+    AnalyzeChart,
+    Brainstorm
 }

@@ -16,9 +16,9 @@ public interface ICloudStorageProvider
 
     Task<IReadOnlyList<CloudFileInfo>> ListAsync(string remoteFolder, CancellationToken ct);
 
-    Task<CloudFileInfo> UploadAsync(string remotePath, byte[] content, string? etag, CancellationToken ct);
+    Task<CloudFileInfo?> UploadAsync(string remotePath, byte[] content, string? etag, CancellationToken ct);
 
-    Task<(byte[], CloudFileInfo)?> DownloadAsync(string remotePath, CancellationToken ct);
+    Task<(byte[] Content, CloudFileInfo Info)?> DownloadAsync(string remotePath, CancellationToken ct);
 
     Task<bool> DeleteAsync(string remotePath, CancellationToken ct);
 }

@@ -15,5 +15,5 @@ public interface IPublishingProvider
 
     Task<PublishingResult> PublishPostAsync(PublishingPostRequest request, CancellationToken ct);
 
-    Task<PublishingResult> UploadFeaturedImageAsync(byte[] imageBytes, string fileName, CancellationToken ct);
+    Task<PublishingResult> UploadFeaturedImageAsync(byte[] imageBytes, string fileName, CancellationToken ct = default);
 }

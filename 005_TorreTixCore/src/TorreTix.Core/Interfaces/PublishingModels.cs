@@ -5,12 +5,12 @@ namespace TorreTix.Core.Interfaces;
 public sealed record PublishingPostRequest(
     string Title,
     string HtmlBody,
-    string Excerpt,
-    System.Collections.Generic.IReadOnlyList<string> Tags,
+    string? Excerpt,
+    System.Collections.Generic.IReadOnlyList<string>? Tags,
     string Status,
-    string FeaturedImageUrl,
-    string CanonicalUrl,
-    System.Collections.Generic.Dictionary<string, string> ProviderSpecific);
+    string? FeaturedImageUrl,
+    string? CanonicalUrl = null,
+    System.Collections.Generic.Dictionary<string, string>? ProviderSpecific = null);
 
 /// <summary>Outcome of a publish/upload call. When <see cref="Success"/> is <c>false</c>,
 /// <see cref="ErrorMessage"/> carries a human-readable reason.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using TorreTix.Core.Models;
 
 namespace TorreTix.Core.Services;
 
@@ -36,12 +37,12 @@ public class BacklinkService
             // The caller resolves target titles to file paths using the document index.
             records.Add(new BacklinkRecord(
                 WorkspaceId: workspaceId,
-                SourcePath: sourceFilePath,
+                SourceFilePath: sourceFilePath,
                 TargetTitle: link.Target,
-                TargetPath: null,
+                TargetFilePath: null,
                 DisplayText: link.DisplayText,
-                ContentOffset: link.StartOffset,
-                Timestamp: utcNow));
+                SourceOffset: link.StartOffset,
+                ExtractedAt: utcNow));
         }
 
         return new BacklinkUpdate(records, records.Count);

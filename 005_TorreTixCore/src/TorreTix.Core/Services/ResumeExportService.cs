@@ -3,13 +3,6 @@ using TorreTix.Core.Models;
 
 namespace TorreTix.Core.Services;
 
-public enum ResumeExportFormat
-{
-    Pdf,
-    Docx,
-    PlainText
-}
-
 /// <summary>
 /// High-level resume export: render a Resume to the chosen format.
 /// </summary>

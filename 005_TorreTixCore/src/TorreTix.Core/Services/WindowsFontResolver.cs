@@ -77,12 +77,12 @@ public sealed class WindowsFontResolver : IFontResolver
         {
             if (!faces.TryGetValue(style, out var path))
                 continue;
-            info = new FontResolverInfo(FaceName(path), bold: wanted.Bold && !style.Bold, italic: wanted.Italic && !style.Italic);
+            info = new FontResolverInfo(FaceName(path), mustSimulateBold: wanted.Bold && !style.Bold, mustSimulateItalic: wanted.Italic && !style.Italic);
             return true;
         }
 
         var first = faces.Values.First();
-        info = new FontResolverInfo(FaceName(first), bold: wanted.Bold, italic: wanted.Italic);
+        info = new FontResolverInfo(FaceName(first), mustSimulateBold: wanted.Bold, mustSimulateItalic: wanted.Italic);
         return true;
     }
 

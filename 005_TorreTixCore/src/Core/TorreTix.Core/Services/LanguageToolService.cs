@@ -63,11 +63,11 @@ public class LanguageToolService : ILanguageToolService
                     : null;
 
                 issues.Add(new GrammarIssue(
-                    StartOffset: match.Offset,
+                    Offset: match.Offset,
                     Length: match.Length,
                     Message: match.Message ?? "Grammar issue",
                     Suggestion: suggestion,
-                    RuleId: GrammarRuleId.LanguageTool,
+                    Rule: GrammarRuleId.LanguageTool,
                     Severity: GrammarSeverity.Error));
             }
 

@@ -1,8 +1,0 @@
-namespace TorreTix.Core.Services;
-
-public enum FindingSeverity
-{
-    Info,
-    Warning,
-    Error
-}
