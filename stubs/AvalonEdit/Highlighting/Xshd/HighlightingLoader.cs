@@ -1,0 +1,15 @@
+// Stand-in for ICSharpCode.AvalonEdit.Highlighting.Xshd (not served), written from TorreTix's calls.
+using System.Xml;
+using System.Xml.Linq;
+
+namespace ICSharpCode.AvalonEdit.Highlighting.Xshd;
+
+public static class HighlightingLoader
+{
+    /// <summary>Reads an .xshd document (malformed XML throws) into a definition named by its root.</summary>
+    public static IHighlightingDefinition Load(XmlReader reader, IHighlightingDefinitionReferenceResolver resolver)
+    {
+        var root = XDocument.Load(reader).Root;
+        return new XshdDefinition((string?)root?.Attribute("name") ?? string.Empty);
+    }
+}
