@@ -76,9 +76,9 @@ public class TextEditor : Control
     public bool WordWrap { get; set; }
     public IHighlightingDefinition? SyntaxHighlighting { get; set; }
 
-    public Brush LineNumbersForeground
+    public Brush? LineNumbersForeground
     {
-        get => (Brush)GetValue(LineNumbersForegroundProperty);
+        get => (Brush?)GetValue(LineNumbersForegroundProperty);
         set => SetValue(LineNumbersForegroundProperty, value);
     }
 

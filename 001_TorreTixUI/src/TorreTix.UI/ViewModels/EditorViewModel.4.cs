@@ -14,7 +14,6 @@ using TorreTix.Core.Models;
 using TorreTix.Core.Models.Entities;
 using TorreTix.Data.Repositories;
 using TorreTix.Editor;
-using TorreTix.Editor.Indentation;
 using TorreTix.UI.Helpers;
 using TorreTix.UI.Services;
 using TorreTix.UI.Themes;

@@ -19,8 +19,8 @@ public class AnnotationCommandHandler
             Type: AnnotationType.Insert,
             Author: author ?? string.Empty,
             CommentText: string.Empty,
-            DeletedText: null,
-            InsertedText: selectedText ?? string.Empty,
+            OriginalText: null,
+            ReplacementText: selectedText ?? string.Empty,
             CreatedAt: DateTime.UtcNow,
             IsResolved: false);
     }
@@ -39,8 +39,8 @@ public class AnnotationCommandHandler
             Type: AnnotationType.Delete,
             Author: author ?? string.Empty,
             CommentText: string.Empty,
-            DeletedText: selectedText ?? string.Empty,
-            InsertedText: null,
+            OriginalText: selectedText ?? string.Empty,
+            ReplacementText: null,
             CreatedAt: DateTime.UtcNow,
             IsResolved: false);
     }
@@ -59,8 +59,8 @@ public class AnnotationCommandHandler
             Type: AnnotationType.Comment,
             Author: author ?? string.Empty,
             CommentText: commentText ?? string.Empty,
-            DeletedText: null,
-            InsertedText: null,
+            OriginalText: null,
+            ReplacementText: null,
             CreatedAt: DateTime.UtcNow,
             IsResolved: false);
     }

@@ -223,7 +223,6 @@ public partial class EditorControl : UserControl
         ClearGhostText();
         _suppressTextChanged = true;
         TextEditor.Document.Insert(TextEditor.CaretOffset, pending);
-        TextEditor.CaretOffset = TextEditor.CaretOffset + pending.Length;
         _suppressTextChanged = false;
         Text = TextEditor.Text;
         IsModified = true;

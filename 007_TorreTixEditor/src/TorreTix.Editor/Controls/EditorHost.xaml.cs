@@ -71,7 +71,7 @@ public partial class EditorHost : UserControl
     {
         if (d is EditorHost host)
         {
-            if ((EditingMode)e.NewValue == EditingMode.RichText)
+            if ((EditingMode)e.NewValue == EditingMode.Wysiwyg)
             {
                 host.RefreshRichText();
             }
@@ -122,7 +122,7 @@ public partial class EditorHost : UserControl
 
     public void FocusEditor()
     {
-        if (EditingMode == EditingMode.RichText)
+        if (EditingMode == EditingMode.Wysiwyg)
         {
             RichEditor.FocusEditor();
         }
@@ -193,7 +193,7 @@ public partial class EditorHost : UserControl
 
         // Mirror source edits into the rich editor, unless this edit came
         // from rich-mode input itself (the span-replace path below).
-        if (EditingMode == EditingMode.RichText && !_pushingRichTextEdit)
+        if (EditingMode == EditingMode.Wysiwyg && !_pushingRichTextEdit)
         {
             RefreshRichText();
         }
@@ -211,7 +211,7 @@ public partial class EditorHost : UserControl
     /// </summary>
     private void OnRichTextChanged(object? sender, EventArgs e)
     {
-        if (_refreshingRichText || EditingMode != EditingMode.RichText)
+        if (_refreshingRichText || EditingMode != EditingMode.Wysiwyg)
         {
             return;
         }
@@ -251,7 +251,7 @@ public partial class EditorHost : UserControl
     /// </summary>
     private void MirrorRichSelection()
     {
-        if (EditingMode != EditingMode.RichText || _refreshingRichText)
+        if (EditingMode != EditingMode.Wysiwyg || _refreshingRichText)
         {
             return;
         }
@@ -334,7 +334,7 @@ public partial class EditorHost : UserControl
 
     private void SyncEditorVisibility()
     {
-        if (EditingMode == EditingMode.RichText)
+        if (EditingMode == EditingMode.Wysiwyg)
         {
             AvalonEditor.Visibility = Visibility.Collapsed;
             RichEditor.Visibility = Visibility.Visible;

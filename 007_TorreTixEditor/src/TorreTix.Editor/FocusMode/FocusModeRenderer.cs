@@ -65,7 +65,8 @@ public class FocusModeRenderer : DocumentColorizingTransformer, IBackgroundRende
 
         offset = Math.Clamp(offset, 0, doc.TextLength);
 
-        var text = doc.Text;
+        // A CRLF blank line gets the "\n\n" looked for below; every offset stays the same.
+        var text = doc.Text.Replace("\r\n\r\n", "\r\n\n\r");
 
         int paraStart = offset;
         while (paraStart > 0)

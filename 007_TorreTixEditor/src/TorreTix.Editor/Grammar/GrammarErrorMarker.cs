@@ -77,8 +77,8 @@ public class GrammarErrorMarker : IBackgroundRenderer
 
     private static Pen PenForRule(GrammarRuleId rule) => rule switch
     {
-        GrammarRuleId.AdverbAbuse => AdverbPen,
-        GrammarRuleId.SentenceTooLong => LongSentencePen,
+        GrammarRuleId.Adverb => AdverbPen,
+        GrammarRuleId.LongSentence => LongSentencePen,
         GrammarRuleId.ComplexWord => ComplexWordPen,
         GrammarRuleId.PassiveVoice => PassiveInfoPen,
         _ => DefaultInfoPen,
