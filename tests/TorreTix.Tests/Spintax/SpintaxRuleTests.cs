@@ -79,4 +79,13 @@ public class SpintaxRuleTests
     {
         Assert.Equal(new WeightNormalizer.NormalizationResult(text, 0), WeightNormalizer.Normalize(text));
     }
+
+    // ---- slips mended ----
+
+    [Fact]
+    public void TopLevelPipeOrStrayBrace_KeepsTheRestOfTheText()
+    {
+        Assert.Equal("Hello | world", _engine.Generate("Hello | world"));
+        Assert.Equal("a } b c", _engine.Generate("a } b {c|c}"));
+    }
 }

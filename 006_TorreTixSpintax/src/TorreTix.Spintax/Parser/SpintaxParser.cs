@@ -58,6 +58,7 @@ public class SpintaxParser
                 case TokenType.CloseBrace:
                 case TokenType.Pipe:
                 case TokenType.ConditionalArrow:
+                    if (isTopLevel) goto case TokenType.Text; // stray at top level: keep as text
                     return; // End of option / group, or next option
 
                 case TokenType.EndOfInput:
