@@ -88,4 +88,11 @@ public class SpintaxRuleTests
         Assert.Equal("Hello | world", _engine.Generate("Hello | world"));
         Assert.Equal("a } b c", _engine.Generate("a } b {c|c}"));
     }
+
+    [Fact]
+    public void Validate_NestedGroupsAndVariables_AreNotFalseDuplicates()
+    {
+        Assert.Empty(_engine.Validate("{a {b|c}|a {d|e}}"));
+        Assert.Empty(_engine.Validate("{%name%|%foo%}"));
+    }
 }

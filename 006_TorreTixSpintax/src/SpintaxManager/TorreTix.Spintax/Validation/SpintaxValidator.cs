@@ -790,8 +790,17 @@ public class SpintaxValidator
 
     private static string GetOptionText(OptionNode option)
     {
-        return string.Join("", option.Children.Select(c => c is TextNode t ? t.Text : c.ToString()));
+        return string.Join("", option.Children.Select(NodeText));
     }
+
+    private static string NodeText(SpintaxNode node) => node switch
+    {
+        TextNode t => t.Text,
+        VariableNode v => $"%{v.Name}%",
+        SpinGroupNode g => "{" + string.Join("|", g.Options.Select(GetOptionText)) + "}",
+        ConditionalNode c => $"{{if:{c.Variable}={c.Value}>{GetOptionText(c.TrueOption)}|{GetOptionText(c.FalseOption)}}}",
+        _ => string.Empty
+    };
 
     private static string Truncate(string text, int maxLength)
     {
