@@ -95,4 +95,12 @@ public class SpintaxRuleTests
         Assert.Empty(_engine.Validate("{a {b|c}|a {d|e}}"));
         Assert.Empty(_engine.Validate("{%name%|%foo%}"));
     }
+
+    [Fact]
+    public void Validate_UndefinedVariableInGroup_ReportedOnce()
+    {
+        var diags = new SpintaxEngine(knownVariables: new[] { "name" }).Validate("{%Name%|%other%} %city%");
+
+        Assert.Equal(new[] { 9, 18 }, diags.Where(d => d.Code == "W011").Select(d => d.Column));
+    }
 }

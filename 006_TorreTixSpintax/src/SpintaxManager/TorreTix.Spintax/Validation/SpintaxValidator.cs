@@ -672,29 +672,6 @@ public class SpintaxValidator
             }
         }
 
-        // W011: Undefined variables inside options
-        if (_knownVariables.Count > 0)
-        {
-            foreach (var option in group.Options)
-            {
-                foreach (var child in option.Children)
-                {
-                    if (child is VariableNode varNode && !_knownVariables.Contains(varNode.Name))
-                    {
-                        diagnostics.Add(new Diagnostic
-                        {
-                            Code = "W011",
-                            Message = $"Undefined variable: %{varNode.Name}%",
-                            Severity = DiagnosticSeverity.Warning,
-                            Position = varNode.Position,
-                            Line = varNode.Line,
-                            Column = varNode.Column
-                        });
-                    }
-                }
-            }
-        }
-
         // Recursively validate child nodes
         foreach (var option in group.Options)
         {
