@@ -103,4 +103,14 @@ public class SpintaxRuleTests
 
         Assert.Equal(new[] { 9, 18 }, diags.Where(d => d.Code == "W011").Select(d => d.Column));
     }
+
+    [Fact]
+    public void CallersDictionary_IsLookedUpIgnoringCase()
+    {
+        var vars = new Dictionary<string, string> { ["name"] = "Ann", ["tier"] = "gold" };
+        const string text = "Hi %Name%, {if:Tier=gold>VIP|guest}";
+
+        Assert.Equal("Hi Ann, VIP", _engine.Generate(text, variables: vars));
+        Assert.Equal("Hi Ann, VIP", _engine.GenerateSequential(text, 0, vars));
+    }
 }

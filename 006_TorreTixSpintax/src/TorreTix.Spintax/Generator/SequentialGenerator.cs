@@ -10,7 +10,7 @@ public class SequentialGenerator
 
     public SequentialGenerator(Dictionary<string, string>? variables = null)
     {
-        _variables = variables ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        _variables = new Dictionary<string, string>(variables ?? new(), StringComparer.OrdinalIgnoreCase);
     }
 
     public string Generate(DocumentNode document, BigInteger variantIndex)

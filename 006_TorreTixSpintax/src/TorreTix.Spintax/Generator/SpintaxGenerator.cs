@@ -14,7 +14,7 @@ public class SpintaxGenerator
     public SpintaxGenerator(Random? random = null, Dictionary<string, string>? variables = null)
     {
         _random = random ?? Random.Shared;
-        _variables = variables ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        _variables = new Dictionary<string, string>(variables ?? new(), StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>Generates a single text variant from the document.</summary>
