@@ -113,7 +113,7 @@ public class SpintaxEngine
     /// </summary>
     public List<string> GenerateAll(DocumentNode document, int maxCount = 10_000, Dictionary<string, string>? variables = null)
     {
-        var totalCount = GetVariantCount(document);
+        var totalCount = new VariantCounter(variables).Count(document);
         var targetCount = (int)BigInteger.Min(totalCount, maxCount);
         var results = new List<string>(targetCount);
         var generator = new SequentialGenerator(variables);

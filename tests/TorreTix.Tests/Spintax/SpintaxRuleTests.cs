@@ -105,6 +105,16 @@ public class SpintaxRuleTests
     }
 
     [Fact]
+    public void Conditional_CountsOnlyTheBranchItTakes()
+    {
+        var doc = _engine.Parse("{if:x=1>{a|b}|no} tail");
+
+        Assert.Equal(1, (int)_engine.GetVariantCount(doc));
+        Assert.Equal(new[] { "no tail" }, _engine.GenerateAll(doc));
+        Assert.Equal(new[] { "a tail", "b tail" }, _engine.GenerateAll(doc, variables: new() { ["x"] = "1" }));
+    }
+
+    [Fact]
     public void CallersDictionary_IsLookedUpIgnoringCase()
     {
         var vars = new Dictionary<string, string> { ["name"] = "Ann", ["tier"] = "gold" };

@@ -9,6 +9,14 @@ namespace TorreTix.Spintax.Analytics;
 /// </summary>
 public class VariantCounter
 {
+    private readonly Dictionary<string, string> _variables;
+
+    /// <param name="variables">Values that decide which branch of each conditional is counted, as in generation.</param>
+    public VariantCounter(Dictionary<string, string>? variables = null)
+    {
+        _variables = new Dictionary<string, string>(variables ?? new(), StringComparer.OrdinalIgnoreCase);
+    }
+
     /// <summary>Counts the total number of unique variants this document can produce.</summary>
     public BigInteger Count(DocumentNode document)
     {
@@ -34,9 +42,10 @@ public class VariantCounter
 
     private BigInteger CountConditional(ConditionalNode conditional)
     {
-        var truePaths = CountChildren(conditional.TrueOption.Children);
-        var falsePaths = CountChildren(conditional.FalseOption.Children);
-        return truePaths + falsePaths;
+        // Only the branch the generators take for these variables produces output.
+        var matches = _variables.TryGetValue(conditional.Variable, out var actual)
+                  && string.Equals(actual, conditional.Value, StringComparison.OrdinalIgnoreCase);
+        return CountChildren(matches ? conditional.TrueOption.Children : conditional.FalseOption.Children);
     }
 
     private BigInteger CountSpinGroup(SpinGroupNode group)

@@ -86,7 +86,7 @@ public class SequentialGenerator
         return $"%{variable.Name}%";
     }
 
-    private static BigInteger CountChildren(List<SpintaxNode> children)
+    private BigInteger CountChildren(List<SpintaxNode> children)
     {
         var total = BigInteger.One;
         foreach (var child in children)
@@ -96,7 +96,7 @@ public class SequentialGenerator
         return total;
     }
 
-    private static BigInteger CountNode(SpintaxNode node)
+    private BigInteger CountNode(SpintaxNode node)
     {
         return node switch
         {
@@ -108,14 +108,15 @@ public class SequentialGenerator
         };
     }
 
-    private static BigInteger CountConditional(ConditionalNode conditional)
+    private BigInteger CountConditional(ConditionalNode conditional)
     {
-        var trueCount = CountChildren(conditional.TrueOption.Children);
-        var falseCount = CountChildren(conditional.FalseOption.Children);
-        return trueCount + falseCount;
+        // Only the branch the generators take for these variables produces output.
+        var matches = _variables.TryGetValue(conditional.Variable, out var actual)
+                  && string.Equals(actual, conditional.Value, StringComparison.OrdinalIgnoreCase);
+        return CountChildren(matches ? conditional.TrueOption.Children : conditional.FalseOption.Children);
     }
 
-    private static BigInteger CountSpinGroup(SpinGroupNode group)
+    private BigInteger CountSpinGroup(SpinGroupNode group)
     {
         if (group.Options.Count == 0) return BigInteger.One;
         var total = BigInteger.Zero;
