@@ -18,6 +18,9 @@ public class EmailSendResult
 
     public string RecipientEmail { get; init; } = string.Empty;
 
+    /// <summary>The subject as sent (spun for this recipient), filled in by EmailSendingService.</summary>
+    public string Subject { get; set; } = string.Empty;
+
     public string? ErrorMessage { get; init; }
 
     public DateTime SentAt { get; init; }

@@ -41,6 +41,7 @@ public class EmailSendingService
                 var result = await sender.SendAsync(fromEmail, fromName, recipient.Email,
                     recipient.Name, subject, body, ct);
 
+                result.Subject = subject;
                 results.Add(result);
                 if (result.IsSuccess) sent++; else failed++;
 
