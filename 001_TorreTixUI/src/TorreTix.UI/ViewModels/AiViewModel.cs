@@ -70,7 +70,7 @@ public partial class AiViewModel : ObservableObject
     {
         AiProvider.BuiltIn => _builtInService,
         AiProvider.Ollama => _ollamaService,
-        AiProvider.OpenAiCompatible => _openAiService,
+        AiProvider.OpenAi => _openAiService,
         AiProvider.Anthropic => _anthropicService,
         _ => _builtInService
     };
@@ -380,7 +380,7 @@ public partial class AiViewModel : ObservableObject
         var extra = task switch
         {
             LlmTask.Translate => TargetLanguage,
-            LlmTask.Tone => TargetTone,
+            LlmTask.ToneAdjust => TargetTone,
             _ => CustomPrompt
         };
         var basePrompt = !string.IsNullOrWhiteSpace(SelectedPersona?.SystemPrompt)
@@ -393,22 +393,22 @@ public partial class AiViewModel : ObservableObject
             LlmTask.Expand => "Expand",
             LlmTask.Summarize => "Summarize",
             LlmTask.GrammarFix => "Grammar Fix",
-            LlmTask.Spintax => "Spintax",
+            LlmTask.SpintaxGenerate => "Spintax",
             LlmTask.Listicle => "Listicle",
             LlmTask.Translate => "Translate",
-            LlmTask.Tone => "Tone",
+            LlmTask.ToneAdjust => "Tone",
             LlmTask.Custom => "Custom",
-            LlmTask.EmailSubject => "Email Subject",
+            LlmTask.EmailSubjectLine => "Email Subject",
             LlmTask.EmailBody => "Email Body",
-            LlmTask.ResumeBullet => "Resume",
+            LlmTask.ResumeOptimize => "Resume",
             LlmTask.WordPressPost => "WP Post",
             LlmTask.WordPressSeo => "WP SEO",
-            LlmTask.ArticleSummary => "Article Summary",
-            LlmTask.Thesaurus => "Thesaurus",
-            LlmTask.Completion => "Completion",
-            LlmTask.Describe => "Describe Image",
-            LlmTask.ExtractText => "OCR Image",
-            LlmTask.InterpretChart => "Analyze Chart",
+            LlmTask.ArticleSummarize => "Article Summary",
+            LlmTask.ThesaurusContext => "Thesaurus",
+            LlmTask.InlineCompletion => "Completion",
+            LlmTask.DescribeImage => "Describe Image",
+            LlmTask.OcrImage => "OCR Image",
+            LlmTask.AnalyzeChart => "Analyze Chart",
             _ => task.ToString()
         };
 

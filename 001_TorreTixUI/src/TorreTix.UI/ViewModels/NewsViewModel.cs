@@ -365,7 +365,7 @@ public partial class NewsViewModel : ObservableObject
     {
         var file = _fileDialog.ShowSaveFileDialog(
             filter: "OPML files (*.opml)|*.opml",
-            defaultName: "TorreTix_Feeds.opml");
+            defaultFileName: "TorreTix_Feeds.opml");
         if (file == null) return;
 
         List<RssFeedEntity> feeds;

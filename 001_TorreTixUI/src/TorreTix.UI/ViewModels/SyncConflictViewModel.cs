@@ -65,7 +65,7 @@ public partial class SyncConflictViewModel : ObservableObject
     private void KeepRemote() => Choice = ConflictResolution.KeepRemote;
 
     [RelayCommand]
-    private void KeepBoth() => Choice = ConflictResolution.KeepBothWithSuffix;
+    private void KeepBoth() => Choice = ConflictResolution.KeepBoth;
 
     [RelayCommand]
     private void ViewDiff()

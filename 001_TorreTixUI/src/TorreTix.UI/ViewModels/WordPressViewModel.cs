@@ -26,7 +26,7 @@ public partial class WordPressViewModel : ObservableObject
     private readonly RestartableCancellation _aiCancellation = new();
 
     [ObservableProperty]
-    private WordPressTab _activeTab = WordPressTab.Sites;
+    private WordPressTab _activeTab = WordPressTab.Main;
 
     // Sites tab
     public ObservableCollection<WordPressSite> Sites { get; } = new();
@@ -515,7 +515,7 @@ public partial class WordPressViewModel : ObservableObject
             AiStatusText = "Enter a post title first";
             return;
         }
-        await RunAiAsync(PostTitle, LlmTask.WpPostGen);
+        await RunAiAsync(PostTitle, LlmTask.WordPressPost);
         if (!string.IsNullOrWhiteSpace(AiResultText))
             PostContent = AiResultText.TrimStart();
     }
@@ -529,7 +529,7 @@ public partial class WordPressViewModel : ObservableObject
             AiStatusText = "Enter post content first";
             return;
         }
-        await RunAiAsync(source, LlmTask.WpSeoGen);
+        await RunAiAsync(source, LlmTask.WordPressSeo);
         if (!string.IsNullOrWhiteSpace(AiResultText))
             SeoMetaDescription = AiResultText.TrimStart();
     }

@@ -32,15 +32,12 @@ namespace TorreTix.UI.Views
                 Title = "Snippet library",
                 Width = 740, Height = 540,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                WindowStyle = System.Windows.WindowStyle.None,
                 ResizeMode = System.Windows.ResizeMode.CanResize,
                 ShowInTaskbar = false,
-                AllowsTransparency = true,
-                Background = System.Windows.Media.Brushes.Transparent,
                 Owner = System.Windows.Window.GetWindow(this),
                 Content = popup
             };
-            window.Show();
+            window.ShowDialog();
         }
     }
 }
