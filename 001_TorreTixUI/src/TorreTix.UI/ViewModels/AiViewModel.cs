@@ -557,7 +557,7 @@ public partial class AiViewModel : ObservableObject
         {
             if (Messages[i].Role == "assistant" && !string.IsNullOrWhiteSpace(Messages[i].Content))
             {
-                var text = Messages[i].Content.Replace("\n[Cancelled]", "").TrimStart();
+                var text = System.Text.RegularExpressions.Regex.Replace(Messages[i].Content, @"\n\[(Cancelled|Error: .*)\]$", "").TrimStart();
                 InsertToEditorRequested?.Invoke(this, text);
                 return;
             }

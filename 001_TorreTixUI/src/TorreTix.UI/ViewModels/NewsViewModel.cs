@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
@@ -199,6 +200,7 @@ public partial class NewsViewModel : ObservableObject
         if (feed != null)
         {
             Feeds.Add(new RssFeedViewModel(feed));
+            if (!string.IsNullOrEmpty(feed.FolderName) && !Folders.Contains(feed.FolderName)) Folders.Add(feed.FolderName);
             StatusText = $"Added: {feed.Title}";
             await LoadArticlesAsync();
         }
@@ -225,6 +227,7 @@ public partial class NewsViewModel : ObservableObject
         }
 
         Feeds.Remove(feed);
+        if (_selectedFeedId == feed.Id) _selectedFeedId = null;
         await LoadArticlesAsync();
         StatusText = "Feed removed";
     }
