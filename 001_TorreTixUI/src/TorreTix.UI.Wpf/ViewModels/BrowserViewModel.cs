@@ -112,7 +112,8 @@ public partial class BrowserViewModel : ObservableObject
 
         // Block dangerous URL schemes (file://, javascript:, data:, vbscript:, etc.)
         var colonIdx = url.IndexOf(':');
-        if (colonIdx > 0 && colonIdx <= 12)
+        var isHostAndPort = System.Text.RegularExpressions.Regex.IsMatch(url, @"^[\w.-]+:\d+(/|$)");
+        if (colonIdx > 0 && colonIdx <= 12 && !isHostAndPort)
         {
             var scheme = url[..colonIdx];
             if (scheme.Length > 0 && scheme.All(char.IsLetter))
@@ -132,7 +133,11 @@ public partial class BrowserViewModel : ObservableObject
             !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) &&
             !url.StartsWith("about:", StringComparison.OrdinalIgnoreCase))
         {
-            if (url.Contains('.'))
+            if (isHostAndPort)
+            {
+                url = $"http://{url}";
+            }
+            else if (url.Contains('.'))
             {
                 url = $"https://{url}";
             }
@@ -152,7 +157,6 @@ public partial class BrowserViewModel : ObservableObject
 
         PendingNavigationUrl = url;
         NavigateRequested?.Invoke(this, url);
-        _ = AddToHistoryAsync(url, SelectedTab?.Title ?? url);
     }
 
     [RelayCommand]
@@ -378,6 +382,7 @@ public partial class BrowserViewModel : ObservableObject
             SelectedTab.IsLoading = false;
         }
         IsLoading = false;
+        _ = AddToHistoryAsync(url, title);
     }
 
     public void OnNavigationStateChanged(bool canGoBack, bool canGoForward)
