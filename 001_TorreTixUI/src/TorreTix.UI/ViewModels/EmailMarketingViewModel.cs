@@ -552,7 +552,7 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
             return;
         }
 
-        await RunAiAsync(input, LlmTask.SubjectLine);
+        await RunAiAsync(input, LlmTask.EmailSubjectLine);
         if (!string.IsNullOrWhiteSpace(AiResultText))
         {
             SubjectSpintaxText = AiResultText.TrimStart();
@@ -572,7 +572,7 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
             return;
         }
 
-        await RunAiAsync(input, LlmTask.EmailCopy);
+        await RunAiAsync(input, LlmTask.EmailBody);
         if (!string.IsNullOrWhiteSpace(AiResultText))
         {
             SpintaxText = AiResultText.TrimStart();

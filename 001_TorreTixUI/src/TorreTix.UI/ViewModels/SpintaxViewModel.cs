@@ -66,7 +66,7 @@ public partial class SpintaxViewModel : ObservableObject, IDisposable
 
     public event EventHandler<string>? SendToEditorRequested;
     public event EventHandler? ImportFromEditorRequested;
-    public string? PendingImportText { get; set; }
+    [ObservableProperty] private string? _pendingImportText;
 
     // ── DI constructor ─────────────────────────────────────────────────
     public SpintaxViewModel(LlamaSharpLlmService builtInLlm, OllamaLlmService ollamaLlm, IFileDialogService? fileDialog = null) : this()
@@ -582,7 +582,7 @@ public partial class SpintaxViewModel : ObservableObject, IDisposable
                 var list = new List<string>(rows.Count);
                 for (int i = 0; i < rows.Count; i++)
                 {
-                    var output = _engine.Generate(spintax, rng: rng, variables: new Dictionary<string, string>(rows[i]));
+                    var output = _engine.Generate(spintax, random: rng, variables: new Dictionary<string, string>(rows[i]));
                     list.Add(output);
                 }
                 return list;
@@ -673,12 +673,12 @@ public partial class SpintaxViewModel : ObservableObject, IDisposable
             {
                 var gen = new SequentialGenerator();
                 var count = (int)BigInteger.Min(_engine.GetVariantCount(doc), 5);
-                if (count > 0) PreviewText = gen.Generate(doc, index: 0);
+                if (count > 0) PreviewText = gen.Generate(doc, variantIndex: 0);
                 for (int i = 0; i < count; i++)
-                    PreviewVariants.Add(gen.Generate(doc, index: i));
+                    PreviewVariants.Add(gen.Generate(doc, variantIndex: i));
                 break;
             }
-            case GenerationMode.NoRepeats:
+            case GenerationMode.UniqueRandom:
             {
                 var gen = new UniqueRandomGenerator(maxRetries: 100);
                 var first = gen.Generate(doc);
@@ -692,9 +692,9 @@ public partial class SpintaxViewModel : ObservableObject, IDisposable
                 }
                 break;
             }
-            case GenerationMode.CartesianProduct:
+            case GenerationMode.Exhaustive:
             {
-                var variants = _engine.GenerateAll(doc, maxVariants: 100);
+                var variants = _engine.GenerateAll(doc, maxCount: 100);
                 PreviewText = variants.Count > 0 ? variants[0] : string.Empty;
                 foreach (var v in variants.Take(5))
                     PreviewVariants.Add(v);
@@ -732,7 +732,7 @@ public partial class SpintaxViewModel : ObservableObject, IDisposable
             return;
         }
 
-        await RunAiAsync(SpintaxText, LlmTask.Spintax);
+        await RunAiAsync(SpintaxText, LlmTask.SpintaxGenerate);
 
         // Hold the result until the user accepts or discards it
         if (!string.IsNullOrWhiteSpace(AiResultText))
@@ -772,11 +772,11 @@ public partial class SpintaxViewModel : ObservableObject, IDisposable
     {
         GenerationMode.Random => "Pick random options each time",
         GenerationMode.Sequential => "Cycle through options in order",
-        GenerationMode.NoRepeats => "Random, no repeats within batch",
-        GenerationMode.CartesianProduct => "Generate every possible combination",
-        GenerationMode.Seeded => "Reproducible random (same seed = same output)",
+        GenerationMode.UniqueRandom => "Random, no repeats within batch",
+        GenerationMode.Exhaustive => "Generate every possible combination",
+        GenerationMode.SeededRandom => "Reproducible random (same seed = same output)",
         GenerationMode.Weighted => "Prefer earlier options in each group",
-        GenerationMode.Mutation => "Maximize difference between outputs",
+        GenerationMode.MaxDiversity => "Maximize difference between outputs",
         _ => string.Empty
     };
 

@@ -33,7 +33,7 @@ public partial class ThesaurusViewModel : ObservableObject
     // ── Observable Properties ───────────────────────────────
 
     [ObservableProperty]
-    private ThesaurusMode _activeMode = ThesaurusMode.Thesaurus;
+    private ThesaurusMode _activeMode = ThesaurusMode.WordLookup;
 
     [ObservableProperty]
     private string _searchText = string.Empty;
@@ -200,7 +200,7 @@ public partial class ThesaurusViewModel : ObservableObject
             UpdateResultFlags();
 
             // Switch to synonym tab
-            ActiveMode = ThesaurusMode.Thesaurus;
+            ActiveMode = ThesaurusMode.WordLookup;
 
             var synCount = WordNetResults.Sum(r => r.Synonyms.Count) + OnlineSynonyms.Count;
             var antCount = WordNetResults.Sum(r => r.Antonyms.Count) + Antonyms.Count;
@@ -489,7 +489,7 @@ public partial class ThesaurusViewModel : ObservableObject
 
         try
         {
-            var prompt = LlmPromptBuilder.Build(LlmTask.ThesaurusSynonyms, SearchText, null, null);
+            var prompt = LlmPromptBuilder.Build(LlmTask.ThesaurusContext, SearchText, null, null);
 
             // Throttled streaming: build the buffer on a background thread, report ~80ms.
             var progress = new Progress<string>(text =>

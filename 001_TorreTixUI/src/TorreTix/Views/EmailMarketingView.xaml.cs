@@ -27,6 +27,7 @@ public partial class EmailMarketingView
     {
         InitializeComponent();
         Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
         SizeChanged += (_, _) => UpdateScoreBar();
     }
 
@@ -36,21 +37,39 @@ public partial class EmailMarketingView
 
         if (DataContext is EmailMarketingViewModel vm)
         {
-            vm.PropertyChanged += (s, args) =>
-            {
-                if (args.PropertyName == nameof(EmailMarketingViewModel.ActiveTab))
-                {
-                    UpdateTabVisibility();
-                    UpdateTabButtonStyles();
-                }
-                else if (args.PropertyName == nameof(EmailMarketingViewModel.DeliverabilityScore))
-                    UpdateScoreBar();
-            };
+            vm.PropertyChanged += OnViewModelPropertyChanged;
+            vm.Diagnostics.CollectionChanged += OnDiagnosticsChanged;
 
             UpdateScoreBar();
         }
 
         UpdateTabButtonStyles();
+    }
+
+    private void OnUnloaded(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not EmailMarketingViewModel vm) return;
+        vm.PropertyChanged -= OnViewModelPropertyChanged;
+        vm.Diagnostics.CollectionChanged -= OnDiagnosticsChanged;
+    }
+
+    private void OnViewModelPropertyChanged(object? s, System.ComponentModel.PropertyChangedEventArgs args)
+    {
+        if (args.PropertyName == nameof(EmailMarketingViewModel.ActiveTab))
+        {
+            UpdateTabVisibility();
+            UpdateTabButtonStyles();
+        }
+        else if (args.PropertyName == nameof(EmailMarketingViewModel.DeliverabilityScore))
+            UpdateScoreBar();
+    }
+
+    // The VM re-parses after its debounce; redraw the error markers when its diagnostics change.
+    private void OnDiagnosticsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+    {
+        if (_errorMarker is null || DataContext is not EmailMarketingViewModel vm) return;
+        _errorMarker.UpdateDiagnostics(vm.Diagnostics.ToList());
+        SpintaxEditor.GetTextEditor().TextArea.TextView.InvalidateLayer(KnownLayer.Selection);
     }
 
     /// 2px yatay skor çubuğunu DeliverabilityScore'a göre ölçekler ve renkler.
@@ -120,11 +139,6 @@ public partial class EmailMarketingView
         if (DataContext is EmailMarketingViewModel vm)
         {
             vm.SpintaxText = SpintaxEditor.Text;
-            if (_errorMarker is not null)
-            {
-                _errorMarker.UpdateDiagnostics(vm.Diagnostics.ToList());
-                SpintaxEditor.GetTextEditor().TextArea.TextView.InvalidateLayer(KnownLayer.Background);
-            }
 
             if (_foldingManager is not null)
                 _foldingStrategy.UpdateFoldings(_foldingManager, SpintaxEditor.GetTextEditor().Document);

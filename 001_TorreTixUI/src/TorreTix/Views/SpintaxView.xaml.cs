@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using TorreTix.Editor.Spintax;
 using TorreTix.UI.ViewModels;
-using TorreTix.Spintax.Parsing;
-using TorreTix.Spintax.Generation;
 using System.Linq;
 
 namespace TorreTix.UI.Views
@@ -21,6 +19,12 @@ namespace TorreTix.UI.Views
         {
             InitializeComponent();
             this.Loaded += OnLoaded;
+            this.Unloaded += (_, _) =>
+            {
+                if (ViewModel == null) return;
+                ViewModel.PropertyChanged -= OnViewModelPropertyChanged;
+                ViewModel.Diagnostics.CollectionChanged -= OnDiagnosticsChanged;
+            };
         }
 
         private SpintaxViewModel? ViewModel => DataContext as SpintaxViewModel;
@@ -32,6 +36,7 @@ namespace TorreTix.UI.Views
             if (ViewModel != null)
             {
                 ViewModel.PropertyChanged += OnViewModelPropertyChanged;
+                ViewModel.Diagnostics.CollectionChanged += OnDiagnosticsChanged;
             }
 
             // Pull in any text that arrived while the Spintax tab wasn't loaded yet.
@@ -76,18 +81,19 @@ namespace TorreTix.UI.Views
             if (ViewModel == null) return;
             ViewModel.SpintaxText = SpintaxEditor.Text;
 
-            // Update error markers with latest diagnostics
-            if (_errorMarker != null)
-            {
-                _errorMarker.UpdateDiagnostics(ViewModel.Diagnostics.ToList());
-                SpintaxEditor.GetTextEditor().TextArea.TextView.InvalidateLayer(ICSharpCode.AvalonEdit.Rendering.KnownLayer.Selection);
-            }
-
             // Update foldings
             if (_foldingManager != null)
             {
                 _foldingStrategy.UpdateFoldings(_foldingManager, SpintaxEditor.GetTextEditor().Document);
             }
+        }
+
+        // The VM re-parses after its debounce; redraw the error markers when its diagnostics change.
+        private void OnDiagnosticsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+        {
+            if (_errorMarker == null || ViewModel == null) return;
+            _errorMarker.UpdateDiagnostics(ViewModel.Diagnostics.ToList());
+            SpintaxEditor.GetTextEditor().TextArea.TextView.InvalidateLayer(ICSharpCode.AvalonEdit.Rendering.KnownLayer.Selection);
         }
 
         private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
