@@ -12,7 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TorreTix.AI;
 using TorreTix.Core.Enums;
 using TorreTix.Core.Interfaces;
 using TorreTix.Core.Models;
@@ -48,14 +47,14 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             await PersistDayStatsAsync();
             await RefreshStreakAsync();
 
-            PomodoroPhase = Core.Enums.PomodoroPhase.ShortBreak;
+            PomodoroPhase = Core.Enums.PomodoroPhase.Break;
             PomodoroSecondsLeft = Math.Max(60, PomodoroBreakMinutes * 60);
             _pomodoroPhaseStartTime = DateTime.UtcNow;
             _pomodoroPhaseDurationSeconds = PomodoroSecondsLeft;
             PomodoroStatusText = $"Break time — {PomodoroBreakMinutes} minutes";
             UpdatePomodoroTimeDisplay();
         }
-        else if (PomodoroPhase == Core.Enums.PomodoroPhase.ShortBreak)
+        else if (PomodoroPhase == Core.Enums.PomodoroPhase.Break)
         {
             PomodoroPhase = Core.Enums.PomodoroPhase.Work;
             PomodoroSecondsLeft = Math.Max(60, PomodoroWorkMinutes * 60);
@@ -188,7 +187,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         string prompt;
         try
         {
-            prompt = ActiveLlmService.BuildPrompt(LlmTask.Continue, context);
+            prompt = ActiveLlmService.BuildPrompt(LlmTask.InlineCompletion, context);
         }
         catch
         {
@@ -314,7 +313,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             IsSpintaxifying = true;
             try
             {
-                var prompt = llm.BuildPrompt(Core.Enums.LlmTask.Spintaxify, text);
+                var prompt = llm.BuildPrompt(Core.Enums.LlmTask.SpintaxGenerate, text);
                 var resultTask = System.Threading.Tasks.Task.Run(async () =>
                 {
                     var sb = new System.Text.StringBuilder();
@@ -453,7 +452,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         var sourceFormat = SelectedTab.Document.DocumentType switch
         {
             DocumentType.Markdown => ExportFormat.Markdown,
-            DocumentType.Html => ExportFormat.Html,
+            DocumentType.HtmlCode => ExportFormat.Html,
             _ => ExportFormat.PlainText
         };
 
@@ -671,7 +670,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         DocumentTypeDisplay = SelectedTab.Document.DocumentType switch
         {
             DocumentType.Markdown => "Markdown",
-            DocumentType.Html     => "HTML",
+            DocumentType.HtmlCode => "HTML",
             DocumentType.RichText => "Rich Text",
             DocumentType.Spintax  => "Spintax",
             _                     => "Plain Text"

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -18,55 +19,6 @@ namespace TorreTix.UI.ViewModels
     public partial class EditorViewModel : ObservableObject, IDisposable
     {
 
-        [ObservableProperty]
-        private DocumentTabViewModel? _selectedTab;
-        [ObservableProperty]
-        private int _wordCount;
-        [ObservableProperty]
-        private int _charCount;
-        [ObservableProperty]
-        private int _charCountNoSpaces;
-        [ObservableProperty]
-        private int _lineCount;
-        [ObservableProperty]
-        private int _caretLine;
-        [ObservableProperty]
-        private int _caretColumn;
-        [ObservableProperty]
-        private string _readingTime = "0 min";
-
-        [ObservableProperty]
-        private string _encodingDisplay = "UTF-8";
-
-        [ObservableProperty]
-        private string _documentTypeDisplay = "Plain Text";
-
-        [ObservableProperty]
-        private string _windowTitle = "TorreTix";
-
-        [ObservableProperty]
-        private bool _hasDocument;
-
-        [ObservableProperty]
-        private bool _isSplitView;
-
-        [ObservableProperty]
-        private string _editingModeDisplay = "Advanced Editing";
-
-        [ObservableProperty]
-        private string _readabilityLevel = "-";
-
-        [ObservableProperty]
-        private bool _isDistractionFree;
-
-        [ObservableProperty]
-        private bool _isFocusMode;
-
-        [ObservableProperty]
-        private bool _isSpintaxifying;
-
-        [ObservableProperty]
-        private bool _isBusy;
 
         [RelayCommand]
         private async Task MarkSelectionAsInsert()
@@ -397,10 +349,10 @@ namespace TorreTix.UI.ViewModels
                         InsertAtCaret?.Invoke(action.Text + " ");
                     }
                     break;
-                case DictationActionKind.NewLine:
+                case DictationActionKind.NewParagraph:
                     InsertAtCaret?.Invoke(Environment.NewLine + Environment.NewLine);
                     break;
-                case DictationActionKind.Delete:
+                case DictationActionKind.Backspace:
                     BackspaceAtCaret?.Invoke();
                     break;
                 case DictationActionKind.Period:
@@ -412,7 +364,7 @@ namespace TorreTix.UI.ViewModels
                 case DictationActionKind.QuestionMark:
                     InsertAtCaret?.Invoke("? ");
                     break;
-                case DictationActionKind.StopDictation:
+                case DictationActionKind.Stop:
                     if (_dictationService?.IsListening == true)
                     {
                         _dictationService.Stop();

@@ -17,8 +17,6 @@ using TorreTix.Core.Models;
 using TorreTix.Core.Services;
 using TorreTix.UI;
 using TorreTix.UI.ViewModels;
-using TorreTix.UI.ViewModels.Chat;
-using TorreTix.Web.Models;
 using TorreTix.Web.Services;
 
 namespace TorreTix.UI.ViewModels;
@@ -29,25 +27,6 @@ namespace TorreTix.UI.ViewModels;
 /// </summary>
 public partial class EditorViewModel : ObservableObject, IDisposable
 {
-  [ObservableProperty]
-  
-  private bool _isDictating;
-
-  [ObservableProperty]
-  
-  private string _dictationStatusText = "";
-
-  [ObservableProperty]
-  
-  private int _incomingBacklinkCount;
-
-  [ObservableProperty]
-  
-  private bool _showResolvedAnnotations;
-
-  [ObservableProperty]
-  
-  private bool _hasRecentFiles;
 
   [ObservableProperty]
   private DocumentTabViewModel? _selectedTab;

@@ -11,33 +11,8 @@ namespace TorreTix.UI.ViewModels;
 
 public partial class EditorViewModel : ObservableObject, IDisposable
 {
-    private readonly IDocumentService _documentService;
-    private readonly IFileDialogService _fileDialogService;
-    private readonly ISpellCheckService _spellCheckService;
-    private readonly IGrammarService _grammarService;
-    private readonly IThesaurusService _thesaurusService;
-    private readonly BulkSpintaxifyService _bulkSpintaxifyService;
-    private readonly ILlmService _builtInLlmService;
-    private readonly ILlmService _ollamaLlmService;
-    private readonly ILlmService _openAiLlmService;
-    private readonly ILlmService _anthropicLlmService;
-    private readonly ISettingsService _settingsService;
-    private readonly ILanguageToolService _languageToolService;
-    private readonly IDialogService _dialogService;
-    private readonly TextStatisticsService _statsService;
-    private readonly ReadabilityService _readabilityService;
-    private readonly WritingSessionRepository _sessionRepository;
-    private readonly EditorAnnotationRepository _annotationRepo;
-    private readonly BibliographyRepository _bibRepo;
-    private readonly BacklinkRepository _backlinkRepo;
-    private readonly WorkspaceRepository _workspaceRepo;
-    private readonly TorreTix.UI.Services.DictationService _dictationService;
     private bool _dictationHandlerAttached;
 
-    private readonly DispatcherTimer _statsTimer;
-    private readonly DispatcherTimer _spellCheckTimer;
-    private readonly DispatcherTimer _languageToolTimer;
-    private readonly DispatcherTimer _sessionTimer;
     private CancellationTokenSource? _languageToolCts;
     private bool _disposed;
 
@@ -52,8 +27,6 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     private const double MaxZoom = 3.0;
     private const double ZoomStep = 0.1;
 
-    [ObservableProperty]
-    private DocumentTabViewModel? _selectedTab;
 
     private ILlmService ActiveLlmService => TorreTix.Core.Services.LlmPromptBuilder.SelectActive(
         _builtInLlmService, _ollamaLlmService, _openAiLlmService, _anthropicLlmService);
@@ -107,8 +80,6 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool _isFocusMode;
 
-    [ObservableProperty]
-    private bool _isSpintaxifying;
 
     [ObservableProperty]
     private bool _isBusy;
@@ -117,8 +88,6 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     private bool _isAiActive;
 
     // Goal & session tracking
-    [ObservableProperty]
-    private int _goalWordCount;
 
     [ObservableProperty]
     private int _sessionWordCount;
@@ -133,8 +102,6 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     private bool _hasWritingGoal;
 
     // Streaks & Pomodoro
-    [ObservableProperty]
-    private bool _isPomodoroEnabled;
 
     [ObservableProperty]
     private bool _isPomodoroRunning;
@@ -171,8 +138,6 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private string? _pendingInsertText;
 
-    [ObservableProperty]
-    private bool _isInlineCompletionEnabled;
 
     [ObservableProperty]
     private bool _isCompletionGenerating;

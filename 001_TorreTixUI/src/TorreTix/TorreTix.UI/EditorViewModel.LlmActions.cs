@@ -5,7 +5,6 @@ using TorreTix.Core.Enums;
 using TorreTix.Core.Services;
 using TorreTix.Core.Interfaces;
 using CommunityToolkit.Mvvm.Input;
-using TorreTix.UI.Models;
 using TorreTix.UI.Controls;
 
 namespace TorreTix.UI.ViewModels

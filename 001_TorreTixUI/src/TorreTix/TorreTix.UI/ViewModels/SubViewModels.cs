@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TorreTix.Core.Services;
-using TorreTix.Core.Services.Publishing;
 using TorreTix.Data;
 
 namespace TorreTix.UI.ViewModels;

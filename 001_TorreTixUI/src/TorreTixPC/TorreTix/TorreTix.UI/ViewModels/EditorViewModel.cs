@@ -29,9 +29,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string _readabilityLevel = "";
     [ObservableProperty] private string _readabilityColor = "#888888";
     [ObservableProperty] private string _detailedStats = "";
-    [ObservableProperty] private bool _isSpellCheckEnabled = true;
     [ObservableProperty] private IReadOnlyList<SpellingIssue> _spellingIssues = Array.Empty<SpellingIssue>();
-    [ObservableProperty] private bool _isGrammarCheckEnabled = true;
     [ObservableProperty] private IReadOnlyList<GrammarIssue> _grammarIssues = Array.Empty<GrammarIssue>();
     [ObservableProperty] private string _busyStatusText = "";
     [ObservableProperty] private string _aiStatusBarText = "";
@@ -39,8 +37,6 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string _dictationStatusText = "";
 
     // Pomodoro
-    [ObservableProperty] private int _pomodoroWorkMinutes = 25;
-    [ObservableProperty] private int _pomodoroBreakMinutes = 5;
     [ObservableProperty] private string _pomodoroStatusText = "";
     [ObservableProperty] private string _pomodoroTimeDisplay = "25:00";
 
@@ -48,7 +44,6 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string _streakDisplayText = "";
 
     // ── Zoom level ──
-    [ObservableProperty] private double _zoomLevel = 1.0;
 
     /// <summary>Editor preferences (font, spacing, margins, etc.) loaded from settings.</summary>
     public TorreTix.UI.Services.EditorPreferences EditorPreferences { get; private set; } =
@@ -61,9 +56,6 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     // Annotations panel
     public ObservableCollection<EditorAnnotation> Annotations { get; } = new();
 
-    public FindReplaceViewModel FindReplace { get; }
-    public AnnotationsPanelViewModel AnnotationsPanel { get; }
-    public EditorSidePanelViewModel SidePanel { get; }
 
     private readonly IDocumentService _documentService;
     private readonly IFileDialogService _fileDialogService;
@@ -421,7 +413,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     private static string BuildSaveFilter(DocumentTabViewModel tab) => tab.Document.DocumentType switch
     {
         DocumentType.Markdown => "Markdown Files (*.md)|*.md|All Files (*.*)|*.*",
-        DocumentType.Html => "HTML Files (*.html)|*.html|All Files (*.*)|*.*",
+        DocumentType.HtmlCode => "HTML Files (*.html)|*.html|All Files (*.*)|*.*",
         _ => "Text Files (*.txt)|*.txt|Markdown (*.md)|*.md|HTML (*.html)|*.html|All Files (*.*)|*.*",
     };
 
@@ -669,14 +661,14 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             : 0;
 
         // ── Pomodoro countdown ──
-        if (IsPomodoroRunning && PomodoroPhase != PomodoroPhase.None)
+        if (IsPomodoroRunning && PomodoroPhase != PomodoroPhase.Idle)
         {
             PomodoroSecondsLeft = Math.Max(0, PomodoroSecondsLeft - 1);
             UpdatePomodoroTimeDisplay();
 
             if (PomodoroSecondsLeft <= 0)
             {
-                _ = TransitionPomodoroPhaseAsync(recordCompletion: true);
+                _ = TransitionPomodoroPhaseAsync(autoComplete: true);
             }
             else if ((DateTime.UtcNow - _lastWordsRecordedAt).TotalSeconds >= 60)
             {
@@ -700,7 +692,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     {
         IsPomodoroEnabled = true;
 
-        if (PomodoroPhase == PomodoroPhase.None)
+        if (PomodoroPhase == PomodoroPhase.Idle)
         {
             PomodoroPhase = PomodoroPhase.Work;
             PomodoroSecondsLeft = Math.Max(60, PomodoroWorkMinutes * 60);
@@ -758,7 +750,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         }
 
         IsPomodoroRunning = false;
-        PomodoroPhase = PomodoroPhase.None;
+        PomodoroPhase = PomodoroPhase.Idle;
         PomodoroSecondsLeft = Math.Max(60, PomodoroWorkMinutes * 60);
         _activeSessionId = null;
         UpdatePomodoroTimeDisplay();
@@ -771,7 +763,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private async Task SkipPomodoroPhase()
     {
-        if (PomodoroPhase == PomodoroPhase.None) return;
-        await TransitionPomodoroPhaseAsync(recordCompletion: false);
+        if (PomodoroPhase == PomodoroPhase.Idle) return;
+        await TransitionPomodoroPhaseAsync(autoComplete: false);
     }
 }
