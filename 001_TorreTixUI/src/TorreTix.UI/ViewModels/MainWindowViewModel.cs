@@ -64,33 +64,33 @@ public partial class MainWindowViewModel : ObservableObject
     private readonly HashSet<ActivitySection> _bridgedSections = new();
 
     public MainWindowViewModel(
-        EditorViewModel editorViewModel,
-        SpintaxViewModel spintaxViewModel,
-        EmailMarketingViewModel emailMarketingViewModel,
-        ResumeBuilderViewModel resumeBuilderViewModel,
-        ThesaurusViewModel thesaurusViewModel,
-        PdfViewModel pdfViewModel,
-        NewsViewModel newsViewModel,
-        BrowserViewModel browserViewModel,
-        AiViewModel aiViewModel,
-        WordPressViewModel wordPressViewModel,
-        ScraperViewModel scraperViewModel,
-        TemplateManagerViewModel templateManagerViewModel,
-        SettingsViewModel settingsViewModel)
+        Lazy<EditorViewModel> editorViewModel,
+        Lazy<SpintaxViewModel> spintaxViewModel,
+        Lazy<EmailMarketingViewModel> emailMarketingViewModel,
+        Lazy<ResumeBuilderViewModel> resumeBuilderViewModel,
+        Lazy<ThesaurusViewModel> thesaurusViewModel,
+        Lazy<PdfViewModel> pdfViewModel,
+        Lazy<NewsViewModel> newsViewModel,
+        Lazy<BrowserViewModel> browserViewModel,
+        Lazy<AiViewModel> aiViewModel,
+        Lazy<WordPressViewModel> wordPressViewModel,
+        Lazy<ScraperViewModel> scraperViewModel,
+        Lazy<TemplateManagerViewModel> templateManagerViewModel,
+        Lazy<SettingsViewModel> settingsViewModel)
     {
-        _editorViewModel = new Lazy<EditorViewModel>(() => editorViewModel);
-        _spintaxViewModel = new Lazy<SpintaxViewModel>(() => spintaxViewModel);
-        _emailMarketingViewModel = new Lazy<EmailMarketingViewModel>(() => emailMarketingViewModel);
-        _resumeBuilderViewModel = new Lazy<ResumeBuilderViewModel>(() => resumeBuilderViewModel);
-        _thesaurusViewModel = new Lazy<ThesaurusViewModel>(() => thesaurusViewModel);
-        _pdfViewModel = new Lazy<PdfViewModel>(() => pdfViewModel);
-        _newsViewModel = new Lazy<NewsViewModel>(() => newsViewModel);
-        _browserViewModel = new Lazy<BrowserViewModel>(() => browserViewModel);
-        _aiViewModel = new Lazy<AiViewModel>(() => aiViewModel);
-        _wordPressViewModel = new Lazy<WordPressViewModel>(() => wordPressViewModel);
-        _scraperViewModel = new Lazy<ScraperViewModel>(() => scraperViewModel);
-        _templateManagerViewModel = new Lazy<TemplateManagerViewModel>(() => templateManagerViewModel);
-        _settingsViewModel = new Lazy<SettingsViewModel>(() => BridgeSettings(settingsViewModel));
+        _editorViewModel = editorViewModel;
+        _spintaxViewModel = spintaxViewModel;
+        _emailMarketingViewModel = emailMarketingViewModel;
+        _resumeBuilderViewModel = resumeBuilderViewModel;
+        _thesaurusViewModel = thesaurusViewModel;
+        _pdfViewModel = pdfViewModel;
+        _newsViewModel = newsViewModel;
+        _browserViewModel = browserViewModel;
+        _aiViewModel = aiViewModel;
+        _wordPressViewModel = wordPressViewModel;
+        _scraperViewModel = scraperViewModel;
+        _templateManagerViewModel = templateManagerViewModel;
+        _settingsViewModel = new Lazy<SettingsViewModel>(() => BridgeSettings(settingsViewModel.Value));
 
         _toastTimer = InitToastTimer();
         WireBridges();
@@ -122,7 +122,7 @@ public partial class MainWindowViewModel : ObservableObject
         EditorViewModel.AiActionRequested += (s, args) =>
         {
             AiViewModel.SetInputFromEditor(args.Item1, args.Item2);
-            NavigateToSection(ActivitySection.AiTools);
+            NavigateToSection(ActivitySection.Ai);
         };
     }
 
@@ -149,7 +149,7 @@ public partial class MainWindowViewModel : ObservableObject
 
         switch (section)
         {
-            case ActivitySection.AiTools:
+            case ActivitySection.Ai:
                 AiViewModel.InsertToEditorRequested += (s, text) => SendTextToEditor(text, "AI");
                 break;
             case ActivitySection.News:
@@ -240,7 +240,7 @@ public partial class MainWindowViewModel : ObservableObject
             ActivitySection.Pdf => PdfViewModel,
             ActivitySection.News => NewsViewModel,
             ActivitySection.Browser => BrowserViewModel,
-            ActivitySection.AiTools => AiViewModel,
+            ActivitySection.Ai => AiViewModel,
             ActivitySection.WordPress => WordPressViewModel,
             ActivitySection.Scraper => ScraperViewModel,
             ActivitySection.Templates => TemplateManagerViewModel,

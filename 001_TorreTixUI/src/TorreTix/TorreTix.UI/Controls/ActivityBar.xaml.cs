@@ -49,7 +49,7 @@ public partial class ActivityBar : UserControl
         EditorButton.Style = active == ActivitySection.Editor ? activeStyle : baseStyle;
         SpintaxButton.Style = active == ActivitySection.Spintax ? activeStyle : baseStyle;
         EmailMarketingButton.Style = active == ActivitySection.EmailMarketing ? activeStyle : baseStyle;
-        ResumeButton.Style = active == ActivitySection.ResumeBuilder ? activeStyle : baseStyle;
+        ResumeButton.Style = active == ActivitySection.Resume ? activeStyle : baseStyle;
         ThesaurusButton.Style = active == ActivitySection.Thesaurus ? activeStyle : baseStyle;
         PdfButton.Style = active == ActivitySection.Pdf ? activeStyle : baseStyle;
         NewsButton.Style = active == ActivitySection.News ? activeStyle : baseStyle;
@@ -65,7 +65,7 @@ public partial class ActivityBar : UserControl
     private void EditorButton_Click(object sender, System.Windows.RoutedEventArgs e) => Navigate(ActivitySection.Editor);
     private void SpintaxButton_Click(object sender, System.Windows.RoutedEventArgs e) => Navigate(ActivitySection.Spintax);
     private void EmailMarketingButton_Click(object sender, System.Windows.RoutedEventArgs e) => Navigate(ActivitySection.EmailMarketing);
-    private void ResumeButton_Click(object sender, System.Windows.RoutedEventArgs e) => Navigate(ActivitySection.ResumeBuilder);
+    private void ResumeButton_Click(object sender, System.Windows.RoutedEventArgs e) => Navigate(ActivitySection.Resume);
     private void ThesaurusButton_Click(object sender, System.Windows.RoutedEventArgs e) => Navigate(ActivitySection.Thesaurus);
     private void NewsButton_Click(object sender, System.Windows.RoutedEventArgs e) => Navigate(ActivitySection.News);
     private void BrowserButton_Click(object sender, System.Windows.RoutedEventArgs e) => Navigate(ActivitySection.Browser);
