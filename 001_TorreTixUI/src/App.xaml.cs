@@ -96,6 +96,13 @@ public partial class App : Application
         services.AddSingleton<DatamuseCacheService>();
         services.AddSingleton<WebScrapingService>();
         services.AddSingleton<WordPressApiService>();
+        // One publishing provider per saved WordPress site, read when a cross-publish view model is made.
+        services.AddTransient<IEnumerable<IPublishingProvider>>(sp =>
+        {
+            var api = sp.GetRequiredService<WordPressApiService>();
+            var sites = Task.Run(() => sp.GetRequiredService<WordPressSiteRepository>().GetAllAsync()).GetAwaiter().GetResult();
+            return sites.Select(site => new WordPressPublishingProvider(site, api)).ToList();
+        });
 
         // Repositories (one DbContext per call, through the factory)
         services.AddSingleton<AutoSaveRepository>();
@@ -144,6 +151,7 @@ public partial class App : Application
         services.AddSingleton<ScraperViewModel>();
         services.AddSingleton<TemplateManagerViewModel>();
         services.AddSingleton<SettingsViewModel>();
+        services.AddSingleton<GlobalSearchViewModel>();
         services.AddSingleton<MainWindowViewModel>();
         services.AddTransient<CommandPaletteViewModel>();
         services.AddSingleton<Func<CommandPaletteViewModel>>(sp => sp.GetRequiredService<CommandPaletteViewModel>);

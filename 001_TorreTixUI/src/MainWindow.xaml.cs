@@ -1,14 +1,17 @@
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Input;
+using CommunityToolkit.Mvvm.Input;
 using TorreTix.Core.Logging;
 using TorreTix.UI.Services;
 using TorreTix.UI.ViewModels;
+using TorreTix.UI.Views;
 
 namespace TorreTix.UI;
 
 /// <summary>
 /// The main window: activity bar, the current section's view, toast, cloud-sync status and the
-/// command palette (Ctrl+Shift+P). Closing asks to save dirty documents first.
+/// command palette (Ctrl+Shift+P); Ctrl+Shift+F opens the file search. Closing asks to save dirty documents first.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -25,6 +28,8 @@ public partial class MainWindow : Window
         _autoSave = autoSave;
         DataContext = vm;
         vm.CommandPaletteRequested += (_, _) => new CommandPaletteWindow(_paletteFactory()) { Owner = this }.Show();
+        InputBindings.Add(new KeyBinding(new RelayCommand(() => GlobalSearchView.ShowWindow(this)),
+            Key.F, ModifierKeys.Control | ModifierKeys.Shift));
         Closing += OnClosing;
     }
 
