@@ -368,7 +368,7 @@ public partial class NewsViewModel : ObservableObject
     {
         var file = _fileDialog.ShowSaveFileDialog(
             filter: "OPML files (*.opml)|*.opml",
-            defaultFileName: "TorreTix_Feeds.opml");
+            defaultName: "TorreTix_Feeds.opml");
         if (file == null) return;
 
         List<RssFeedEntity> feeds;
