@@ -23,7 +23,6 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private bool _isSpellCheckEnabled;
     [ObservableProperty] private bool _isGrammarCheckEnabled;
     [ObservableProperty] private bool _isLanguageToolEnabled;
-    [ObservableProperty] private bool _isInlineCompletionEnabled;
     [ObservableProperty] private string _annotationAuthor;
 
     [ObservableProperty] private string _editorFontFamily;
@@ -65,7 +64,6 @@ public partial class SettingsViewModel : ObservableObject
         _isSpellCheckEnabled = settings.Get("SpellCheckEnabled", true);
         _isGrammarCheckEnabled = settings.Get("GrammarCheckEnabled", true);
         _isLanguageToolEnabled = settings.Get("LanguageToolEnabled", false);
-        _isInlineCompletionEnabled = settings.Get("InlineCompletionEnabled", false);
         _annotationAuthor = settings.Get("AnnotationAuthor", Environment.UserName ?? "TorreTix");
         _editorFontFamily = settings.Get("EditorFontFamily", "Consolas");
         _editorFontSize = settings.Get("EditorFontSize", 14.0);
@@ -85,7 +83,6 @@ public partial class SettingsViewModel : ObservableObject
     partial void OnIsSpellCheckEnabledChanged(bool value) => _settings.Set("SpellCheckEnabled", value);
     partial void OnIsGrammarCheckEnabledChanged(bool value) => _settings.Set("GrammarCheckEnabled", value);
     partial void OnIsLanguageToolEnabledChanged(bool value) => _settings.Set("LanguageToolEnabled", value);
-    partial void OnIsInlineCompletionEnabledChanged(bool value) => _settings.Set("InlineCompletionEnabled", value);
     partial void OnSelectedThemeChanged(AppTheme value) => _theme.ApplyTheme(value);
 
     [RelayCommand]
