@@ -20,6 +20,12 @@ public partial class SocialCardEditorPopup : UserControl
 
     private void ClosePopup()
     {
+        // A Popup's child has PopupRoot as its visual root; the Popup is only its logical parent.
+        if (Parent is System.Windows.Controls.Primitives.Popup owner)
+        {
+            owner.IsOpen = false;
+            return;
+        }
         DependencyObject? parent = VisualTreeHelper.GetParent(this);
         while (parent != null)
         {
