@@ -20,6 +20,25 @@ public partial class PdfView : UserControl
     {
         InitializeComponent();
         Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+    }
+
+    // Views are rebuilt on each visit while the view model lives on: drop this view's handlers.
+    private void OnUnloaded(object sender, RoutedEventArgs e)
+    {
+        if (_vm == null) return;
+        _vm.NavigateToPdfRequested -= OnNavigateToPdfRequested;
+        _vm.PrintRequested -= OnPrintRequested;
+        _vm.PropertyChanged -= OnViewModelPropertyChanged;
+    }
+
+    private void OnNavigateToPdfRequested(object? sender, string filePath) => NavigateToPdf(filePath);
+    private void OnPrintRequested(object? sender, EventArgs e) => PrintPdf();
+
+    private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(PdfViewModel.ZoomLevel) && _webViewInitialized && _vm != null)
+            PdfWebView.ZoomFactor = _vm.ZoomLevel / 100.0;
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
@@ -29,11 +48,12 @@ public partial class PdfView : UserControl
             _vm = DataContext as PdfViewModel;
             if (_vm == null) return;
 
+            _vm.NavigateToPdfRequested += OnNavigateToPdfRequested;
+            _vm.PrintRequested += OnPrintRequested;
+            _vm.PropertyChanged += OnViewModelPropertyChanged;
+
             if (_webViewInitialized)
                 return;
-
-            _vm.NavigateToPdfRequested += (s, filePath) => NavigateToPdf(filePath);
-            _vm.PrintRequested += (s, _) => PrintPdf();
 
             try
             {

@@ -1100,7 +1100,7 @@ namespace TorreTix.UI.ViewModels
                 return;
             }
 
-            var map = values ?? new Dictionary<string, string>(FormFields.ToDictionary(f => f.Name, f => f.Value));
+            var map = values ?? new Dictionary<string, string>(FormFields.DistinctBy(f => f.Name).ToDictionary(f => f.Name, f => f.Value));
             if (map.Count == 0)
             {
                 StatusText = "No form fields to save";

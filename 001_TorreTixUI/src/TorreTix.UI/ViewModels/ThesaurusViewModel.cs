@@ -292,7 +292,7 @@ public partial class ThesaurusViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(HasResults))]
     private void GenerateSpintax()
     {
-        var allWords = CollectSpintaxWords();
+        var allWords = CollectSpintaxWords().Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
         if (allWords.Count < 2)
         {
@@ -309,7 +309,7 @@ public partial class ThesaurusViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(HasResults))]
     private void CopySpintax()
     {
-        var allWords = CollectSpintaxWords();
+        var allWords = CollectSpintaxWords().Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
         if (allWords.Count < 2)
         {

@@ -16,6 +16,7 @@ public partial class ResumeBuilderView : UserControl
         InitializeComponent();
 
         Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
     }
 
     private ResumeBuilderViewModel? ViewModel => DataContext as ResumeBuilderViewModel;
@@ -29,18 +30,7 @@ public partial class ResumeBuilderView : UserControl
 
             if (ViewModel is not null)
             {
-                ViewModel.PropertyChanged += (_, args) =>
-                {
-                    if (args.PropertyName == nameof(ResumeBuilderViewModel.ActiveTab))
-                    {
-                        UpdateTabStates();
-                        ShowActivePanel();
-                    }
-                    else if (args.PropertyName == nameof(ResumeBuilderViewModel.PreviewHtml))
-                    {
-                        UpdatePreviewContent();
-                    }
-                };
+                ViewModel.PropertyChanged += OnViewModelPropertyChanged;
 
                 ViewModel.DiffVersionsRequested += OnDiffVersionsRequested;
 
@@ -50,6 +40,27 @@ public partial class ResumeBuilderView : UserControl
         catch (Exception ex)
         {
             FileLogger.LogError(ex, $"{nameof(ResumeBuilderView)}.{nameof(OnLoaded)}");
+        }
+    }
+
+    // Views are rebuilt on each visit while the view model lives on: drop this view's handlers.
+    private void OnUnloaded(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel is null) return;
+        ViewModel.PropertyChanged -= OnViewModelPropertyChanged;
+        ViewModel.DiffVersionsRequested -= OnDiffVersionsRequested;
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
+    {
+        if (args.PropertyName == nameof(ResumeBuilderViewModel.ActiveTab))
+        {
+            UpdateTabStates();
+            ShowActivePanel();
+        }
+        else if (args.PropertyName == nameof(ResumeBuilderViewModel.PreviewHtml))
+        {
+            UpdatePreviewContent();
         }
     }
 

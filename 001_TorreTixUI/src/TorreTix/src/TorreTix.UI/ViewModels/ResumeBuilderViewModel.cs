@@ -247,6 +247,13 @@ public partial class ResumeBuilderViewModel : ObservableObject, IDisposable
         resume.Id = _currentResumeId;
         var saved = await _repository.SaveAsync(resume);
         _currentResumeId = saved.Id;
+        ReplaceListed(saved);
+        StatusText = $"Saved at {DateTime.Now:h:mm tt}";
+    }
+
+    // Puts the saved copy in the list (so re-selecting it shows what was saved) and clears the dirty flag.
+    private void ReplaceListed(Resume saved)
+    {
         var existing = Resumes.FirstOrDefault(r => r.Id == saved.Id);
         if (existing is not null)
         {
@@ -254,7 +261,6 @@ public partial class ResumeBuilderViewModel : ObservableObject, IDisposable
             Resumes[index] = saved;
         }
         IsDirty = false;
-        StatusText = $"Saved at {DateTime.Now:h:mm tt}";
     }
 
     [RelayCommand]
@@ -270,6 +276,7 @@ public partial class ResumeBuilderViewModel : ObservableObject, IDisposable
         }
         else
         {
+            SelectedResume = null;
             ClearForm();
             _currentResumeId = 0;
         }
@@ -831,6 +838,7 @@ public partial class ResumeBuilderViewModel : ObservableObject, IDisposable
         // d) Persist the rewritten resume and the post-tailor version.
         PopulateFromResume(rewritten);
         var saved = await _repository.SaveAsync(rewritten);
+        ReplaceListed(saved);
 
         if (_versionRepository is not null)
         {
@@ -896,7 +904,7 @@ public partial class ResumeBuilderViewModel : ObservableObject, IDisposable
         resume.TemplateId = SelectedTemplate.Name;
 
         PopulateFromResume(resume);
-        await _repository.SaveAsync(resume);
+        ReplaceListed(await _repository.SaveAsync(resume));
         await LoadVersionsAsync();
         StatusText = $"Restored: {version.Label}";
     }
