@@ -1000,7 +1000,7 @@ public partial class EditorView : UserControl
             return;
         }
 
-        vm.ExportAsCommand.Execute(ExportFormat.Text);
+        vm.ExportAsCommand.Execute(ExportFormat.PlainText);
     }
 
     private void ExportMarkdown_Click(object sender, RoutedEventArgs e)
@@ -1417,9 +1417,9 @@ public partial class EditorView : UserControl
             AddAiMenuItem(aiMenu, "Listicle", LlmTask.Listicle, selectedForAi, capturedStart, capturedLen);
             aiMenu.Items.Add(new Separator());
             AddAiMenuItem(aiMenu, "Translate", LlmTask.Translate, selectedForAi, capturedStart, capturedLen);
-            AddAiMenuItem(aiMenu, "Generate Spintax (AI)", LlmTask.GenerateSpintax, selectedForAi, capturedStart, capturedLen);
+            AddAiMenuItem(aiMenu, "Generate Spintax (AI)", LlmTask.SpintaxGenerate, selectedForAi, capturedStart, capturedLen);
             aiMenu.Items.Add(new Separator());
-            AddAiMenuItem(aiMenu, "Email Subject Lines", LlmTask.EmailSubjectLines, selectedForAi, capturedStart, capturedLen);
+            AddAiMenuItem(aiMenu, "Email Subject Lines", LlmTask.EmailSubjectLine, selectedForAi, capturedStart, capturedLen);
             AddAiMenuItem(aiMenu, "Email Body", LlmTask.EmailBody, selectedForAi, capturedStart, capturedLen);
             AddAiMenuItem(aiMenu, "Resume Optimize", LlmTask.ResumeOptimize, selectedForAi, capturedStart, capturedLen);
             aiMenu.Items.Add(new Separator());
@@ -1563,7 +1563,7 @@ public partial class EditorView : UserControl
             aiMenu.Items.Add(new Separator());
             AddAiRtfMenuItem(aiMenu, "Translate", LlmTask.Translate, capturedText);
             aiMenu.Items.Add(new Separator());
-            AddAiRtfMenuItem(aiMenu, "Email Subject Lines", LlmTask.EmailSubjectLines, capturedText);
+            AddAiRtfMenuItem(aiMenu, "Email Subject Lines", LlmTask.EmailSubjectLine, capturedText);
             AddAiRtfMenuItem(aiMenu, "Email Body", LlmTask.EmailBody, capturedText);
             AddAiRtfMenuItem(aiMenu, "Resume Optimize", LlmTask.ResumeOptimize, capturedText);
             aiMenu.Items.Add(new Separator());
@@ -1645,6 +1645,7 @@ public partial class EditorView : UserControl
             Placement = System.Windows.Controls.Primitives.PlacementMode.Mouse
         };
 
+        int selectionStart = textEditor.SelectionStart, selectionLength = textEditor.SelectionLength;
         var content = new TorreTix.UI.Views.Popups.SpintaxFromSelectionPopup(selectedText, ViewModel.Thesaurus);
         popup.Child = content;
         popup.IsOpen = true;
@@ -1653,7 +1654,7 @@ public partial class EditorView : UserControl
         {
             if (content.Accepted && content.GeneratedSpintax is not null)
             {
-                textEditor.Document.Replace(textEditor.SelectionStart, textEditor.SelectionLength, content.GeneratedSpintax);
+                textEditor.Document.Replace(selectionStart, selectionLength, content.GeneratedSpintax);
             }
         };
     }

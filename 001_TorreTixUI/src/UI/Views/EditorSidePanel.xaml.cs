@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using TorreTix.UI.ViewModels;
+using static TorreTix.UI.Views.VisualParent;
 
 namespace TorreTix.UI.Views;
 
@@ -116,7 +117,7 @@ public partial class EditorSidePanel : UserControl
             {
                 if (ViewModel?.SelectedSynonyms.Contains(word) == true)
                 {
-                    parentBorder.BorderBrush = new SolidColorBrush(ColorConverter.ColorFromString("#F44336") as Color? ?? Colors.Red); // Red
+                    parentBorder.BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#F44336")); // Red
                     parentBorder.Background = new SolidColorBrush(Color.FromArgb(51, 244, 67, 54));
                 }
                 else

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using TorreTix.Core.Interfaces;
+using static TorreTix.UI.Views.VisualParent;
 
 namespace TorreTix.UI.Views.Popups;
 
@@ -82,7 +83,7 @@ public partial class SpintaxFromSelectionPopup : UserControl
 
     private static void SetChipSelected(FrameworkElement fe, bool selected)
     {
-        var border = FindParent<Border>(fe);
+        var border = fe as Border ?? FindParent<Border>(fe);
         if (border == null) return;
 
         if (selected)
@@ -122,7 +123,7 @@ public partial class SpintaxFromSelectionPopup : UserControl
 
     private void ClosePopup()
     {
-        DependencyObject? parent = VisualTreeHelper.GetParent(this);
+        DependencyObject? parent = LogicalTreeHelper.GetParent(this) ?? VisualTreeHelper.GetParent(this);
         while (parent != null)
         {
             if (parent is System.Windows.Controls.Primitives.Popup popup)

@@ -126,7 +126,7 @@ public partial class StreakCalendarPopup : UserControl
 
     private void Close_Click(object sender, RoutedEventArgs e)
     {
-        DependencyObject? parent = VisualTreeHelper.GetParent(this);
+        DependencyObject? parent = LogicalTreeHelper.GetParent(this) ?? VisualTreeHelper.GetParent(this);
         while (parent != null)
         {
             if (parent is System.Windows.Controls.Primitives.Popup popup)

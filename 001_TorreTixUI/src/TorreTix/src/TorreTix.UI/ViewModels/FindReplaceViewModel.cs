@@ -16,7 +16,7 @@ public partial class FindReplaceViewModel : ObservableObject
     [ObservableProperty] private bool _useRegex;
     [ObservableProperty] private bool _isVisible;
     [ObservableProperty] private bool _showReplace;
-    [ObservableProperty] private int _currentMatchIndex;
+    [ObservableProperty] private int _currentMatchIndex = -1;
     [ObservableProperty] private int _totalMatches;
     [ObservableProperty] private string _matchInfo = string.Empty;
 
@@ -25,7 +25,7 @@ public partial class FindReplaceViewModel : ObservableObject
     public System.Action<string>? SetEditorText { get; set; }
     public System.Action? FocusSearchBox { get; set; }
 
-    partial void OnSearchTextChanged(string value) => UpdateMatches();
+    partial void OnSearchTextChanged(string value) { CurrentMatchIndex = -1; UpdateMatches(); }
     partial void OnMatchCaseChanged(bool value) => UpdateMatches();
     partial void OnWholeWordChanged(bool value) => UpdateMatches();
     partial void OnUseRegexChanged(bool value) => UpdateMatches();
@@ -86,7 +86,7 @@ public partial class FindReplaceViewModel : ObservableObject
         var result = _findService.ReplaceNext(text, _options, CurrentMatchIndex);
         if (result is null) return;
         SetEditorText?.Invoke(result.Text);
-        CurrentMatchIndex = result.NextOffset;
+        CurrentMatchIndex = result.NextOffset - 1;
         UpdateMatches();
     }
 
