@@ -7,6 +7,7 @@ namespace TorreTix.Web.Services;
 public class WikipediaService
 {
     private static readonly HttpClient Http;
+    private readonly HttpClient _http;
 
     static WikipediaService()
     {
@@ -18,6 +19,12 @@ public class WikipediaService
         Http.DefaultRequestHeaders.Add("User-Agent", "TorreTix/1.0");
     }
 
+    /// <param name="http">A client whose BaseAddress is the REST API root; the shared client when null.</param>
+    public WikipediaService(HttpClient? http = null)
+    {
+        _http = http ?? Http;
+    }
+
     /// <summary>
     /// Gets a random Wikipedia article.
     /// </summary>
@@ -25,7 +32,7 @@ public class WikipediaService
     {
         try
         {
-            var json = await Http.GetStringAsync("page/random/summary", ct);
+            var json = await _http.GetStringAsync("page/random/summary", ct);
             return ParseSummary(json, "Wikipedia Random");
         }
         catch
@@ -42,7 +49,7 @@ public class WikipediaService
         try
         {
             var encoded = Uri.EscapeDataString(title);
-            var json = await Http.GetStringAsync($"page/summary/{encoded}", ct);
+            var json = await _http.GetStringAsync($"page/summary/{encoded}", ct);
             return ParseSummary(json, "Wikipedia");
         }
         catch
@@ -59,7 +66,7 @@ public class WikipediaService
         try
         {
             var now = DateTime.UtcNow;
-            var json = await Http.GetStringAsync($"feed/onthisday/all/{now:MM}/{now:dd}", ct);
+            var json = await _http.GetStringAsync($"feed/onthisday/all/{now:MM}/{now:dd}", ct);
             
             using var doc = JsonDocument.Parse(json);
             var items = new List<ContentItem>();
