@@ -24,7 +24,7 @@ public class ContentExtractionService
             response.EnsureSuccessStatusCode();
             var html = await response.Content.ReadAsStringAsync(ct);
 
-            var article = SmartReader.Reader.ParseArticle(url, html);
+            var article = new SmartReader.Reader(url, html).GetArticle();
             return article.IsReadable
                 ? new ExtractedArticle(true, article.Title ?? string.Empty, article.TextContent?.Trim() ?? string.Empty)
                 : new ExtractedArticle(false, article.Title ?? string.Empty, string.Empty, "No readable article found on the page.");

@@ -19,6 +19,8 @@ public class WebScrapingService
     private static readonly string[] NoiseSelectors =
         ["script", "style", "noscript", "template", "iframe", "svg", "nav", "header", "footer", "aside", "form"];
 
+    private const string BlockSelectors = "p,div,li,br,tr,h1,h2,h3,h4,h5,h6,section,article,blockquote,pre";
+
     private readonly IHttpClientFactory _httpFactory;
     private readonly IDbContextFactory<TorreTixDbContext> _dbFactory;
 
@@ -46,7 +48,9 @@ public class WebScrapingService
                 noise.Remove();
 
             var title = document.Title?.Trim() is { Length: > 0 } t ? t : document.QuerySelector("h1")?.TextContent.Trim() ?? url;
-            var text = Clean(document.Body?.InnerText ?? document.DocumentElement.TextContent);
+            foreach (var block in document.QuerySelectorAll(BlockSelectors).ToList())
+                block.After(document.CreateTextNode("\n"));
+            var text = Clean(document.Body?.TextContent ?? document.DocumentElement.TextContent);
             var author = document.QuerySelector("meta[name=author]")?.GetAttribute("content");
 
             await SaveToCacheAsync(url, title, text, author, ct);
