@@ -66,6 +66,8 @@ public class FeedReaderService
         string url, string? folderName, TorreTixDbContext db,
         CancellationToken ct = default)
     {
+        if (await db.RssFeeds.AnyAsync(f => f.Url == url, ct)) return null;
+
         var result = await ReadFeedAsync(url, ct);
         if (!result.IsSuccess) return null;
 
@@ -102,7 +104,7 @@ public class FeedReaderService
 
         foreach (var item in items)
         {
-            if (string.IsNullOrEmpty(item.Link) || existingLinks.Contains(item.Link))
+            if (string.IsNullOrEmpty(item.Link) || !existingLinks.Add(item.Link))
                 continue;
 
             db.RssFeedItems.Add(new RssFeedItemEntity
