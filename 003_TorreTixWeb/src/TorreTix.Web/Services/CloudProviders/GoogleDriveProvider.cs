@@ -194,6 +194,33 @@ public class GoogleDriveProvider : ICloudStorageProvider
         return null;
     }
 
+    /// <summary>
+    /// Id of the folder that holds <paramref name="remotePath"/>, creating the missing folders on the way.
+    /// </summary>
+    private async Task<string> EnsureParentFolderAsync(string remotePath, CancellationToken ct)
+    {
+        var parentId = "root";
+        foreach (var name in remotePath.Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries).SkipLast(1))
+        {
+            var escaped = name.Replace("\\", "\\\\").Replace("'", "\\'");
+            var list = _service!.Files.List();
+            list.Q = $"name='{escaped}' and '{parentId}' in parents and mimeType='{FolderMimeType}' and trashed=false";
+            list.Fields = "files(id)";
+            var folder = (await list.ExecuteAsync(ct)).Files?.FirstOrDefault();
+            if (folder is null)
+            {
+                var create = _service.Files.Create(new Google.Apis.Drive.v3.Data.File
+                {
+                    Name = name, MimeType = FolderMimeType, Parents = [parentId],
+                });
+                create.Fields = "id";
+                folder = await create.ExecuteAsync(ct);
+            }
+            parentId = folder.Id;
+        }
+        return parentId;
+    }
+
     // --- CRUD ---
 
     public async Task<IReadOnlyList<CloudFileInfo>> ListAsync(string remoteFolder, CancellationToken ct)
@@ -251,6 +278,7 @@ public class GoogleDriveProvider : ICloudStorageProvider
                 var file = new Google.Apis.Drive.v3.Data.File
                 {
                     Name = Path.GetFileName(remotePath.TrimEnd('/')),
+                    Parents = [await EnsureParentFolderAsync(remotePath, ct)],
                 };
                 var createReq = _service.Files.Create(file, ms, "application/octet-stream");
                 createReq.Fields = MetadataFields;
@@ -344,5 +372,6 @@ public class GoogleDriveProvider : ICloudStorageProvider
         }
     }
 
+    private const string FolderMimeType = "application/vnd.google-apps.folder";
     private const string MetadataFields = "id,name,size,modifiedTime,md5Checksum,headRevisionId,parents";
 }
