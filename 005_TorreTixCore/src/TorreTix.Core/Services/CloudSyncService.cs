@@ -77,8 +77,8 @@ public class CloudSyncService
                 return SyncResult.ConflictWith(localBytesX, remote.Value.Content);
             }
 
-            var localChanged = localMtime > state.LocalModifiedAtAtSync.AddSeconds(-1)
-                               && !LocalUnchangedSince(localPath, state);
+            var localChanged = localMtime > state.LocalModifiedAtAtSync
+                               || !LocalUnchangedSince(localPath, state);
             var remoteChanged = remote.HasValue
                                 && !string.Equals(remote.Value.Info.Etag, state.LastKnownEtag, StringComparison.Ordinal);
 
@@ -162,6 +162,9 @@ public class CloudSyncService
                     if (!dl.HasValue) return SyncResult.Fail("Remote file not found.");
                     var conflictPath = BuildConflictPath(localPath);
                     await File.WriteAllBytesAsync(conflictPath, dl.Value.Content, ct);
+                    await _store.SaveAsync(new CloudSyncStateRecord(localPath, providerId, remotePath,
+                        dl.Value.Info.Etag, DateTime.UtcNow, File.GetLastWriteTimeUtc(localPath),
+                        new FileInfo(localPath).Length));
                     return SyncResult.Ok();
                 }
                 case ConflictResolution.Merged:
