@@ -449,7 +449,7 @@ public partial class ThesaurusViewModel : ObservableObject
             if (cached is not null) { results = cached; }
             else
             {
-                results = await _datamuseApiService.GetSoundsLikeAsync(word);
+                results = await _datamuseApiService.GetRhymesAsync(word);
                 _datamuseCacheService?.Cache(word, "rhyme", results);
             }
             foreach (var r in results.OrderByDescending(r => r.Score))
