@@ -21,6 +21,13 @@ public class LanguageToolService : ILanguageToolService
 
     private readonly object _rateLock = new();
     private readonly Queue<(DateTime Time, int Bytes)> _rateLimitWindow = new();
+    private readonly IHttpClientFactory? _httpClientFactory;
+
+    public LanguageToolService(IHttpClientFactory? httpClientFactory = null)
+    {
+        _httpClientFactory = httpClientFactory;
+    }
+
     public bool IsAvailable { get; private set; } = true;
 
     public async Task<IReadOnlyList<GrammarIssue>> CheckAsync(string text, CancellationToken ct = default)
@@ -44,7 +51,7 @@ public class LanguageToolService : ILanguageToolService
                 ["language"] = "auto"
             });
 
-            var response = await Http.PostAsync(ApiUrl, content, ct).ConfigureAwait(false);
+            var response = await (_httpClientFactory?.CreateClient("default") ?? Http).PostAsync(ApiUrl, content, ct).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
 
             var json = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);

@@ -1,0 +1,97 @@
+using TorreTix.Core.Services;
+
+namespace TorreTix.Tests.CoreWriting;
+
+public class SpellCheckTests
+{
+    /// <summary>The en_US dictionary the program ships, found by walking up to the repository root.</summary>
+    internal static string DictionaryDirectory { get; } = FindDictionaries();
+
+    private static string FindDictionaries()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+        {
+            var candidate = Path.Combine(dir.FullName, "001_TorreTixUI", "Dictionaries");
+            if (File.Exists(Path.Combine(candidate, "en_US.dic")))
+                return candidate;
+        }
+        throw new DirectoryNotFoundException("001_TorreTixUI/Dictionaries not found above the test output");
+    }
+
+    private static HunspellSpellCheckService Loaded()
+    {
+        var service = new HunspellSpellCheckService();
+        service.Initialize(DictionaryDirectory);
+        return service;
+    }
+
+    [Fact]
+    public void CheckText_ReportsMisspelledWordsWithOffsetsAndSuggestions()
+    {
+        var service = Loaded();
+
+        var issues = service.CheckText("Ths is a tset of recieve.");
+
+        Assert.Equal([("Ths", 0), ("tset", 9), ("recieve", 17)], issues.Select(i => (i.Word, i.Offset)));
+        Assert.Contains("receive", issues[2].Suggestions);
+        Assert.Contains("receive", service.GetSuggestions("recieve"));
+        Assert.True(service.IsCorrect("receive"));
+    }
+
+    [Fact]
+    public void CheckText_SkipsShortAcronymsAndSingleLetters()
+    {
+        Assert.Empty(Loaded().CheckText("NASA sent x to Mars in 2024."));
+    }
+
+    [Fact]
+    public void WithoutDictionary_NothingIsFlagged()
+    {
+        var service = new HunspellSpellCheckService();
+        service.Initialize(Path.GetTempPath());
+
+        Assert.False(service.IsInitialized);
+        Assert.Empty(service.CheckText("Ths is wrng"));
+        Assert.True(service.IsCorrect("wrng"));
+    }
+
+    [Fact]
+    public void IgnoreWord_HoldsForThisSessionOnly()
+    {
+        var service = Loaded();
+        service.IgnoreWord("Zorblax");
+
+        Assert.Empty(service.CheckText("zorblax"));
+        Assert.Single(Loaded().CheckText("zorblax"));
+    }
+
+    [Fact]
+    public void PersonalDictionary_IsSavedAndLoadedByTheNextSession()
+    {
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TorreTix", "custom.dic");
+        var dirExisted = Directory.Exists(Path.GetDirectoryName(path));
+        var before = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        try
+        {
+            Loaded().AddToPersonalDictionary(" Zorblax ");
+
+            Assert.Contains("Zorblax", File.ReadAllLines(path));
+            Assert.Empty(Loaded().CheckText("A zorblax."));
+        }
+        finally
+        {
+            if (before != null) File.WriteAllBytes(path, before);
+            else File.Delete(path);
+            if (!dirExisted && !Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(path)!).Any())
+                Directory.Delete(Path.GetDirectoryName(path)!);
+        }
+    }
+
+    [Fact]
+    public void QuotedWords_AreCheckedWithoutTheirQuotes()
+    {
+        var issue = Assert.Single(Loaded().CheckText("She said 'hello' and 'wrold', don't."));
+
+        Assert.Equal(("wrold", 22), (issue.Word, issue.Offset));
+    }
+}
