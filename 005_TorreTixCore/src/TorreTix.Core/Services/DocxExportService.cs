@@ -131,6 +131,8 @@ public class DocxExportService
                     AppendBlock(body, child, paragraphs, $"[{footnote.Order}] ");
                 break;
             }
+            case LinkReferenceDefinition:
+                break;
             case ThematicBreakBlock:
                 NewParagraph(body, paragraphs, block.Span.Start);
                 break;
