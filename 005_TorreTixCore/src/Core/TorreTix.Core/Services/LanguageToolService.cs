@@ -35,9 +35,6 @@ public class LanguageToolService : ILanguageToolService
         if (string.IsNullOrWhiteSpace(text))
             return Array.Empty<GrammarIssue>();
 
-        if (!IsAvailable)
-            return Array.Empty<GrammarIssue>();
-
         text = TruncateToUtf8Limit(text, MaxUtf8Bytes);
         var byteCount = Encoding.UTF8.GetByteCount(text);
         if (!TryConsumeRateLimit(byteCount))
