@@ -87,7 +87,7 @@ public partial class HunspellSpellCheckService : ISpellCheckService
             _ignoredWords.Add(word.Trim());
     }
 
-    [GeneratedRegex("[a-zA-Z']+")]
+    [GeneratedRegex("[a-zA-Z]+(?:'[a-zA-Z]+)*")]
     private static partial Regex WordPattern();
 
     private static IEnumerable<(string word, int offset)> ExtractWords(string text)
