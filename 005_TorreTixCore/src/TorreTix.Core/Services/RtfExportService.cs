@@ -114,7 +114,7 @@ public class RtfExportService
                 }
             }
             // Horizontal rule
-            else if (line.TrimStart().StartsWith("---") || line.TrimStart().StartsWith("***"))
+            else if (Regex.IsMatch(line, @"^\s*(-{3,}|\*{3,})\s*$"))
             {
                 sb.Append(@"\pard\brdrb\brdrs\brdrw10\brsp20\fs22 \par");
                 sb.AppendLine();
