@@ -17,7 +17,7 @@ public partial class PassiveVoiceRule : IGrammarRule
                 "Possible passive voice — consider using active voice",
                 null,
                 GrammarRuleId.PassiveVoice,
-                GrammarSeverity.Error);
+                GrammarSeverity.Info);
         }
     }
 
