@@ -176,7 +176,7 @@ public class BatchGenerationService
         {
             ct.ThrowIfCancellationRequested();
 
-            var variant = engine.Generate(doc);
+            var variant = engine.Generate(doc, null, options.Variables);
             totalGenerated++;
 
             if (!TryAddVariant(variant, options, variants, seen, ref duplicatesSkipped, ref truncatedCount))
@@ -214,7 +214,7 @@ public class BatchGenerationService
         {
             ct.ThrowIfCancellationRequested();
 
-            var variant = engine.GenerateSequential(doc, i);
+            var variant = engine.GenerateSequential(doc, i, options.Variables);
             totalGenerated++;
 
             TryAddVariant(variant, options, variants, seen, ref duplicatesSkipped, ref truncatedCount);
@@ -247,7 +247,7 @@ public class BatchGenerationService
         {
             ct.ThrowIfCancellationRequested();
 
-            var variant = engine.GenerateSequential(doc, i);
+            var variant = engine.GenerateSequential(doc, i, options.Variables);
             totalGenerated++;
 
             TryAddVariant(variant, options, variants, seen, ref duplicatesSkipped, ref truncatedCount);
@@ -273,7 +273,7 @@ public class BatchGenerationService
         IProgress<int>? progress,
         CancellationToken ct)
     {
-        var generator = new UniqueRandomGenerator(null, null, maxRetries: 100);
+        var generator = new UniqueRandomGenerator(null, options.Variables, maxRetries: 100);
 
         var noProgressCount = 0;
         while (variants.Count < options.Count && noProgressCount < 200)
