@@ -67,6 +67,9 @@ public sealed class TesseractEngine : IDisposable
             RedirectStandardError = true,
             UseShellExecute = false
         };
+        // tesseract's OpenMP threads slow it down many times over on a busy machine; one page needs one thread.
+        if (Environment.GetEnvironmentVariable("OMP_THREAD_LIMIT") is null)
+            psi.Environment["OMP_THREAD_LIMIT"] = "1";
         foreach (var arg in new[] { "stdin", "stdout", "--tessdata-dir", _dataPath, "-l", _language })
             psi.ArgumentList.Add(arg);
 
