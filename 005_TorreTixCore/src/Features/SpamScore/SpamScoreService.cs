@@ -45,7 +45,7 @@ public sealed class SpamScoreService
         CheckAllCapsSubject(subject, findings);
 
         // S002 — Multiple exclamation marks.
-        CheckExclamationMarks(subject, htmlBody, findings);
+        CheckExclamationMarks(subject, text, findings);
 
         // S003 — Spam-keyword density.
         CheckSpamKeywords(combined, findings);
@@ -244,7 +244,7 @@ public sealed class SpamScoreService
     private static void CheckSubjectLength(string subject, List<SpamFinding> findings)
     {
         var length = subject?.Length ?? 0;
-        if (length < 10 || length > 100)
+        if (length < 10 || length > 60)
         {
             var detail = length < 10
                 ? $"Subject is only {length} characters; aim for 30–60."

@@ -58,8 +58,7 @@ public static class InboxPreviewRenderer
 
         if (Encoding.UTF8.GetByteCount(body) > MaxBodyBytes)
         {
-            var cutoff = Math.Min(body.Length, MaxBodyBytes);
-            body = body.Substring(0, cutoff) + "<!-- preview truncated at 50KB -->";
+            body = Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(body), 0, MaxBodyBytes).TrimEnd('\uFFFD') + "<!-- preview truncated at 50KB -->";
         }
 
         body = ScriptBlockRegex.Replace(body, string.Empty);

@@ -27,7 +27,7 @@ public partial class JobDescriptionAnalyzerService
             return Array.Empty<KeywordMatch>();
 
         var normalized = NormalizeText(jobDescription);
-        var lines = jobDescription.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        var lines = jobDescription.Split('\n');
         var keywords = new Dictionary<string, (int Count, int Importance, string Category)>(StringComparer.OrdinalIgnoreCase);
 
         ExtractKnownSkills(normalized, keywords);
@@ -134,7 +134,7 @@ public partial class JobDescriptionAnalyzerService
     {
         foreach (var (term, category) in CommonSkillsProvider.GetAll())
         {
-            if (!text.Contains(term, StringComparison.OrdinalIgnoreCase))
+            if (!ContainsKeyword(text, term))
                 continue;
 
             var count = CountOccurrences(text, term);
@@ -183,7 +183,7 @@ public partial class JobDescriptionAnalyzerService
             {
                 foreach (var term in keywords.Keys)
                 {
-                    if (line.Contains(term, StringComparison.OrdinalIgnoreCase))
+                    if (ContainsKeyword(line, term))
                         requirementsLines.Add(term);
                 }
             }
@@ -198,7 +198,7 @@ public partial class JobDescriptionAnalyzerService
 
     private static bool ContainsKeyword(string text, string keyword)
     {
-        return text.Contains(keyword, StringComparison.OrdinalIgnoreCase);
+        return CountOccurrences(text, keyword) > 0;
     }
 
     private static string BuildResumeFullText(Resume resume)
@@ -260,13 +260,7 @@ public partial class JobDescriptionAnalyzerService
 
     private static int CountOccurrences(string text, string term)
     {
-        var count = 0;
-        var index = 0;
-        while ((index = text.IndexOf(term, index, StringComparison.OrdinalIgnoreCase)) >= 0)
-        {
-            count++;
-            index += term.Length;
-        }
-        return count;
+        // Whole words only: "r" or "go" must not match inside "programmer" or "good".
+        return Regex.Matches(text, $@"(?<![\w#+]){Regex.Escape(term)}(?![\w#+])", RegexOptions.IgnoreCase).Count;
     }
 }
