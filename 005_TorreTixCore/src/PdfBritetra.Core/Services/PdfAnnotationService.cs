@@ -26,7 +26,7 @@ public class PdfAnnotationService
 
         // Position: place in bottom-right corner with some margin
         double x = page.Width.Point - 50;
-        double y = page.Height.Point - 50;
+        double y = 50 - 24; // PDF space starts at the bottom: icon 26 pt above the bottom edge
 
         var annotation = new PdfTextAnnotation
         {

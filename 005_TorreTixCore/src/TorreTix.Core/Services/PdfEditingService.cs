@@ -114,10 +114,9 @@ public class PdfEditingService
     {
         using var inputDocument = PdfReader.Open(filePath, PdfDocumentOpenMode.Import);
 
-        if (pageNumbers.Count >= inputDocument.PageCount)
-            throw new InvalidOperationException("Cannot delete all pages from a PDF.");
-
         var deleteSet = new HashSet<int>(pageNumbers);
+        if (Enumerable.Range(1, inputDocument.PageCount).All(deleteSet.Contains))
+            throw new InvalidOperationException("Cannot delete all pages from a PDF.");
 
         using var outputDocument = new PdfDocument();
         for (int i = 0; i < inputDocument.PageCount; i++)

@@ -46,7 +46,7 @@ public sealed class SocialCardGeneratorService
         {
             using var font = CreateFont("Segoe UI", brandSize, SKFontStyle.Bold);
             using var paint = new SKPaint { Color = textColor, IsAntialias = true };
-            canvas.DrawText(Truncate(opts.BrandText!, Padding), Padding, Padding + brandSize - 6f, font, paint);
+            canvas.DrawText(WrapText(opts.BrandText!, font, Width - 2 * Padding)[0], Padding, Padding + brandSize - 6f, font, paint);
         }
 
         // Title block — vertically centered between brand row and author row.
@@ -75,7 +75,7 @@ public sealed class SocialCardGeneratorService
         {
             using var font = CreateFont("Segoe UI", 22f, SKFontStyle.Bold);
             using var paint = new SKPaint { Color = textColor, IsAntialias = true };
-            canvas.DrawText(Truncate(opts.Author!, Padding), Padding, authorY, font, paint);
+            canvas.DrawText(WrapText(opts.Author!, font, Width - 2 * Padding)[0], Padding, authorY, font, paint);
         }
 
         // Encode as PNG.
