@@ -1,20 +1,24 @@
 using System.Text;
 using TorreTix.Core.Models;
 using TorreTix.Core.Services;
-using TorreTix.Tests.Licensing;
+using TorreTix.Data.Services;
 
 namespace TorreTix.Tests.CoreDocs;
 
 public sealed class EmailCampaignTests : IDisposable
 {
     private readonly SmtpSink _sink = new();
-    private readonly InMemorySettings _settings = new();
+    private readonly string _folder = Directory.CreateTempSubdirectory("torretix-settings").FullName;
 
-    public void Dispose() => _sink.Dispose();
+    public void Dispose()
+    {
+        _sink.Dispose();
+        Directory.Delete(_folder, true);
+    }
 
     private PluginLoaderService LoaderPointedAtSink(string password = "")
     {
-        var loader = new PluginLoaderService(_settings);
+        var loader = new PluginLoaderService(new SettingsService(_folder));
         loader.ConfigurePlugin("builtin-smtp", new Dictionary<string, string>
         {
             ["Host"] = "127.0.0.1", ["Port"] = _sink.Port.ToString(), ["UseSsl"] = "false", ["Password"] = password
@@ -61,13 +65,12 @@ public sealed class EmailCampaignTests : IDisposable
     }
 
     [Fact]
-    public void Plugin_settings_persist_with_the_password_kept_as_a_secret()
+    public void Plugin_settings_survive_a_restart_with_the_password_kept_as_a_secret()
     {
         LoaderPointedAtSink(password: "s3cret");
 
-        Assert.Equal("s3cret", _settings.GetSecret("Plugin:builtin-smtp:Password"));
-        Assert.Equal("", _settings.Get("Plugin:builtin-smtp:Password", ""));
-        var reloaded = new PluginLoaderService(_settings).GetPluginSettings("builtin-smtp");
+        Assert.DoesNotContain("s3cret", File.ReadAllText(Path.Combine(_folder, "settings.json")));
+        var reloaded = new PluginLoaderService(new SettingsService(_folder)).GetPluginSettings("builtin-smtp");
         Assert.Equal(("127.0.0.1", _sink.Port.ToString(), "s3cret"), (reloaded["Host"], reloaded["Port"], reloaded["Password"]));
     }
 
