@@ -163,7 +163,9 @@ public sealed class PdfAnnotationTests : PdfFolder
 
 public sealed class ScanAndCardTests : PdfFolder
 {
-    private const string Tessdata = "/usr/share/tesseract-ocr/5/tessdata";
+    // Debian's tesseract-ocr-eng puts eng.traineddata under /usr/share/tesseract-ocr/<version>/tessdata.
+    private static readonly string Tessdata = Directory.GetDirectories("/usr/share/tesseract-ocr")
+        .Select(d => Path.Combine(d, "tessdata")).First(d => File.Exists(Path.Combine(d, "eng.traineddata")));
 
     [Fact]
     public async Task Ocr_reads_the_text_of_a_scanned_page()
