@@ -672,29 +672,6 @@ public class SpintaxValidator
             }
         }
 
-        // W011: Undefined variables inside options
-        if (_knownVariables.Count > 0)
-        {
-            foreach (var option in group.Options)
-            {
-                foreach (var child in option.Children)
-                {
-                    if (child is VariableNode varNode && !_knownVariables.Contains(varNode.Name))
-                    {
-                        diagnostics.Add(new Diagnostic
-                        {
-                            Code = "W011",
-                            Message = $"Undefined variable: %{varNode.Name}%",
-                            Severity = DiagnosticSeverity.Warning,
-                            Position = varNode.Position,
-                            Line = varNode.Line,
-                            Column = varNode.Column
-                        });
-                    }
-                }
-            }
-        }
-
         // Recursively validate child nodes
         foreach (var option in group.Options)
         {
@@ -790,8 +767,17 @@ public class SpintaxValidator
 
     private static string GetOptionText(OptionNode option)
     {
-        return string.Join("", option.Children.Select(c => c is TextNode t ? t.Text : c.ToString()));
+        return string.Join("", option.Children.Select(NodeText));
     }
+
+    private static string NodeText(SpintaxNode node) => node switch
+    {
+        TextNode t => t.Text,
+        VariableNode v => $"%{v.Name}%",
+        SpinGroupNode g => "{" + string.Join("|", g.Options.Select(GetOptionText)) + "}",
+        ConditionalNode c => $"{{if:{c.Variable}={c.Value}>{GetOptionText(c.TrueOption)}|{GetOptionText(c.FalseOption)}}}",
+        _ => string.Empty
+    };
 
     private static string Truncate(string text, int maxLength)
     {
