@@ -26,13 +26,8 @@ public sealed class InstalledFontResolver : IFontResolver
     private readonly Dictionary<string, Dictionary<Style, string>> _families = new(StringComparer.OrdinalIgnoreCase);
 
     public InstalledFontResolver()
-        : this(DefaultFontDirectories())
     {
-    }
-
-    public InstalledFontResolver(IEnumerable<string> fontDirectories)
-    {
-        foreach (var dir in fontDirectories.Where(Directory.Exists))
+        foreach (var dir in DefaultFontDirectories().Where(Directory.Exists))
         {
             foreach (var path in Directory.EnumerateFiles(dir, "*.ttf", SearchOption.AllDirectories))
             {
@@ -49,9 +44,6 @@ public sealed class InstalledFontResolver : IFontResolver
             }
         }
     }
-
-    /// <summary>Number of resolvable font families found on this machine.</summary>
-    public int FamilyCount => _families.Count;
 
     public FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic)
     {
