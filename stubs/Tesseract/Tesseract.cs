@@ -48,11 +48,8 @@ public sealed class TesseractEngine : IDisposable
 
     public TesseractEngine(string datapath, string language, EngineMode engineMode)
     {
-        foreach (var lang in language.Split('+', StringSplitOptions.RemoveEmptyEntries))
-        {
-            if (!File.Exists(Path.Combine(datapath, lang + ".traineddata")))
-                throw new InvalidOperationException($"Failed to initialise tesseract: no {lang}.traineddata in {datapath}.");
-        }
+        if (!File.Exists(Path.Combine(datapath, language + ".traineddata")))
+            throw new InvalidOperationException($"Failed to initialise tesseract: no {language}.traineddata in {datapath}.");
         _dataPath = datapath;
         _language = language;
     }
