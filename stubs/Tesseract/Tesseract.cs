@@ -48,11 +48,8 @@ public sealed class TesseractEngine : IDisposable
 
     public TesseractEngine(string datapath, string language, EngineMode engineMode)
     {
-        foreach (var lang in language.Split('+', StringSplitOptions.RemoveEmptyEntries))
-        {
-            if (!File.Exists(Path.Combine(datapath, lang + ".traineddata")))
-                throw new InvalidOperationException($"Failed to initialise tesseract: no {lang}.traineddata in {datapath}.");
-        }
+        if (!File.Exists(Path.Combine(datapath, language + ".traineddata")))
+            throw new InvalidOperationException($"Failed to initialise tesseract: no {language}.traineddata in {datapath}.");
         _dataPath = datapath;
         _language = language;
     }
@@ -67,6 +64,9 @@ public sealed class TesseractEngine : IDisposable
             RedirectStandardError = true,
             UseShellExecute = false
         };
+        // tesseract's OpenMP threads slow it down many times over on a busy machine; one page needs one thread.
+        if (Environment.GetEnvironmentVariable("OMP_THREAD_LIMIT") is null)
+            psi.Environment["OMP_THREAD_LIMIT"] = "1";
         foreach (var arg in new[] { "stdin", "stdout", "--tessdata-dir", _dataPath, "-l", _language })
             psi.ArgumentList.Add(arg);
 
