@@ -4,12 +4,9 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using TorreTix.Core.Enums;
-using TorreTix.Core.Interfaces;
 using TorreTix.Core.Models;
-using TorreTix.Core.Services;
 using TorreTix.UI.ViewModels;
 using TorreTix.UI.Views.Popups;
-using TorreTix.Web.Services;
 
 namespace TorreTix.UI.Views;
 
@@ -77,8 +74,7 @@ public partial class WordPressView : UserControl
     {
         var services = (Application.Current as App)?.Services;
         if (services == null || DataContext is not WordPressViewModel vm) return;
-        var card = new SocialCardEditorViewModel(services.GetRequiredService<SocialCardGeneratorService>(),
-            services.GetService<IFileDialogService>(), PublishingProviders(vm, services));
+        var card = ActivatorUtilities.CreateInstance<SocialCardEditorViewModel>(services);
         if (!string.IsNullOrWhiteSpace(vm.PostTitle)) card.Title = vm.PostTitle;
         ShowDialog("Social card", new SocialCardEditorPopup(card), 900, 560);
     }
@@ -87,19 +83,12 @@ public partial class WordPressView : UserControl
     {
         var services = (Application.Current as App)?.Services;
         if (services == null || DataContext is not WordPressViewModel vm) return;
-        var publish = new CrossPublishViewModel(PublishingProviders(vm, services));
+        var publish = ActivatorUtilities.CreateInstance<CrossPublishViewModel>(services);
         publish.Title = vm.PostTitle;
         publish.HtmlBody = vm.PostContent;
         publish.Excerpt = vm.PostExcerpt;
         publish.Status = vm.PostStatus == WordPressPostStatus.Publish ? "publish" : "draft";
         ShowDialog("Cross-publish", new CrossPublishPopup(publish), 760, 640);
-    }
-
-    // One publishing provider per saved WordPress site.
-    private static List<IPublishingProvider> PublishingProviders(WordPressViewModel vm, IServiceProvider services)
-    {
-        var api = services.GetRequiredService<WordPressApiService>();
-        return vm.Sites.Select(site => (IPublishingProvider)new WordPressPublishingProvider(site, api)).ToList();
     }
 
     private void ShowDialog(string title, UIElement content, double width, double height)
