@@ -308,6 +308,7 @@ public partial class EditorSidePanelViewModel : ObservableObject
             AiSetupRequired?.Invoke(this, (text, task));
             return;
         }
+        if (IsAiGenerating) return;
 
         Mode = SidePanelMode.AiResult;
         IsVisible = true;
@@ -416,7 +417,7 @@ public partial class EditorSidePanelViewModel : ObservableObject
     private void RetryAiGeneration()
     {
         if (!string.IsNullOrWhiteSpace(AiInputText))
-            RunInlineAi(AiInputText, AiTask);
+            RunInlineAi(AiInputText, AiTask, _usedFullDocument);
     }
 
     [RelayCommand]

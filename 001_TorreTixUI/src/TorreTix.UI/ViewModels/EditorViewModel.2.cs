@@ -598,7 +598,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
 
     public void OnEditorTextChanged(string text)
     {
-        if (SelectedTab is null) return;
+        if (SelectedTab is null || SelectedTab.Content == text) return;
         SelectedTab.Content = text;
         SelectedTab.IsDirty = true;
         UpdateTitle();

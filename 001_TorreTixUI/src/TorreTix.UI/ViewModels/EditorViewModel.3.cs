@@ -331,6 +331,14 @@ namespace TorreTix.UI.ViewModels
 
         private void OnDictationTextRecognized(object? sender, DictationTextEventArgs e)
         {
+            // The recognizer raises results on its own thread; the editor is edited on the UI thread.
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            if (dispatcher is not null && !dispatcher.CheckAccess())
+            {
+                dispatcher.BeginInvoke(() => OnDictationTextRecognized(sender, e));
+                return;
+            }
+
             if (!e.IsFinal)
             {
                 DictationStatusText = string.IsNullOrWhiteSpace(e.Text)

@@ -57,6 +57,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     else
     {
       WindowTitle = "TorreTix";
+      UpdateStatistics();
       Annotations.Clear();
       AnnotationsUpdated?.Invoke(this, EventArgs.Empty);
 

@@ -176,8 +176,7 @@ public partial class EditorView : UserControl
                 DocumentTabViewModel? tab = ViewModel.SelectedTab;
                 if (tab is not null)
                 {
-                    tab.Content = ViewModel.PendingInsertText;
-                    WithAnnotationShiftSuppressed(() => PrimaryEditor.Text = tab.Content);
+                    InsertTextAtCursor(ViewModel.PendingInsertText);
                     SetEditingMode(EditingMode.Wysiwyg);
                 }
 
@@ -537,6 +536,12 @@ public partial class EditorView : UserControl
         {
             SyncTabToEditor();
         }
+        else if (e.PropertyName == nameof(EditorViewModel.PendingInsertText)
+            && ViewModel is { PendingInsertText: { Length: > 0 } pending, SelectedTab: not null })
+        {
+            InsertTextAtCursor(pending);
+            ViewModel.PendingInsertText = null;
+        }
         else if (e.PropertyName == nameof(EditorViewModel.IsSplitView))
         {
             SyncSplitView();
@@ -595,6 +600,7 @@ public partial class EditorView : UserControl
         DocumentTabViewModel? tab = ViewModel?.SelectedTab;
         if (tab is null)
         {
+            WithAnnotationShiftSuppressed(() => PrimaryEditor.Text = string.Empty);
             return;
         }
 
@@ -651,6 +657,16 @@ public partial class EditorView : UserControl
             _activeEditor = PrimaryEditor;
         }
     }
+
+    private void RecentFile_Click(object sender, RoutedEventArgs e)
+    {
+        if (e.OriginalSource is MenuItem { DataContext: RecentFileEntry entry })
+        {
+            ViewModel?.OpenRecentFileCommand.Execute(entry.FullPath);
+        }
+    }
+
+    private void Backlinks_Click(object sender, MouseButtonEventArgs e) => ViewModel?.OpenBacklinksPanelCommand.Execute(null);
 
     private void Tab_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
@@ -710,8 +726,8 @@ public partial class EditorView : UserControl
 
     private void UpdateModeButtonHighlights(EditingMode mode)
     {
-        Brush accentBrush = FindResource("AccentBrush") as Brush ?? Brushes.DodgerBlue;
-        Brush defaultBrush = FindResource("ForegroundPrimary") as Brush ?? Brushes.White;
+        Brush accentBrush = TryFindResource("AccentBrush") as Brush ?? Brushes.DodgerBlue;
+        Brush defaultBrush = TryFindResource("ForegroundPrimary") as Brush ?? Brushes.White;
 
         BtnWysiwyg.Foreground = mode == EditingMode.Wysiwyg ? accentBrush : defaultBrush;
         BtnMarkdown.Foreground = mode == EditingMode.Markdown ? accentBrush : defaultBrush;
@@ -1807,8 +1823,8 @@ public partial class EditorView : UserControl
             return;
         }
 
-        Brush accentBrush = FindResource("AccentBrush") as Brush ?? Brushes.DodgerBlue;
-        Brush defaultBrush = FindResource("ForegroundPrimary") as Brush ?? Brushes.White;
+        Brush accentBrush = TryFindResource("AccentBrush") as Brush ?? Brushes.DodgerBlue;
+        Brush defaultBrush = TryFindResource("ForegroundPrimary") as Brush ?? Brushes.White;
 
         BtnSpellCheck.Foreground = ViewModel.IsSpellCheckEnabled ? accentBrush : defaultBrush;
     }
@@ -1820,8 +1836,8 @@ public partial class EditorView : UserControl
             return;
         }
 
-        Brush accentBrush = FindResource("AccentBrush") as Brush ?? Brushes.DodgerBlue;
-        Brush defaultBrush = FindResource("ForegroundPrimary") as Brush ?? Brushes.White;
+        Brush accentBrush = TryFindResource("AccentBrush") as Brush ?? Brushes.DodgerBlue;
+        Brush defaultBrush = TryFindResource("ForegroundPrimary") as Brush ?? Brushes.White;
 
         BtnGrammarCheck.Foreground = ViewModel.IsGrammarCheckEnabled ? accentBrush : defaultBrush;
     }
@@ -2201,16 +2217,16 @@ public partial class EditorView : UserControl
             return;
         }
 
+        e.Handled = true;
         try
         {
             string? expansion = await snippetService.TryExpandAsync(word, snippetSource);
 
             if (expansion is null)
             {
+                doc.Insert(textEditor.CaretOffset, "\t");
                 return;
             }
-
-            e.Handled = true;
 
             const string CursorSentinel = "\0__SNIPPET_CURSOR__\0";
             int sentinelIdx = expansion.IndexOf(CursorSentinel, StringComparison.Ordinal);

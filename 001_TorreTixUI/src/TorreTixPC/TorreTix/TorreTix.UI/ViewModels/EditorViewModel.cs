@@ -257,6 +257,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             foreach (var entry in missing)
             {
                 RecentFiles.Remove(entry);
+                _recentPaths.Remove(entry.FullPath);
             }
 
             HasRecentFiles = RecentFiles.Count > 0;
@@ -564,6 +565,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         var index = Tabs.IndexOf(tab);
         Tabs.Remove(tab);
 
+        if (SelectedTab != tab) return;
         if (Tabs.Count > 0)
             SelectedTab = Tabs[Math.Min(index, Tabs.Count - 1)];
         else
