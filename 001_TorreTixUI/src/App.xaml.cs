@@ -20,7 +20,8 @@ namespace TorreTix.UI;
 
 /// <summary>
 /// The program's start: builds the services, prepares fonts, database, spell checker, thesaurus,
-/// API keys, theme and licence, recovers auto-saved documents and shows the main window.
+/// API keys, theme and licence, shows the main window, recovers auto-saved documents and starts
+/// auto-save and the scraping schedules.
 /// </summary>
 public partial class App : Application
 {
@@ -68,6 +69,7 @@ public partial class App : Application
 
         // Email, resume, PDF, social cards
         services.AddSingleton<PluginLoaderService>();
+        services.AddSingleton(sp => new ChangeAlertService(sp.GetRequiredService<PluginLoaderService>()));
         services.AddSingleton<EmailSendingService>();
         services.AddSingleton<SpamScoreService>();
         services.AddSingleton<ResumeTemplateRegistry>();
@@ -131,6 +133,7 @@ public partial class App : Application
 
         // Shell services and adapters
         services.AddSingleton<AutoSaveService>();
+        services.AddSingleton<ScrapeScheduleRunner>();
         services.AddSingleton<DictationService>();
         services.AddSingleton<CommandPaletteService>();
         services.AddSingleton<SnippetSourceAdapter>();
@@ -212,6 +215,8 @@ public partial class App : Application
         var autoSave = Services.GetRequiredService<AutoSaveService>();
         await RecoverAutoSavedAsync(autoSave, Services.GetRequiredService<EditorViewModel>());
         autoSave.Start();
+
+        Services.GetRequiredService<ScrapeScheduleRunner>().Start();
     }
 
     /// <summary>
