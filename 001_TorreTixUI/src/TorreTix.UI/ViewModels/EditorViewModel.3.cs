@@ -261,6 +261,7 @@ namespace TorreTix.UI.ViewModels
                         if (pathNorm.StartsWith(rootNorm + "/", StringComparison.OrdinalIgnoreCase))
                         {
                             workspaceId = ws.Id;
+                            _backlinkWorkspaceRoot = ws.RootPath;
                             break;
                         }
                     }
@@ -286,6 +287,16 @@ namespace TorreTix.UI.ViewModels
             {
                 // Database errors are non-fatal: an empty list is the right failure mode.
             }
+        }
+
+        private string? _backlinkWorkspaceRoot;
+
+        /// <summary>Opens the document an incoming backlink comes from; its path is relative to the workspace root.</summary>
+        [RelayCommand]
+        private async Task OpenBacklink(BacklinkEntity? link)
+        {
+            if (link is null || _backlinkWorkspaceRoot is null) return;
+            await OpenFileFromPath(Path.Combine(_backlinkWorkspaceRoot, link.SourceFilePath));
         }
 
         [RelayCommand]

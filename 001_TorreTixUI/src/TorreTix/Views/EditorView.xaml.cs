@@ -1150,6 +1150,7 @@ public partial class EditorView : UserControl
         textEditor.TextArea.TextView.BackgroundRenderers.Add(_annotationLayer);
 
         SidePanelHost.AnnotationsPanelDataContext = ViewModel.AnnotationsPanel;
+        SidePanelHost.BacklinksPanelDataContext = ViewModel;
 
         ViewModel.AnnotationsUpdated += (_, _) =>
         {

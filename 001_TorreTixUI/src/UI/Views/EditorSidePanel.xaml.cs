@@ -53,6 +53,7 @@ public partial class EditorSidePanel : UserControl
         EmailPanel.Visibility = Visibility.Collapsed;
         ChatPanel.Visibility = Visibility.Collapsed;
         AnnotationsPanel.Visibility = Visibility.Collapsed;
+        BacklinksPanel.Visibility = Visibility.Collapsed;
 
         switch (ViewModel.Mode)
         {
@@ -97,11 +98,25 @@ public partial class EditorSidePanel : UserControl
                 AnnotationsPanel.DataContext = AnnotationsPanelDataContext;
                 HeaderText.Text = "Annotations";
                 break;
+            case SidePanelMode.Backlinks:
+                BacklinksPanel.Visibility = Visibility.Visible;
+                BacklinksPanel.DataContext = BacklinksPanelDataContext;
+                HeaderText.Text = "Backlinks";
+                break;
         }
     }
 
     /// <summary>DataContext for the annotations panel.</summary>
     public object? AnnotationsPanelDataContext { get; set; }
+
+    /// <summary>DataContext for the backlinks panel (the editor view model, which holds the incoming links).</summary>
+    public EditorViewModel? BacklinksPanelDataContext { get; set; }
+
+    private void Backlink_Click(object sender, MouseButtonEventArgs e)
+    {
+        if (sender is FrameworkElement { DataContext: TorreTix.Data.Entities.BacklinkEntity link })
+            BacklinksPanelDataContext?.OpenBacklinkCommand.Execute(link);
+    }
 
     private void Synonym_Click(object sender, MouseButtonEventArgs e)
     {
