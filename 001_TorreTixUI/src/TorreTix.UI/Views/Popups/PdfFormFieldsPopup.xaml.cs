@@ -29,6 +29,10 @@ public partial class PdfFormFieldsPopup : UserControl
         ClosePopup();
     }
 
+    // The host window has no title bar: let the header move it.
+    private void Header_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        => Window.GetWindow(this)?.DragMove();
+
     private void ClosePopup()
     {
         DependencyObject? parent = System.Windows.Media.VisualTreeHelper.GetParent(this);
