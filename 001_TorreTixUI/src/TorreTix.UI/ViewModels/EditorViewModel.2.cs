@@ -21,6 +21,17 @@ namespace TorreTix.UI.ViewModels;
 
 public partial class EditorViewModel : ObservableObject, IDisposable
 {
+    private bool _pomodoroTransitioning;
+
+    /// <summary>Runs one phase transition at a time; the timer keeps ticking while one awaits the database.</summary>
+    private async Task TransitionPomodoroPhaseOnceAsync(bool autoComplete)
+    {
+        if (_pomodoroTransitioning) return;
+        _pomodoroTransitioning = true;
+        try { await TransitionPomodoroPhaseAsync(autoComplete); }
+        finally { _pomodoroTransitioning = false; }
+    }
+
     private async Task TransitionPomodoroPhaseAsync(bool autoComplete)
     {
         if (PomodoroPhase == Core.Enums.PomodoroPhase.Work)
@@ -619,11 +630,23 @@ public partial class EditorViewModel : ObservableObject, IDisposable
 
     #region Helpers
 
+    private DocumentTabViewModel? _statsTab;
+
     private void UpdateStatistics()
     {
         var text = SelectedTab?.Content ?? string.Empty;
 
-        WordCount          = _statsService.GetWordCount(text);
+        var words = _statsService.GetWordCount(text);
+        if (!ReferenceEquals(_statsTab, SelectedTab))
+        {
+            // Switching documents is not writing: the baselines move with the word count.
+            var shift = words - WordCount;
+            _sessionStartWordCount += shift;
+            _pomodoroPhaseStartWordCount += shift;
+            _lastRecordedWordCount += shift;
+            _statsTab = SelectedTab;
+        }
+        WordCount          = words;
         CharCount          = _statsService.GetCharacterCount(text);
         CharCountNoSpaces  = _statsService.GetCharacterCountNoSpaces(text);
         LineCount          = _statsService.GetLineCount(text);
@@ -715,6 +738,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         try
         {
             var entities = await _annotationRepo.GetForDocumentAsync(path, tabId);
+            if (SelectedTab?.TabId != tabId) return; // another tab was selected meanwhile
             foreach (var e in entities)
             {
                 if (!e.IsResolved || ShowResolvedAnnotations)
@@ -775,10 +799,12 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         };
     }
 
+    private int _unsavedAnnotationId;
+
     /// <summary>Persists an in-memory annotation and returns the row ID (0 on no-op).</summary>
     private async Task<int> PersistAnnotationAsync(EditorAnnotation a)
     {
-        if (_annotationRepo is null || SelectedTab is null) return 0;
+        if (_annotationRepo is null || SelectedTab is null) return --_unsavedAnnotationId; // distinct ids without a database
         var path  = SelectedTab.Document.FilePath ?? string.Empty;
         var tabId = SelectedTab.TabId;
         var entity = AnnotationToEntity(a, path, tabId);

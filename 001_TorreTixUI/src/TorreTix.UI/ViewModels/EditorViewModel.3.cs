@@ -192,6 +192,7 @@ namespace TorreTix.UI.ViewModels
 
             Annotations.Clear();
             var toDelete = new List<int>();
+            var moved = new List<EditorAnnotation>();
             for (int i = 0; i < adjusted.Count; i++)
             {
                 var ann = adjusted[i];
@@ -204,19 +205,22 @@ namespace TorreTix.UI.ViewModels
                 if (_annotationRepo != null && ann.Id > 0 &&
                     (ann.RangeStart != snapshot[i].RangeStart || ann.RangeLength != snapshot[i].RangeLength))
                 {
-                    try { await _annotationRepo.UpdateRangeAsync(ann.Id, ann.RangeStart, ann.RangeLength); } catch { }
+                    moved.Add(ann);
                 }
             }
+            AnnotationsUpdated?.Invoke(this, EventArgs.Empty);
 
             if (_annotationRepo != null)
             {
+                foreach (var ann in moved)
+                {
+                    try { await _annotationRepo.UpdateRangeAsync(ann.Id, ann.RangeStart, ann.RangeLength); } catch { }
+                }
                 foreach (int id in toDelete)
                 {
                     try { await _annotationRepo.DeleteAsync(id); } catch { }
                 }
             }
-
-            AnnotationsUpdated?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>Command that opens backlinks panel for the active tab.</summary>
@@ -238,6 +242,7 @@ namespace TorreTix.UI.ViewModels
         {
             IncomingBacklinks.Clear();
             IncomingBacklinkCount = 0;
+            var tab = SelectedTab;
 
             if (_backlinkRepo is null) return;
             var docPath = SelectedTab?.Document?.FilePath;
@@ -277,6 +282,7 @@ namespace TorreTix.UI.ViewModels
             try
             {
                 var rows = await _backlinkRepo.GetIncomingAsync(workspaceId, fileName);
+                if (SelectedTab != tab) return; // another tab was selected meanwhile
                 foreach (var b in rows)
                 {
                     IncomingBacklinks.Add(b);

@@ -140,6 +140,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
 
   partial void OnIsSpellCheckEnabledChanged(bool value)
   {
+    _settingsService.Set("SpellCheckEnabled", value);
     RunSpellCheck();
   }
 
@@ -148,6 +149,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
 
   partial void OnIsGrammarCheckEnabledChanged(bool value)
   {
+    _settingsService.Set("GrammarCheckEnabled", value);
     RunGrammarCheck();
   }
 

@@ -49,6 +49,13 @@ public class AutoSaveService : IDisposable
             Interval = TimeSpan.FromSeconds(60)
         };
         _timer.Tick += OnTick;
+
+        // A closed tab's text was saved or discarded: it is no longer offered for recovery.
+        _editorVm.Tabs.CollectionChanged += (_, e) =>
+        {
+            foreach (var tab in e.OldItems?.OfType<DocumentTabViewModel>() ?? [])
+                _ = DiscardStateAsync(tab);
+        };
     }
 
     public void Start() => _timer.Start();

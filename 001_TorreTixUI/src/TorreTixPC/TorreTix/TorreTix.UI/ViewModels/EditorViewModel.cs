@@ -509,6 +509,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             SelectedTab.Document.Content = SelectedTab.Content;
             await _documentService.SaveFileAsAsync(SelectedTab.Document, path);
             SelectedTab.IsDirty = false;
+            foreach (var annotation in Annotations) await PersistAnnotationAsync(annotation); // keyed by the new path now
             UpdateDocumentTypeDisplay();
             UpdateTitle();
             TouchRecentFile(path);
@@ -670,7 +671,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
 
             if (PomodoroSecondsLeft <= 0)
             {
-                _ = TransitionPomodoroPhaseAsync(autoComplete: true);
+                _ = TransitionPomodoroPhaseOnceAsync(autoComplete: true);
             }
             else if ((DateTime.UtcNow - _lastWordsRecordedAt).TotalSeconds >= 60)
             {
@@ -766,6 +767,6 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     private async Task SkipPomodoroPhase()
     {
         if (PomodoroPhase == PomodoroPhase.Idle) return;
-        await TransitionPomodoroPhaseAsync(autoComplete: false);
+        await TransitionPomodoroPhaseOnceAsync(autoComplete: false);
     }
 }
