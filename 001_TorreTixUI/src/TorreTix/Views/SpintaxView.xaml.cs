@@ -41,6 +41,15 @@ namespace TorreTix.UI.Views
 
             // Pull in any text that arrived while the Spintax tab wasn't loaded yet.
             ApplyPendingImport();
+            SyncModeToggles();
+        }
+
+        // The VM also switches to batch mode itself (variable rows), so the toggles follow IsBatchMode.
+        private void SyncModeToggles()
+        {
+            var batch = ViewModel?.IsBatchMode == true;
+            TogglePreview.IsChecked = !batch;
+            ToggleBatch.IsChecked = batch;
         }
 
         private void InitializeEditor()
@@ -102,6 +111,9 @@ namespace TorreTix.UI.Views
             {
                 case nameof(SpintaxViewModel.PendingImportText):
                     ApplyPendingImport();
+                    break;
+                case nameof(SpintaxViewModel.IsBatchMode):
+                    SyncModeToggles();
                     break;
                 case nameof(SpintaxViewModel.ErrorCount):
                     // Surface the diagnostics whenever there are errors.
