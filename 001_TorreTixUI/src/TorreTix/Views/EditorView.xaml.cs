@@ -70,7 +70,12 @@ public partial class EditorView : UserControl
         PreviewKeyDown += OnFormatShortcutKeyDown;
     }
 
-    private EditorViewModel? ViewModel => DataContext as EditorViewModel;
+    private EditorViewModel? ViewModel => DataContext as EditorViewModel ?? _loadedViewModel;
+
+    // The view model this view subscribed to on Loaded (the inherited DataContext may already be gone on
+    // Unloaded), and how to drop the handlers it holds, so views rebuilt on each visit do not pile up.
+    private EditorViewModel? _loadedViewModel;
+    private readonly List<Action> _unsubscribeFromViewModel = [];
 
     private EditorHost ActiveEditor => _activeEditor;
 
@@ -140,6 +145,7 @@ public partial class EditorView : UserControl
 
         if (ViewModel is not null)
         {
+            _loadedViewModel = ViewModel;
             ViewModel.EditorPreferencesChanged += OnEditorPreferencesChanged;
             ViewModel.PropertyChanged += OnViewModelPropertyChanged;
             ViewModel.GenerateSpintaxFromSelectionRequested += OnGenerateSpintaxFromSelection;
@@ -207,6 +213,10 @@ public partial class EditorView : UserControl
             ViewModel.InsertCitationRequested -= OnInsertCitationRequested;
             ViewModel.ZoomChanged -= OnZoomChanged;
         }
+
+        _unsubscribeFromViewModel.ForEach(unsubscribe => unsubscribe());
+        _unsubscribeFromViewModel.Clear();
+        _loadedViewModel = null;
 
         _thesaurusDebounceTimer?.Stop();
         _spintaxPreviewDebounceTimer?.Stop();
@@ -1086,11 +1096,14 @@ public partial class EditorView : UserControl
         _spellCheckMarker = new SpellCheckErrorMarker();
         textEditor.TextArea.TextView.BackgroundRenderers.Add(_spellCheckMarker);
 
-        ViewModel.SpellingIssuesUpdated += (_, issues) =>
+        EditorViewModel vm = ViewModel;
+        EventHandler<IReadOnlyList<SpellingIssue>> onSpellingIssues = (_, issues) =>
         {
             _spellCheckMarker.UpdateIssues(issues);
             textEditor.TextArea.TextView.InvalidateLayer(ICSharpCode.AvalonEdit.Rendering.KnownLayer.Selection);
         };
+        vm.SpellingIssuesUpdated += onSpellingIssues;
+        _unsubscribeFromViewModel.Add(() => vm.SpellingIssuesUpdated -= onSpellingIssues);
     }
 
     private void WireGrammarCheck()
@@ -1105,11 +1118,14 @@ public partial class EditorView : UserControl
         _grammarMarker = new GrammarErrorMarker();
         textEditor.TextArea.TextView.BackgroundRenderers.Add(_grammarMarker);
 
-        ViewModel.GrammarIssuesUpdated += (_, issues) =>
+        EditorViewModel vm = ViewModel;
+        EventHandler<IReadOnlyList<GrammarIssue>> onGrammarIssues = (_, issues) =>
         {
             _grammarMarker.UpdateIssues(issues);
             textEditor.TextArea.TextView.InvalidateLayer(ICSharpCode.AvalonEdit.Rendering.KnownLayer.Selection);
         };
+        vm.GrammarIssuesUpdated += onGrammarIssues;
+        _unsubscribeFromViewModel.Add(() => vm.GrammarIssuesUpdated -= onGrammarIssues);
     }
 
     private void WireAiMarking()
@@ -1152,18 +1168,21 @@ public partial class EditorView : UserControl
         SidePanelHost.AnnotationsPanelDataContext = ViewModel.AnnotationsPanel;
         SidePanelHost.BacklinksPanelDataContext = ViewModel;
 
-        ViewModel.AnnotationsUpdated += (_, _) =>
+        EditorViewModel vm = ViewModel;
+        EventHandler onAnnotationsUpdated = (_, _) =>
         {
             if (_annotationLayer is null)
             {
                 return;
             }
 
-            _annotationLayer.UpdateAnnotations(ViewModel.Annotations);
+            _annotationLayer.UpdateAnnotations(vm.Annotations);
             textEditor.TextArea.TextView.InvalidateLayer(ICSharpCode.AvalonEdit.Rendering.KnownLayer.Selection);
         };
+        vm.AnnotationsUpdated += onAnnotationsUpdated;
+        _unsubscribeFromViewModel.Add(() => vm.AnnotationsUpdated -= onAnnotationsUpdated);
 
-        ViewModel.JumpToAnnotationRequested += (_, args) =>
+        EventHandler<(int start, int length)> onJumpToAnnotation = (_, args) =>
         {
             (int offset, int length) = args;
             TextDocument document = textEditor.Document;
@@ -1177,6 +1196,8 @@ public partial class EditorView : UserControl
             textEditor.ScrollToLine(document.GetLineByOffset(offset).LineNumber);
             textEditor.Focus();
         };
+        vm.JumpToAnnotationRequested += onJumpToAnnotation;
+        _unsubscribeFromViewModel.Add(() => vm.JumpToAnnotationRequested -= onJumpToAnnotation);
 
         ViewModel.GetSelectionBounds = () =>
         {
