@@ -12,6 +12,7 @@ namespace TorreTix.UI.Views;
 /// </summary>
 public partial class GlobalSearchView : UserControl
 {
+    private static Window? _window;
     private GlobalSearchViewModel? _vm;
 
     public GlobalSearchView()
@@ -22,9 +23,14 @@ public partial class GlobalSearchView : UserControl
     /// <summary>Opens the search in a window owned by <paramref name="owner"/>, with the view model from App.Services.</summary>
     public static void ShowWindow(Window? owner)
     {
+        if (_window != null)
+        {
+            _window.Activate();
+            return;
+        }
         var vm = (Application.Current as App)?.Services.GetService<GlobalSearchViewModel>();
         if (vm == null) return;
-        new Window
+        _window = new Window
         {
             Title = "Search files",
             Width = 760,
@@ -33,7 +39,9 @@ public partial class GlobalSearchView : UserControl
             ShowInTaskbar = false,
             Owner = owner,
             Content = new GlobalSearchView { DataContext = vm }
-        }.Show();
+        };
+        _window.Closed += (_, _) => _window = null;
+        _window.Show();
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
