@@ -124,6 +124,14 @@ public partial class MainWindowViewModel : ObservableObject
             AiViewModel.SetInputFromEditor(args.Item1, args.Item2);
             NavigateToSection(ActivitySection.Ai);
         };
+
+        // Side panel "Open in Email Marketing": the subject and body go to the email section.
+        EditorViewModel.SidePanel.OpenEmailTabRequested += (s, email) =>
+        {
+            EmailMarketingViewModel.SubjectSpintaxText = email.Subject;
+            EmailMarketingViewModel.SpintaxText = email.Body;
+            NavigateToSection(ActivitySection.EmailMarketing);
+        };
     }
 
     private SettingsViewModel BridgeSettings(SettingsViewModel settings)
