@@ -61,6 +61,6 @@ public partial class MainWindow : Window
         }
 
         _closeConfirmed = true;
-        Dispatcher.BeginInvoke(Close);
+        _ = Dispatcher.BeginInvoke(Close);
     }
 }
