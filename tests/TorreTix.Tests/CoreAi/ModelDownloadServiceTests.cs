@@ -3,9 +3,13 @@ using TorreTix.Core.Services;
 
 namespace TorreTix.Tests.CoreAi;
 
-public class ModelDownloadServiceTests
+[Collection(nameof(AppDataFolder))]
+public class ModelDownloadServiceTests : IDisposable
 {
+    private readonly TempAppData _appData = new();
     private readonly ModelCatalogService _catalog = new();
+
+    public void Dispose() => _appData.Dispose();
 
     [Fact]
     public async Task Downloads_a_catalogue_model_into_the_models_folder_and_deletes_it()
@@ -17,19 +21,14 @@ public class ModelDownloadServiceTests
         var downloads = new ModelDownloadService(_catalog, server);
         var reports = new List<(long Downloaded, long Total)>();
 
-        try
-        {
-            await downloads.DownloadModelAsync(entry, new SyncProgress<(long, long)>(reports.Add));
+        await downloads.DownloadModelAsync(entry, new SyncProgress<(long, long)>(reports.Add));
 
-            Assert.Equal(entry.DownloadUrl, server.Requests.Single().Request.RequestUri!.ToString());
-            Assert.True(_catalog.IsDownloaded(entry.Id));
-            Assert.Equal(model, await File.ReadAllBytesAsync(_catalog.GetModelPath(entry)));
-            Assert.Equal((model.Length, model.Length), reports[^1]);
-        }
-        finally
-        {
-            downloads.DeleteModel(entry);
-        }
+        Assert.Equal(entry.DownloadUrl, server.Requests.Single().Request.RequestUri!.ToString());
+        Assert.True(_catalog.IsDownloaded(entry.Id));
+        Assert.Equal(model, await File.ReadAllBytesAsync(_catalog.GetModelPath(entry)));
+        Assert.Equal((model.Length, model.Length), reports[^1]);
+
+        downloads.DeleteModel(entry);
         Assert.False(_catalog.IsDownloaded(entry.Id));
         Assert.False(File.Exists(_catalog.GetModelPath(entry)));
     }

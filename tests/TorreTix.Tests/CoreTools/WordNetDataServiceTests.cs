@@ -7,8 +7,13 @@ using TorreTix.Tests.CoreAi;
 
 namespace TorreTix.Tests.CoreTools;
 
-public class WordNetDataServiceTests
+[Collection(nameof(AppDataFolder))]
+public class WordNetDataServiceTests : IDisposable
 {
+    private readonly TempAppData _appData = new();
+
+    public void Dispose() => _appData.Dispose();
+
     private static readonly string[] DatabaseFiles =
         ["index.noun", "index.verb", "index.adj", "index.adv", "data.noun", "data.verb", "data.adj", "data.adv"];
 
@@ -39,24 +44,18 @@ public class WordNetDataServiceTests
         var wordNet = new WordNetDataService(server);
         var reports = new List<(int Current, int Total, string FileName, long BytesDownloaded, long TotalBytes)>();
 
-        try
-        {
-            await wordNet.DownloadAsync(new SyncProgress<(int, int, string, long, long)>(reports.Add));
+        await wordNet.DownloadAsync(new SyncProgress<(int, int, string, long, long)>(reports.Add));
 
-            Assert.True(wordNet.IsInstalled());
-            Assert.EndsWith("data.adv\n", await File.ReadAllTextAsync(Path.Combine(wordNet.DataDirectory, "data.adv")));
-            Assert.Equal((1, 1, "WNdb-3.0.tar.gz", archive.Length, archive.Length), reports[^1]);
-        }
-        finally
-        {
-            foreach (var file in DatabaseFiles.Append("lexnames"))
-                File.Delete(Path.Combine(wordNet.DataDirectory, file));
-        }
+        Assert.True(wordNet.IsInstalled());
+        Assert.EndsWith("data.adv\n", await File.ReadAllTextAsync(Path.Combine(wordNet.DataDirectory, "data.adv")));
+        Assert.Equal((1, 1, "WNdb-3.0.tar.gz", archive.Length, archive.Length), reports[^1]);
+
+        foreach (var file in DatabaseFiles.Append("lexnames"))
+            File.Delete(Path.Combine(wordNet.DataDirectory, file));
 
         var incomplete = new WordNetDataService(new FakeServer(_ =>
             new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(Archive(["index.noun"])) }));
         await Assert.ThrowsAsync<InvalidDataException>(() => incomplete.DownloadAsync(null));
-        File.Delete(Path.Combine(wordNet.DataDirectory, "index.noun"));
         Assert.False(wordNet.IsInstalled());
     }
 }

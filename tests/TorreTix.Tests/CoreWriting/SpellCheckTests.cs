@@ -2,6 +2,7 @@ using TorreTix.Core.Services;
 
 namespace TorreTix.Tests.CoreWriting;
 
+[Collection(nameof(AppDataFolder))]
 public class SpellCheckTests
 {
     /// <summary>The en_US dictionary the program ships, found by walking up to the repository root.</summary>
@@ -68,23 +69,11 @@ public class SpellCheckTests
     [Fact]
     public void PersonalDictionary_IsSavedAndLoadedByTheNextSession()
     {
-        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TorreTix", "custom.dic");
-        var dirExisted = Directory.Exists(Path.GetDirectoryName(path));
-        var before = File.Exists(path) ? File.ReadAllBytes(path) : null;
-        try
-        {
-            Loaded().AddToPersonalDictionary(" Zorblax ");
+        using var appData = new TempAppData();
+        Loaded().AddToPersonalDictionary(" Zorblax ");
 
-            Assert.Contains("Zorblax", File.ReadAllLines(path));
-            Assert.Empty(Loaded().CheckText("A zorblax."));
-        }
-        finally
-        {
-            if (before != null) File.WriteAllBytes(path, before);
-            else File.Delete(path);
-            if (!dirExisted && !Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(path)!).Any())
-                Directory.Delete(Path.GetDirectoryName(path)!);
-        }
+        Assert.Contains("Zorblax", File.ReadAllLines(Path.Combine(appData.Home, "TorreTix", "custom.dic")));
+        Assert.Empty(Loaded().CheckText("A zorblax."));
     }
 
     [Fact]

@@ -6,9 +6,6 @@ using TorreTix.Web.Services.CloudProviders;
 
 namespace TorreTix.Tests.Web;
 
-[CollectionDefinition(nameof(AppDataFolder), DisableParallelization = true)]
-public class AppDataFolder;
-
 /// <summary>
 /// Google Drive through the provider and the Drive stand-in. The application-data folder points at a temp
 /// folder, where the test stores a valid token for Google.Apis.Auth's FileDataStore to find (no browser).
@@ -16,15 +13,13 @@ public class AppDataFolder;
 [Collection(nameof(AppDataFolder))]
 public class GoogleDriveTests : IAsyncLifetime
 {
-    private readonly string _home = Path.Combine(Path.GetTempPath(), "torretix-tests", Guid.NewGuid().ToString("N"));
-    private readonly string? _oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    private readonly TempAppData _appData = new();
     private GoogleDriveProvider _drive = null!;
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
         var idToken = "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes("""{"email":"ana@example.com"}""")).TrimEnd('=') + ".sig";
-        await new FileDataStore(Path.Combine(_home, "TorreTix", "cloud", "gdrive"), fullPath: true).StoreAsync("user", new TokenResponse
+        await new FileDataStore(Path.Combine(_appData.Home, "TorreTix", "cloud", "gdrive"), fullPath: true).StoreAsync("user", new TokenResponse
         {
             AccessToken = "ya29.test", RefreshToken = "1//refresh", TokenType = "Bearer", ExpiresInSeconds = 3600,
             Scope = "https://www.googleapis.com/auth/drive.file", IdToken = idToken, IssuedUtc = DateTime.UtcNow,
@@ -35,8 +30,7 @@ public class GoogleDriveTests : IAsyncLifetime
 
     public Task DisposeAsync()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfigHome);
-        Directory.Delete(_home, recursive: true);
+        _appData.Dispose();
         return Task.CompletedTask;
     }
 
@@ -65,7 +59,7 @@ public class GoogleDriveTests : IAsyncLifetime
     public async Task Sync_pushes_local_edits_pulls_remote_ones_and_flags_conflicts()
     {
         var ct = CancellationToken.None;
-        var local = Path.Combine(_home, "ch1.md");
+        var local = Path.Combine(_appData.Home, "ch1.md");
         await File.WriteAllTextAsync(local, "draft one");
         var sync = new CloudSyncService([_drive], new MemoryStateStore());
         async Task<string> Remote() => Encoding.UTF8.GetString((await _drive.DownloadAsync("book/ch1.md", ct))!.Value.Content);
@@ -91,7 +85,7 @@ public class GoogleDriveTests : IAsyncLifetime
     public async Task Each_conflict_resolution_leaves_the_file_in_sync()
     {
         var ct = CancellationToken.None;
-        var local = Path.Combine(_home, "ch2.md");
+        var local = Path.Combine(_appData.Home, "ch2.md");
         var sync = new CloudSyncService([_drive], new MemoryStateStore());
         async Task Conflict(string mine, string theirs)
         {
