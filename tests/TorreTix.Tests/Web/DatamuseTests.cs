@@ -11,7 +11,6 @@ public class DatamuseTests : DbTest
     {
         "?rel_syn=happy&max=50" => FakeServer.Reply("""[{"word":"glad","score":1200},{"word":"content","score":900}]"""),
         "?rel_ant=happy&max=50" => FakeServer.Reply("""[{"word":"sad","score":800}]"""),
-        "?sl=happy&max=50" => FakeServer.Reply("""[{"word":"hippie","score":95}]"""),
         "?rel_rhy=happy&max=50" => FakeServer.Reply("""[{"word":"snappy","score":700}]"""),
         "?ml=tower%20with%20a%20light&md=d&max=50" => FakeServer.Reply(
             """[{"word":"lighthouse","score":50,"defs":["n\ta tower with a light that gives warning"]},{"word":"beacon"}]"""),
@@ -31,7 +30,6 @@ public class DatamuseTests : DbTest
         Assert.Equal(synonyms, cache.GetCached("happy ", "synonym"));
         Assert.Null(cache.GetCached("happy", "antonym"));
         Assert.Equal("sad", (await api.GetAntonymsAsync("happy")).Single().Word);
-        Assert.Equal("hippie", (await api.GetSoundsLikeAsync("happy")).Single().Word);
         Assert.Equal("snappy", (await api.GetRhymesAsync("happy")).Single().Word);
     }
 

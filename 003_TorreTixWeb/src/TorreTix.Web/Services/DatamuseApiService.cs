@@ -26,9 +26,6 @@ public class DatamuseApiService
     public Task<List<DatamuseResult>> GetAntonymsAsync(string word, CancellationToken ct = default)
         => QueryAsync($"rel_ant={Uri.EscapeDataString(word)}", ct);
 
-    public Task<List<DatamuseResult>> GetSoundsLikeAsync(string word, CancellationToken ct = default)
-        => QueryAsync($"sl={Uri.EscapeDataString(word)}", ct);
-
     public Task<List<DatamuseResult>> GetRhymesAsync(string word, CancellationToken ct = default)
         => QueryAsync($"rel_rhy={Uri.EscapeDataString(word)}", ct);
 
