@@ -1,7 +1,7 @@
 // Stand-in for Google.Apis.Drive.v3 (not served; the Drive server cannot be had): the DriveService surface
-// that GoogleDriveProvider calls. Files are kept in a local folder (environment variable
-// TORRETIX_DRIVE_FOLDER, else {AppData}/TorreTix/drive-standin): one blob per file id beside an index of
-// their metadata, with Drive's ids, parents, revisions and md5 checksums. Sign-in stays Google.Apis.Auth's:
+// that GoogleDriveProvider calls. Files are kept in a local folder ({AppData}/TorreTix/drive-standin):
+// one blob per file id beside an index of their metadata, with Drive's ids, parents, revisions and md5
+// checksums. Sign-in stays Google.Apis.Auth's:
 // every request asks the initializer's credential for its access token first.
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -21,7 +21,6 @@ public class DriveService
         public const string DriveFile = "https://www.googleapis.com/auth/drive.file";
     }
 
-    internal const string FolderMimeType = "application/vnd.google-apps.folder";
     private static readonly object Gate = new();
     private readonly object? _credential;
     internal readonly string Root;
@@ -29,9 +28,7 @@ public class DriveService
     public DriveService(BaseClientService.Initializer initializer)
     {
         _credential = initializer.HttpClientInitializer;
-        Root = Environment.GetEnvironmentVariable("TORRETIX_DRIVE_FOLDER") is { Length: > 0 } folder
-            ? folder
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TorreTix", "drive-standin");
+        Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TorreTix", "drive-standin");
         Directory.CreateDirectory(Root);
         About = new AboutResource(this);
         Files = new FilesResource(this);
