@@ -42,7 +42,7 @@ public class AggregationTests
 
     public AggregationTests()
     {
-        _wikipedia = new WikipediaService(new HttpClient(_server) { BaseAddress = new Uri("https://en.wikipedia.org/api/rest_v1/") });
+        _wikipedia = new WikipediaService(_server);
         _aggregation = new ContentAggregationService(_server, _wikipedia);
     }
 

@@ -7,7 +7,7 @@ namespace TorreTix.Web.Services;
 public class WikipediaService
 {
     private static readonly HttpClient Http;
-    private readonly HttpClient _http;
+    private readonly IHttpClientFactory? _httpClientFactory;
 
     static WikipediaService()
     {
@@ -19,10 +19,10 @@ public class WikipediaService
         Http.DefaultRequestHeaders.Add("User-Agent", "TorreTix/1.0");
     }
 
-    /// <param name="http">A client whose BaseAddress is the REST API root; the shared client when null.</param>
-    public WikipediaService(HttpClient? http = null)
+    /// <param name="httpClientFactory">The app's factory (client "default"); the shared client when null.</param>
+    public WikipediaService(IHttpClientFactory? httpClientFactory = null)
     {
-        _http = http ?? Http;
+        _httpClientFactory = httpClientFactory;
     }
 
     /// <summary>
@@ -32,7 +32,7 @@ public class WikipediaService
     {
         try
         {
-            var json = await _http.GetStringAsync("page/random/summary", ct);
+            var json = await GetStringAsync("page/random/summary", ct);
             return ParseSummary(json, "Wikipedia Random");
         }
         catch
@@ -49,7 +49,7 @@ public class WikipediaService
         try
         {
             var encoded = Uri.EscapeDataString(title);
-            var json = await _http.GetStringAsync($"page/summary/{encoded}", ct);
+            var json = await GetStringAsync($"page/summary/{encoded}", ct);
             return ParseSummary(json, "Wikipedia");
         }
         catch
@@ -66,7 +66,7 @@ public class WikipediaService
         try
         {
             var now = DateTime.UtcNow;
-            var json = await _http.GetStringAsync($"feed/onthisday/all/{now:MM}/{now:dd}", ct);
+            var json = await GetStringAsync($"feed/onthisday/all/{now:MM}/{now:dd}", ct);
             
             using var doc = JsonDocument.Parse(json);
             var items = new List<ContentItem>();
@@ -151,5 +151,14 @@ public class WikipediaService
         {
             return null;
         }
+    }
+
+    private async Task<string> GetStringAsync(string path, CancellationToken ct)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(Http.BaseAddress!, path));
+        request.Headers.UserAgent.ParseAdd("TorreTix/1.0");
+        using var response = await (_httpClientFactory?.CreateClient("default") ?? Http).SendAsync(request, ct);
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadAsStringAsync(ct);
     }
 }
