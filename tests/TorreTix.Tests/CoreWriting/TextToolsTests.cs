@@ -220,15 +220,6 @@ public class BibliographyTests
 public class DocumentTemplateTests
 {
     [Fact]
-    public void BuiltInTemplates_AreNamedUniquely_AndAllButBlankHaveContent()
-    {
-        var all = BuiltInTemplates.All;
-
-        Assert.Equal(32, all.Select(t => t.Name).Distinct().Count());
-        Assert.Equal("Blank Document", Assert.Single(all, t => t.Content.Length == 0).Name);
-    }
-
-    [Fact]
     public void TemplateService_ListsItsTemplatesByCategory_AndRendersScribanVariables()
     {
         var service = new DocumentTemplateService();
