@@ -1,5 +1,6 @@
 using TorreTix.Core.Services;
 using TorreTix.Spintax.Generator;
+using TorreTix.Tests.CoreAi;
 using Options = TorreTix.Core.Services.BatchGenerationService.BatchOptions;
 
 namespace TorreTix.Tests.CoreWriting;
@@ -8,22 +9,17 @@ public class BatchGenerationTests
 {
     private readonly BatchGenerationService _service = new();
 
-    private sealed class Recorder : IProgress<int>
-    {
-        public List<int> Values { get; } = [];
-        public void Report(int value) => Values.Add(value);
-    }
-
     [Fact]
     public async Task Exhaustive_GeneratesEveryVariantOnce_AndReportsCompletion()
     {
-        var progress = new Recorder();
+        var progress = new List<int>();
 
-        var result = await _service.GenerateAsync("{a|b} {c|d}", new Options { Count = 10, Mode = GenerationMode.Exhaustive }, progress);
+        var result = await _service.GenerateAsync("{a|b} {c|d}", new Options { Count = 10, Mode = GenerationMode.Exhaustive },
+            new SyncProgress<int>(progress.Add));
 
         Assert.Equal(["a c", "a d", "b c", "b d"], result.Variants.Order());
         Assert.Equal((4, 0, 3, 3, 3.0), (result.TotalGenerated, result.DuplicatesSkipped, result.MinLength, result.MaxLength, result.AvgLength));
-        Assert.Equal(100, progress.Values[^1]);
+        Assert.Equal(100, progress[^1]);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Net;
+using TorreTix.Tests.CoreAi;
 using TorreTix.Tests.Data;
 using TorreTix.Web.Services;
 
@@ -45,9 +46,9 @@ public class ScrapingTests : DbTest
     [Fact]
     public async Task A_batch_reports_progress_and_keeps_failures()
     {
-        var steps = new Steps();
+        var steps = new List<int>();
 
-        var results = await Scraper.ScrapeBatchAsync(["https://shop.example/shop", "https://shop.example/missing"], steps);
+        var results = await Scraper.ScrapeBatchAsync(["https://shop.example/shop", "https://shop.example/missing"], new SyncProgress<int>(steps.Add));
 
         Assert.Equal([true, false], results.Select(r => r.IsSuccess));
         Assert.Contains("404", results[1].ErrorMessage);
@@ -75,10 +76,5 @@ public class ScrapingTests : DbTest
         Assert.Contains("Paragraph 6: the fishing boats", article.TextContent);
         Assert.DoesNotContain("Subscribe", article.TextContent);
         Assert.False(missing.IsSuccess);
-    }
-
-    private sealed class Steps : List<int>, IProgress<int>
-    {
-        public void Report(int value) => Add(value);
     }
 }
