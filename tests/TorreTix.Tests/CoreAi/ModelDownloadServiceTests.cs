@@ -1,5 +1,6 @@
 using System.Net;
 using TorreTix.Core.Services;
+using TorreTix.Tests.Data;
 
 namespace TorreTix.Tests.CoreAi;
 

@@ -4,6 +4,7 @@ using System.Net;
 using System.Text;
 using TorreTix.Core.Services;
 using TorreTix.Tests.CoreAi;
+using TorreTix.Tests.Data;
 
 namespace TorreTix.Tests.CoreTools;
 

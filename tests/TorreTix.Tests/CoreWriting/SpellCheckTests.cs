@@ -1,4 +1,5 @@
 using TorreTix.Core.Services;
+using TorreTix.Tests.Data;
 
 namespace TorreTix.Tests.CoreWriting;
 

@@ -2,6 +2,7 @@ using System.Text;
 using Google.Apis.Auth.OAuth2.Responses;
 using Google.Apis.Util.Store;
 using TorreTix.Core.Services;
+using TorreTix.Tests.Data;
 using TorreTix.Web.Services.CloudProviders;
 
 namespace TorreTix.Tests.Web;

@@ -1,4 +1,4 @@
-namespace TorreTix.Tests;
+namespace TorreTix.Tests.Data;
 
 /// <summary>Tests that point the application-data folder elsewhere run on their own, one at a time.</summary>
 [CollectionDefinition(nameof(AppDataFolder), DisableParallelization = true)]
