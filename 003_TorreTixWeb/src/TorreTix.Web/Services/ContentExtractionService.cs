@@ -2,7 +2,7 @@ using TorreTix.Core.Logging;
 
 namespace TorreTix.Web.Services;
 
-public record ExtractedArticle(bool IsSuccess, string Title, string TextContent, string? ErrorMessage = null);
+public record ExtractedArticle(bool IsSuccess, string Title, string TextContent);
 
 /// <summary>Fetches a page and extracts its readable article (Readability, through SmartReader).</summary>
 public class ContentExtractionService
@@ -27,12 +27,12 @@ public class ContentExtractionService
             var article = new SmartReader.Reader(url, html).GetArticle();
             return article.IsReadable
                 ? new ExtractedArticle(true, article.Title ?? string.Empty, article.TextContent?.Trim() ?? string.Empty)
-                : new ExtractedArticle(false, article.Title ?? string.Empty, string.Empty, "No readable article found on the page.");
+                : new ExtractedArticle(false, article.Title ?? string.Empty, string.Empty);
         }
         catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             FileLogger.LogError(ex, $"ContentExtractionService.ExtractArticle({url})");
-            return new ExtractedArticle(false, string.Empty, string.Empty, ex.Message);
+            return new ExtractedArticle(false, string.Empty, string.Empty);
         }
     }
 }
