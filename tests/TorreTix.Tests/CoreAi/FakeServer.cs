@@ -16,11 +16,11 @@ internal sealed class FakeServer(Func<HttpRequestMessage, HttpResponseMessage> a
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         var body = request.Content is null ? string.Empty : await request.Content.ReadAsStringAsync(cancellationToken);
-        Requests.Add((request, body));
+        lock (Requests) Requests.Add((request, body));
         return answer(request);
     }
 
-    public static HttpResponseMessage Text(string body, string mediaType, HttpStatusCode status = HttpStatusCode.OK)
+    public static HttpResponseMessage Text(string body, string mediaType = "application/json", HttpStatusCode status = HttpStatusCode.OK)
         => new(status) { Content = new StringContent(body, Encoding.UTF8, mediaType) };
 
     /// <summary>Server-sent events: one "data:" line per payload, blank lines between.</summary>

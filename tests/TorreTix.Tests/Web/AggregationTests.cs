@@ -1,5 +1,6 @@
 using System.Net;
 using TorreTix.Core.Enums;
+using TorreTix.Tests.CoreAi;
 using TorreTix.Web.Services;
 
 namespace TorreTix.Tests.Web;
@@ -9,30 +10,30 @@ public class AggregationTests
     private static string Rss(string items) =>
         $"<?xml version=\"1.0\"?><rss version=\"2.0\"><channel><title>x</title><link>https://x/</link>{items}</channel></rss>";
 
-    private static HttpResponseMessage Answer(HttpRequestMessage request, string? _)
+    private static HttpResponseMessage Answer(HttpRequestMessage request)
     {
         var url = request.RequestUri!.ToString();
         return url switch
         {
-            _ when url.StartsWith("https://news.google.com/rss") => FakeServer.Reply(Rss(
+            _ when url.StartsWith("https://news.google.com/rss") => FakeServer.Text(Rss(
                 "<item><title>Rates held</title><link>https://news.google.com/a1</link>" +
                 "<description>&lt;a href=\"x\"&gt;Rates held&lt;/a&gt; by the bank</description>" +
                 "<source url=\"https://reuters.com\">Reuters</source><pubDate>Wed, 09 Dec 2026 08:00:00 GMT</pubDate></item>"),
                 "application/rss+xml"),
-            _ when url.StartsWith("https://trends.google.com/") => FakeServer.Reply(Rss(
+            _ when url.StartsWith("https://trends.google.com/") => FakeServer.Text(Rss(
                 "<item><title>comet</title><link>https://trends.google.com/trending/rss?geo=US</link></item>"), "application/rss+xml"),
-            "https://en.wikipedia.org/api/rest_v1/page/summary/Comet" => FakeServer.Reply(
+            "https://en.wikipedia.org/api/rest_v1/page/summary/Comet" => FakeServer.Text(
                 """{"title":"Comet","extract":"An icy body.","content_urls":{"desktop":{"page":"https://en.wikipedia.org/wiki/Comet"}},"thumbnail":{"source":"https://img/comet.png"}}"""),
-            _ when url.StartsWith("https://en.wikipedia.org/api/rest_v1/feed/onthisday/all/") => FakeServer.Reply(
+            _ when url.StartsWith("https://en.wikipedia.org/api/rest_v1/feed/onthisday/all/") => FakeServer.Text(
                 """{"events":[{"text":"Moon landing","year":1969,"pages":[{"title":"Apollo 11","content_urls":{"desktop":{"page":"https://en.wikipedia.org/wiki/Apollo_11"}}}]},{"text":"No page","year":1901}]}"""),
-            "https://hacker-news.firebaseio.com/v0/topstories.json" => FakeServer.Reply("[11, 12, 13]"),
-            "https://hacker-news.firebaseio.com/v0/item/11.json" => FakeServer.Reply(
+            "https://hacker-news.firebaseio.com/v0/topstories.json" => FakeServer.Text("[11, 12, 13]"),
+            "https://hacker-news.firebaseio.com/v0/item/11.json" => FakeServer.Text(
                 """{"id":11,"title":"Show HN: TorreTix","url":"https://torretix.example","by":"ana","time":1765267200,"score":120,"descendants":30}"""),
-            "https://hacker-news.firebaseio.com/v0/item/12.json" => FakeServer.Reply("""{"id":12,"title":"Ask HN: Editors?","by":"bo","time":1765267200}"""),
-            "https://hacker-news.firebaseio.com/v0/item/13.json" => FakeServer.Reply("oops", status: HttpStatusCode.InternalServerError),
-            _ when url.StartsWith("https://www.reddit.com/r/popular/hot.json") => FakeServer.Reply(
+            "https://hacker-news.firebaseio.com/v0/item/12.json" => FakeServer.Text("""{"id":12,"title":"Ask HN: Editors?","by":"bo","time":1765267200}"""),
+            "https://hacker-news.firebaseio.com/v0/item/13.json" => FakeServer.Text("oops", status: HttpStatusCode.InternalServerError),
+            _ when url.StartsWith("https://www.reddit.com/r/popular/hot.json") => FakeServer.Text(
                 """{"data":{"children":[{"data":{"title":"Cats &amp; dogs","selftext":"","url":"https://i.redd.it/x.jpg","permalink":"/r/aww/1","author":"kim","created_utc":1765267200.0,"thumbnail":"self","subreddit_name_prefixed":"r/aww"}}]}}"""),
-            _ => FakeServer.Reply("{}", status: HttpStatusCode.NotFound),
+            _ => FakeServer.Text("{}", status: HttpStatusCode.NotFound),
         };
     }
 
@@ -88,7 +89,7 @@ public class AggregationTests
     [Fact]
     public async Task A_source_that_fails_gives_no_items()
     {
-        var broken = new ContentAggregationService(new FakeServer((_, _) => FakeServer.Reply("down", status: HttpStatusCode.ServiceUnavailable)), _wikipedia);
+        var broken = new ContentAggregationService(new FakeServer(_ => FakeServer.Text("down", status: HttpStatusCode.ServiceUnavailable)), _wikipedia);
 
         Assert.Empty(await broken.GetGoogleNewsHeadlinesAsync());
         Assert.Empty(await broken.GetRedditHotAsync());

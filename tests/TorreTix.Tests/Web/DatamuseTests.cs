@@ -1,4 +1,5 @@
 using System.Net;
+using TorreTix.Tests.CoreAi;
 using TorreTix.Tests.Data;
 using TorreTix.Web.Services;
 
@@ -7,14 +8,14 @@ namespace TorreTix.Tests.Web;
 public class DatamuseTests : DbTest
 {
     /// <summary>Answers as api.datamuse.com/words does for each relation.</summary>
-    private readonly FakeServer _server = new((request, _) => request.RequestUri!.Query switch
+    private readonly FakeServer _server = new(request => request.RequestUri!.Query switch
     {
-        "?rel_syn=happy&max=50" => FakeServer.Reply("""[{"word":"glad","score":1200},{"word":"content","score":900}]"""),
-        "?rel_ant=happy&max=50" => FakeServer.Reply("""[{"word":"sad","score":800}]"""),
-        "?rel_rhy=happy&max=50" => FakeServer.Reply("""[{"word":"snappy","score":700}]"""),
-        "?ml=tower%20with%20a%20light&md=d&max=50" => FakeServer.Reply(
+        "?rel_syn=happy&max=50" => FakeServer.Text("""[{"word":"glad","score":1200},{"word":"content","score":900}]"""),
+        "?rel_ant=happy&max=50" => FakeServer.Text("""[{"word":"sad","score":800}]"""),
+        "?rel_rhy=happy&max=50" => FakeServer.Text("""[{"word":"snappy","score":700}]"""),
+        "?ml=tower%20with%20a%20light&md=d&max=50" => FakeServer.Text(
             """[{"word":"lighthouse","score":50,"defs":["n\ta tower with a light that gives warning"]},{"word":"beacon"}]"""),
-        _ => FakeServer.Reply("busy", "text/plain", HttpStatusCode.ServiceUnavailable),
+        _ => FakeServer.Text("busy", "text/plain", HttpStatusCode.ServiceUnavailable),
     });
 
     [Fact]

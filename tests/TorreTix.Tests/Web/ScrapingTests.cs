@@ -19,11 +19,11 @@ public class ScrapingTests : DbTest
             $"<p>Paragraph {i}: the fishing boats came back to the quiet harbour before the storm, and the town waited by the long stone wall.</p>")) +
         "</article><aside>Subscribe now</aside></body></html>";
 
-    private readonly FakeServer _server = new((request, _) => request.RequestUri!.AbsolutePath switch
+    private readonly FakeServer _server = new(request => request.RequestUri!.AbsolutePath switch
     {
-        "/shop" => FakeServer.Reply(Page, "text/html"),
-        "/story" => FakeServer.Reply(Article, "text/html"),
-        _ => FakeServer.Reply("gone", "text/html", HttpStatusCode.NotFound),
+        "/shop" => FakeServer.Text(Page, "text/html"),
+        "/story" => FakeServer.Text(Article, "text/html"),
+        _ => FakeServer.Text("gone", "text/html", HttpStatusCode.NotFound),
     });
 
     private WebScrapingService Scraper => new(_server, this);

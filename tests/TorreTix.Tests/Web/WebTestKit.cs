@@ -4,25 +4,6 @@ using System.Text;
 
 namespace TorreTix.Tests.Web;
 
-/// <summary>Answers HTTP requests as the outside server would; also serves as the app's IHttpClientFactory.</summary>
-public sealed class FakeServer(Func<HttpRequestMessage, string?, HttpResponseMessage> answer)
-    : HttpMessageHandler, IHttpClientFactory
-{
-    public List<(HttpRequestMessage Request, string? Body)> Requests { get; } = [];
-
-    public HttpClient CreateClient(string name) => new(this, disposeHandler: false);
-
-    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-    {
-        var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(ct);
-        lock (Requests) Requests.Add((request, body));
-        return answer(request, body);
-    }
-
-    public static HttpResponseMessage Reply(string body, string type = "application/json", HttpStatusCode status = HttpStatusCode.OK)
-        => new(status) { Content = new StringContent(body, Encoding.UTF8, type) };
-}
-
 /// <summary>A loopback HTTP listener, for code that makes its own HTTP requests (the feed reader).</summary>
 public sealed class LoopbackSite : IDisposable
 {

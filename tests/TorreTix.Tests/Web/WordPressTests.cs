@@ -4,6 +4,7 @@ using System.Text.Json;
 using TorreTix.Core.Enums;
 using TorreTix.Core.Interfaces;
 using TorreTix.Core.Models;
+using TorreTix.Tests.CoreAi;
 using TorreTix.Web.Services;
 
 namespace TorreTix.Tests.Web;
@@ -29,43 +30,43 @@ public class WordPressTests
     }
 
     /// <summary>Answers as a WordPress site with Application Passwords does.</summary>
-    private HttpResponseMessage Answer(HttpRequestMessage request, string? body)
+    private HttpResponseMessage Answer(HttpRequestMessage request)
     {
         if (request.Headers.Authorization?.ToString() != GoodAuth)
-            return FakeServer.Reply("""{"code":"incorrect_password","message":"The provided password is an invalid application password."}""",
+            return FakeServer.Text("""{"code":"incorrect_password","message":"The provided password is an invalid application password."}""",
                 status: HttpStatusCode.Unauthorized);
 
         var route = request.RequestUri!.ToString()[Api.Length..];
         var post = request.Method == HttpMethod.Post;
-        string Field(string name) => JsonDocument.Parse(body!).RootElement.GetProperty(name).GetString()!;
+        string Field(string name) => JsonDocument.Parse(_server.Requests[^1].Body).RootElement.GetProperty(name).GetString()!;
         switch (route)
         {
             case "users/me?context=edit":
-                return FakeServer.Reply("""{"id":1,"name":"ana"}""");
+                return FakeServer.Text("""{"id":1,"name":"ana"}""");
             case "categories?per_page=100&page=1":
-                var page1 = FakeServer.Reply("""[{"id":1,"name":"News"}]""");
+                var page1 = FakeServer.Text("""[{"id":1,"name":"News"}]""");
                 page1.Headers.Add("X-WP-TotalPages", "2");
                 return page1;
             case "categories?per_page=100&page=2":
-                return FakeServer.Reply("""[{"id":2,"name":"Tips &amp; Tricks"}]""");
+                return FakeServer.Text("""[{"id":2,"name":"Tips &amp; Tricks"}]""");
             case "categories" when post:
-                return FakeServer.Reply($$"""{"id":5,"name":"{{Field("name")}}"}""", status: HttpStatusCode.Created);
+                return FakeServer.Text($$"""{"id":5,"name":"{{Field("name")}}"}""", status: HttpStatusCode.Created);
             case "tags?per_page=100&page=1":
-                return FakeServer.Reply(JsonSerializer.Serialize(_tags.Select(t => new { id = t.Id, name = t.Name })));
+                return FakeServer.Text(JsonSerializer.Serialize(_tags.Select(t => new { id = t.Id, name = t.Name })));
             case "tags" when post:
                 _tags.Add((8, Field("name")));
-                return FakeServer.Reply($$"""{"id":8,"name":"{{Field("name")}}"}""", status: HttpStatusCode.Created);
+                return FakeServer.Text($$"""{"id":8,"name":"{{Field("name")}}"}""", status: HttpStatusCode.Created);
             case "media" when post:
                 var file = request.Content!.Headers.ContentDisposition!.FileName!.Trim('"');
-                return FakeServer.Reply($$"""{"id":42,"source_url":"https://blog.example/wp-content/uploads/{{file}}"}""", status: HttpStatusCode.Created);
+                return FakeServer.Text($$"""{"id":42,"source_url":"https://blog.example/wp-content/uploads/{{file}}"}""", status: HttpStatusCode.Created);
             case "posts" when post:
                 return Field("title").Length == 0
-                    ? FakeServer.Reply("""{"code":"empty_content","message":"Content, title, and excerpt are empty."}""", status: HttpStatusCode.BadRequest)
-                    : FakeServer.Reply("""{"id":99,"link":"https://blog.example/hello/"}""", status: HttpStatusCode.Created);
+                    ? FakeServer.Text("""{"code":"empty_content","message":"Content, title, and excerpt are empty."}""", status: HttpStatusCode.BadRequest)
+                    : FakeServer.Text("""{"id":99,"link":"https://blog.example/hello/"}""", status: HttpStatusCode.Created);
             case "posts?context=edit&status=any&page=1&per_page=20":
-                return FakeServer.Reply("""[{"id":99,"title":{"raw":"Hello & welcome","rendered":"Hello &amp; welcome"},"content":{"raw":"<p>Hi</p>","rendered":"<p>Hi</p>"},"excerpt":{"rendered":"<p>Hi</p>"},"slug":"hello","status":"draft","format":"aside","categories":[1],"tags":[7],"featured_media":42}]""");
+                return FakeServer.Text("""[{"id":99,"title":{"raw":"Hello & welcome","rendered":"Hello &amp; welcome"},"content":{"raw":"<p>Hi</p>","rendered":"<p>Hi</p>"},"excerpt":{"rendered":"<p>Hi</p>"},"slug":"hello","status":"draft","format":"aside","categories":[1],"tags":[7],"featured_media":42}]""");
             default:
-                return FakeServer.Reply("""{"code":"rest_no_route","message":"No route was found."}""", status: HttpStatusCode.NotFound);
+                return FakeServer.Text("""{"code":"rest_no_route","message":"No route was found."}""", status: HttpStatusCode.NotFound);
         }
     }
 
