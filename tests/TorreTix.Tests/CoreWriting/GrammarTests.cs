@@ -1,7 +1,7 @@
 using System.Net;
-using System.Text;
 using TorreTix.Core.Enums;
 using TorreTix.Core.Services;
+using TorreTix.Tests.CoreAi;
 
 namespace TorreTix.Tests.CoreWriting;
 
@@ -75,34 +75,20 @@ public class LanguageToolTests
     private const string OneMatch =
         """{"software":{"name":"LanguageTool"},"matches":[{"message":"Use 'is' with a singular subject.","shortMessage":"Agreement","offset":5,"length":3,"replacements":[{"value":"is"},{"value":"was"}],"rule":{"id":"AGREEMENT"}}]}""";
 
-    private sealed class FakeServer(Func<int, HttpResponseMessage> answer) : HttpMessageHandler, IHttpClientFactory
-    {
-        public List<Dictionary<string, string>> Forms { get; } = [];
-
-        public HttpClient CreateClient(string name) => new(this, disposeHandler: false);
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            Assert.Equal(HttpMethod.Post, request.Method);
-            Assert.Equal("/v2/check", request.RequestUri!.AbsolutePath);
-            var body = await request.Content!.ReadAsStringAsync(ct);
-            Forms.Add(body.Split('&').Select(p => p.Split('='))
-                .ToDictionary(p => p[0], p => WebUtility.UrlDecode(p[1])));
-            return answer(Forms.Count);
-        }
-    }
-
-    private static HttpResponseMessage Json(string json) =>
-        new(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+    /// <summary>The form fields of a request LanguageTool got.</summary>
+    private static Dictionary<string, string> Form(string body) =>
+        body.Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => WebUtility.UrlDecode(p[1]));
 
     [Fact]
     public async Task CheckAsync_PostsTextAndMapsTheServersMatches()
     {
-        var server = new FakeServer(_ => Json(OneMatch));
+        var server = new FakeServer(_ => FakeServer.Text(OneMatch));
 
         var issue = Assert.Single(await new LanguageToolService(server).CheckAsync("This are a test."));
 
-        Assert.Equal(("This are a test.", "auto"), (server.Forms[0]["text"], server.Forms[0]["language"]));
+        var (request, body) = server.Requests.Single();
+        Assert.Equal((HttpMethod.Post, "/v2/check"), (request.Method, request.RequestUri!.AbsolutePath));
+        Assert.Equal(("This are a test.", "auto"), (Form(body)["text"], Form(body)["language"]));
         Assert.Equal((5, 3, "is", GrammarRuleId.LanguageTool, GrammarSeverity.Error),
             (issue.Offset, issue.Length, issue.Suggestion, issue.Rule, issue.Severity));
         Assert.Equal("Use 'is' with a singular subject.", issue.Message);
@@ -111,20 +97,21 @@ public class LanguageToolTests
     [Fact]
     public async Task CheckAsync_TruncatesTo20KBAndStopsSendingPast75KBPerMinute()
     {
-        var server = new FakeServer(_ => Json("""{"matches":[]}"""));
+        var server = new FakeServer(_ => FakeServer.Text("""{"matches":[]}"""));
         var service = new LanguageToolService(server);
 
         for (var i = 0; i < 4; i++)
             Assert.Empty(await service.CheckAsync(new string('a', 25_000)));
 
-        Assert.Equal([20_000, 20_000, 20_000], server.Forms.Select(f => f["text"].Length));
+        Assert.Equal([20_000, 20_000, 20_000], server.Requests.Select(r => Form(r.Body)["text"].Length));
         Assert.Equal("a", LanguageToolService.TruncateToUtf8Limit("a\U0001F600", 3));
     }
 
     [Fact]
     public async Task CheckAsync_RecoversAfterANetworkError()
     {
-        var server = new FakeServer(n => n == 1 ? new HttpResponseMessage(HttpStatusCode.TooManyRequests) : Json(OneMatch));
+        var calls = 0;
+        var server = new FakeServer(_ => ++calls == 1 ? new HttpResponseMessage(HttpStatusCode.TooManyRequests) : FakeServer.Text(OneMatch));
         var service = new LanguageToolService(server);
 
         Assert.Empty(await service.CheckAsync("This are a test."));
