@@ -1,10 +1,16 @@
+using TorreTix.Data.Services;
 using TorreTix.Licensing;
 
 namespace TorreTix.Tests.Licensing;
 
-public class LicenseServiceTests
+public sealed class LicenseServiceTests : IDisposable
 {
-    private readonly InMemorySettings _settings = new();
+    private readonly string _folder = Directory.CreateTempSubdirectory("torretix-settings").FullName;
+    private readonly SettingsService _settings;
+
+    public LicenseServiceTests() => _settings = new SettingsService(_folder);
+
+    public void Dispose() => Directory.Delete(_folder, true);
 
     private LicenseService Service(RefusingLicenseServer server) => new(_settings, new HttpClient(server));
 

@@ -1,29 +1,4 @@
-using TorreTix.Core.Interfaces;
-
 namespace TorreTix.Tests.Licensing;
-
-/// <summary>Settings store for the licence tests, kept in memory; null clears a value.</summary>
-internal sealed class InMemorySettings : ISettingsService
-{
-    private readonly Dictionary<string, object?> _values = new();
-    private readonly Dictionary<string, string> _secrets = new();
-
-    public T Get<T>(string key, T defaultValue) => _values.TryGetValue(key, out var v) && v is T t ? t : defaultValue;
-
-    public void Set<T>(string key, T value)
-    {
-        if (value is null) _values.Remove(key);
-        else _values[key] = value;
-    }
-
-    public string? GetSecret(string key) => _secrets.GetValueOrDefault(key);
-
-    public void SetSecret(string key, string value)
-    {
-        if (value is null) _secrets.Remove(key);
-        else _secrets[key] = value;
-    }
-}
 
 /// <summary>Stands in for the licence server: it refuses every key, or is unreachable.</summary>
 internal sealed class RefusingLicenseServer : HttpMessageHandler
