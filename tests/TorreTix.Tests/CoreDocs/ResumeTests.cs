@@ -1,10 +1,12 @@
 using DocumentFormat.OpenXml.Packaging;
 using TorreTix.Core.Models;
 using TorreTix.Core.Services;
+using TorreTix.Tests.Data;
 using UglyToad.PdfPig;
 
 namespace TorreTix.Tests.CoreDocs;
 
+[Collection(nameof(AppDataFolder))]
 public class ResumeTests
 {
     private static readonly ResumeTemplateRegistry Templates = new();
@@ -28,9 +30,6 @@ public class ResumeTests
         EducationEntries = [new() { Degree = "BSc", FieldOfStudy = "Mathematics", Institution = "London University", GraduationDate = new DateTime(2015, 6, 1) }],
         Skills = [new() { Name = "Python", Category = "Languages" }, new() { Name = "Rust", Category = "Languages" }]
     };
-
-    private static string AppDataFile(string name) =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TorreTix", $"test-{Guid.NewGuid():N}-{name}");
 
     [Fact]
     public void Html_preview_shows_every_filled_section_escaped_and_blocks_script_links()
@@ -96,20 +95,16 @@ public class ResumeTests
     [Fact]
     public void Pdf_export_writes_readable_text_under_the_app_folder_and_refuses_elsewhere()
     {
-        var path = AppDataFile("resume.pdf");
+        using var appData = new TempAppData();
+        var path = Path.Combine(appData.Home, "TorreTix", "resume.pdf");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        try
-        {
-            new ResumeExportService(_render, _pdf).Export(Sample(), ResumeExportFormat.Pdf, path);
+        new ResumeExportService(_render, _pdf).Export(Sample(), ResumeExportFormat.Pdf, path);
 
-            using var pdf = PdfDocument.Open(path);
+        using (var pdf = PdfDocument.Open(path))
+        {
             var text = string.Join(" ", pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
             Assert.Contains("Lovelace", text);
             Assert.Contains("Shipped the difference engine", text);
-        }
-        finally
-        {
-            File.Delete(path);
         }
 
         var outside = Path.Combine(Path.GetTempPath(), "resume.pdf");
