@@ -86,8 +86,7 @@ public class WordPressTests
     public async Task Terms_are_listed_over_all_pages_and_created()
     {
         var categories = await _api.GetCategoriesAsync(_site);
-        var created = await _api.CreateCategoryAsync(_site, "Guides", 1);
-        Assert.Equal(1, LastBody.GetProperty("parent").GetInt32());
+        var created = await _api.CreateCategoryAsync(_site, "Guides");
         var tag = await _api.CreateTagAsync(_site, "wpf");
 
         Assert.Equal(["News", "Tips & Tricks"], categories.Select(c => c.Name));

@@ -51,12 +51,9 @@ public class WordPressApiService
     public Task<IReadOnlyList<WordPressTag>> GetTagsAsync(WordPressSite site, CancellationToken ct = default)
         => GetTermsAsync(site, "tags", (id, name) => new WordPressTag { Id = id, Name = name }, ct);
 
-    public async Task<WordPressCategory?> CreateCategoryAsync(
-        WordPressSite site, string name, int? parentId = null, CancellationToken ct = default)
+    public async Task<WordPressCategory?> CreateCategoryAsync(WordPressSite site, string name, CancellationToken ct = default)
     {
-        var body = new Dictionary<string, object> { ["name"] = name };
-        if (parentId is > 0) body["parent"] = parentId.Value;
-        var term = await CreateTermAsync(site, "categories", body, ct);
+        var term = await CreateTermAsync(site, "categories", new Dictionary<string, object> { ["name"] = name }, ct);
         return term is null ? null : new WordPressCategory { Id = term.Value.Id, Name = term.Value.Name };
     }
 
