@@ -1,4 +1,5 @@
 using System.Net;
+using TorreTix.Tests.CoreAi;
 using TorreTix.Tests.Data;
 using TorreTix.Web.Services;
 
@@ -18,11 +19,11 @@ public class ScrapingTests : DbTest
             $"<p>Paragraph {i}: the fishing boats came back to the quiet harbour before the storm, and the town waited by the long stone wall.</p>")) +
         "</article><aside>Subscribe now</aside></body></html>";
 
-    private readonly FakeServer _server = new((request, _) => request.RequestUri!.AbsolutePath switch
+    private readonly FakeServer _server = new(request => request.RequestUri!.AbsolutePath switch
     {
-        "/shop" => FakeServer.Reply(Page, "text/html"),
-        "/story" => FakeServer.Reply(Article, "text/html"),
-        _ => FakeServer.Reply("gone", "text/html", HttpStatusCode.NotFound),
+        "/shop" => FakeServer.Text(Page, "text/html"),
+        "/story" => FakeServer.Text(Article, "text/html"),
+        _ => FakeServer.Text("gone", "text/html", HttpStatusCode.NotFound),
     });
 
     private WebScrapingService Scraper => new(_server, this);
@@ -45,9 +46,9 @@ public class ScrapingTests : DbTest
     [Fact]
     public async Task A_batch_reports_progress_and_keeps_failures()
     {
-        var steps = new Steps();
+        var steps = new List<int>();
 
-        var results = await Scraper.ScrapeBatchAsync(["https://shop.example/shop", "https://shop.example/missing"], steps);
+        var results = await Scraper.ScrapeBatchAsync(["https://shop.example/shop", "https://shop.example/missing"], new SyncProgress<int>(steps.Add));
 
         Assert.Equal([true, false], results.Select(r => r.IsSuccess));
         Assert.Contains("404", results[1].ErrorMessage);
@@ -75,10 +76,5 @@ public class ScrapingTests : DbTest
         Assert.Contains("Paragraph 6: the fishing boats", article.TextContent);
         Assert.DoesNotContain("Subscribe", article.TextContent);
         Assert.False(missing.IsSuccess);
-    }
-
-    private sealed class Steps : List<int>, IProgress<int>
-    {
-        public void Report(int value) => Add(value);
     }
 }
