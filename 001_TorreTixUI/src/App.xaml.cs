@@ -92,7 +92,7 @@ public partial class App : Application
         services.AddSingleton<FeedRefreshService>();
         services.AddSingleton<ContentExtractionService>();
         services.AddSingleton<OpmlService>();
-        services.AddSingleton(_ => new WikipediaService());
+        services.AddSingleton<WikipediaService>();
         services.AddSingleton<ContentAggregationService>();
         services.AddSingleton<DatamuseApiService>();
         services.AddSingleton<DatamuseCacheService>();
