@@ -1,15 +1,15 @@
-using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TorreTix.Core.Enums;
 using TorreTix.Core.Interfaces;
 using TorreTix.Core.Logging;
 using TorreTix.Core.Services;
+using TorreTix.UI.Services;
 
 namespace TorreTix.UI.ViewModels;
 
 /// <summary>
-/// Settings page: spell/grammar checking, editor preferences, theme, licence, AI provider keys and plugins.
+/// Settings page: spell/grammar checking, editor preferences, theme, licence and AI provider keys.
 /// Values are kept through <see cref="ISettingsService"/> under the keys the other view models read.
 /// </summary>
 public partial class SettingsViewModel : ObservableObject
@@ -48,12 +48,11 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private string _statusText = string.Empty;
 
     public IReadOnlyList<AppTheme> AvailableThemes { get; } = Enum.GetValues<AppTheme>();
-    public ObservableCollection<ITorreTixPlugin> Plugins { get; } = new();
 
     public event EventHandler? EditorSettingsSaved;
 
     public SettingsViewModel(ISettingsService settings, ILicenseService license, IThemeService theme,
-        PluginLoaderService pluginLoader, AnthropicLlmService anthropic, OpenAiLlmService openAi)
+        AnthropicLlmService anthropic, OpenAiLlmService openAi)
     {
         _settings = settings;
         _license = license;
@@ -65,17 +64,15 @@ public partial class SettingsViewModel : ObservableObject
         _isGrammarCheckEnabled = settings.Get("GrammarCheckEnabled", true);
         _isLanguageToolEnabled = settings.Get("LanguageToolEnabled", false);
         _annotationAuthor = settings.Get("AnnotationAuthor", Environment.UserName ?? "TorreTix");
-        _editorFontFamily = settings.Get("EditorFontFamily", "Consolas");
-        _editorFontSize = settings.Get("EditorFontSize", 14.0);
-        _editorShowLineNumbers = settings.Get("EditorShowLineNumbers", true);
-        _editorWordWrap = settings.Get("EditorWordWrap", true);
+        var editor = EditorPreferences.Load(settings);
+        _editorFontFamily = editor.FontFamily;
+        _editorFontSize = editor.FontSize;
+        _editorShowLineNumbers = editor.ShowLineNumbers;
+        _editorWordWrap = editor.WordWrap;
         _selectedTheme = theme.CurrentTheme;
         _anthropicModel = settings.Get("AnthropicModel", "claude-sonnet-4-5");
         _openAiModel = settings.Get("OpenAiModel", "gpt-4o-mini");
         _openAiBaseUrl = settings.Get("OpenAiBaseUrl", openAi.BaseUrl);
-
-        foreach (var plugin in pluginLoader.LoadedPlugins)
-            Plugins.Add(plugin);
 
         RefreshLicense();
     }
@@ -88,7 +85,7 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private void SaveEditorSettings()
     {
-        _settings.Set("EditorFontFamily", string.IsNullOrWhiteSpace(EditorFontFamily) ? "Consolas" : EditorFontFamily.Trim());
+        _settings.Set("EditorFontFamily", string.IsNullOrWhiteSpace(EditorFontFamily) ? EditorPreferences.Defaults.FontFamily : EditorFontFamily.Trim());
         _settings.Set("EditorFontSize", Math.Clamp(EditorFontSize, 6, 72));
         _settings.Set("EditorShowLineNumbers", EditorShowLineNumbers);
         _settings.Set("EditorWordWrap", EditorWordWrap);
