@@ -1,7 +1,9 @@
 // Stand-in for ICSharpCode.AvalonEdit (not served), written from TorreTix's calls:
-// a plain WPF control holding a TextArea and its document. It draws no text.
+// a WPF control showing its TextArea in a scroll viewer (horizontal scrolling only when not wrapping),
+// on the editor's Background; Ctrl+A/C/X/V/Z/Y act on the document.
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using ICSharpCode.AvalonEdit.Document;
@@ -14,13 +16,27 @@ public class TextEditor : Control
 {
     public static readonly DependencyProperty LineNumbersForegroundProperty =
         DependencyProperty.Register(nameof(LineNumbersForeground), typeof(Brush), typeof(TextEditor),
-            new FrameworkPropertyMetadata(Brushes.Gray));
+            new FrameworkPropertyMetadata(Brushes.Gray,
+                (d, e) => ((TextEditor)d).TextArea.TextView.LineNumbersForeground = (Brush?)e.NewValue));
+
+    private readonly ScrollViewer _scrollViewer;
 
     public TextEditor()
     {
         OverridesDefaultStyle = true;
         TextArea = new TextArea();
-        AddVisualChild(TextArea);
+        _scrollViewer = new ScrollViewer
+        {
+            Content = TextArea,
+            Focusable = false,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+        };
+        _scrollViewer.SetBinding(BackgroundProperty, new Binding(nameof(Background)) { Source = this });
+        _scrollViewer.ScrollChanged += (_, _) => TextArea.TextView.InvalidateVisual();
+        TextArea.TextView.ScrollOwner = _scrollViewer;
+        TextArea.TextView.LineNumbersForeground = LineNumbersForeground;
+        AddVisualChild(_scrollViewer);
         TextArea.Document.Changed += OnDocumentChanged;
     }
 
@@ -72,8 +88,20 @@ public class TextEditor : Control
         set => TextArea.ReadOnly = value;
     }
 
-    public bool ShowLineNumbers { get; set; }
-    public bool WordWrap { get; set; }
+    public bool ShowLineNumbers
+    {
+        get => TextArea.TextView.ShowLineNumbers;
+        set => TextArea.TextView.ShowLineNumbers = value;
+    }
+
+    /// <summary>Wrapping lays the lines out to the viewport's width, which the scroll viewer gives
+    /// only while it cannot scroll sideways.</summary>
+    public bool WordWrap
+    {
+        get => _scrollViewer.HorizontalScrollBarVisibility == ScrollBarVisibility.Disabled;
+        set => _scrollViewer.HorizontalScrollBarVisibility = value ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto;
+    }
+
     public IHighlightingDefinition? SyntaxHighlighting { get; set; }
 
     public Brush? LineNumbersForeground
@@ -114,13 +142,49 @@ public class TextEditor : Control
             TextArea.ReplaceSelection(Clipboard.GetText());
     }
 
-    /// <summary>No text layout here, so no line can be scrolled to.</summary>
+    /// <summary>Centres the line in the viewport, unless it stands near the centre already.</summary>
     public void ScrollToLine(int line)
     {
+        var rect = TextArea.TextView.GetCaretRect(Document.GetOffset(new TextLocation(line, 1)));
+        double offset = Math.Max(0, rect.Top + rect.Height / 2 - _scrollViewer.ViewportHeight / 2);
+        if (Math.Abs(offset - _scrollViewer.VerticalOffset) > 0.3 * _scrollViewer.ViewportHeight)
+            _scrollViewer.ScrollToVerticalOffset(offset);
     }
 
-    /// <summary>No text layout here, so no point maps to a text position.</summary>
-    public TextViewPosition? GetPositionFromPoint(Point point) => null;
+    /// <summary>The text position under a point given relative to this editor; null below or above the text.</summary>
+    public TextViewPosition? GetPositionFromPoint(Point point) => TextArea.TextView.GetPosition(TranslatePoint(point, TextArea.TextView));
+
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        if (e.Handled || Keyboard.Modifiers != ModifierKeys.Control)
+            return;
+        switch (e.Key)
+        {
+            case Key.A:
+                SelectAll();
+                break;
+            case Key.C:
+                Copy();
+                break;
+            case Key.X:
+                Cut();
+                break;
+            case Key.V:
+                Paste();
+                break;
+            case Key.Z when !IsReadOnly:
+                Undo();
+                break;
+            case Key.Y when !IsReadOnly:
+                Redo();
+                break;
+            default:
+                return;
+        }
+        e.Handled = true;
+        TextArea.BringCaretIntoView();
+    }
 
     protected override void OnGotKeyboardFocus(KeyboardFocusChangedEventArgs e)
     {
@@ -131,17 +195,17 @@ public class TextEditor : Control
 
     protected override int VisualChildrenCount => 1;
 
-    protected override Visual GetVisualChild(int index) => TextArea;
+    protected override Visual GetVisualChild(int index) => _scrollViewer;
 
     protected override Size MeasureOverride(Size constraint)
     {
-        TextArea.Measure(constraint);
-        return TextArea.DesiredSize;
+        _scrollViewer.Measure(constraint);
+        return _scrollViewer.DesiredSize;
     }
 
     protected override Size ArrangeOverride(Size arrangeBounds)
     {
-        TextArea.Arrange(new Rect(arrangeBounds));
+        _scrollViewer.Arrange(new Rect(arrangeBounds));
         return arrangeBounds;
     }
 

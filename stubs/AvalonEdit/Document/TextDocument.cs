@@ -89,6 +89,9 @@ public class TextDocument
         return line.Offset + Math.Clamp(location.Column - 1, 0, line.Length);
     }
 
+    /// <summary>Every line, first to last.</summary>
+    internal IReadOnlyList<DocumentLine> Lines => Enumerable.Range(0, LineStarts().Count).Select(LineAt).ToList();
+
     internal bool Undo() => Step(_undo, _redo);
 
     internal bool Redo() => Step(_redo, _undo);

@@ -1,5 +1,5 @@
 // Stand-in for ICSharpCode.AvalonEdit.Folding (not served), written from TorreTix's calls.
-// Foldings are accepted but nothing is folded, as no text is drawn.
+// A plain shell: foldings are accepted, but every line stays shown and no folding margin is drawn.
 using ICSharpCode.AvalonEdit.Editing;
 
 namespace ICSharpCode.AvalonEdit.Folding;

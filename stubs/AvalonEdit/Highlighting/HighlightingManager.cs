@@ -1,5 +1,6 @@
 // Stand-in for ICSharpCode.AvalonEdit.Highlighting (not served), written from TorreTix's calls.
-// Definitions are only held, never applied: nothing is coloured, and no built-in ones exist.
+// A plain shell: .xshd definitions are only held, never applied (the text takes the editor's
+// Foreground and the line transformers' colours only), and no built-in ones exist.
 namespace ICSharpCode.AvalonEdit.Highlighting;
 
 public interface IHighlightingDefinition

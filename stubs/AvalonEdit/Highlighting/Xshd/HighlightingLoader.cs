@@ -1,4 +1,5 @@
 // Stand-in for ICSharpCode.AvalonEdit.Highlighting.Xshd (not served), written from TorreTix's calls.
+// A plain shell: the .xshd rules are read for the definition's name only and never applied.
 using System.Xml;
 using System.Xml.Linq;
 
