@@ -304,7 +304,7 @@ public partial class BrowserViewModel : ObservableObject
     {
         try
         {
-            var article = SmartReader.Reader.ParseArticle(url, html);
+            var article = new SmartReader.Reader(url, html).GetArticle();
             if (article.IsReadable)
             {
                 ReaderTitle = article.Title ?? string.Empty;
