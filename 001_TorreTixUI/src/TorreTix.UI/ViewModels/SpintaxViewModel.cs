@@ -333,7 +333,7 @@ public partial class SpintaxViewModel : ObservableObject, IDisposable
             int remainder = Math.Max(0, 100 - totalDeclared);
             int inferred = unweightedCount > 0 ? remainder / unweightedCount : 0;
 
-            int roll = rng.Next(100);
+            int roll = rng.Next(totalDeclared + inferred * unweightedCount);
             int cumulative = 0;
             for (int i = 0; i < group.Options.Count; i++)
             {
