@@ -44,6 +44,15 @@ public class ScrapingTests : DbTest
     }
 
     [Fact]
+    public async Task A_fresh_scrape_fetches_the_page_instead_of_the_cache()
+    {
+        await Scraper.ScrapeUrlAsync("https://shop.example/shop");
+        var fresh = await Scraper.ScrapeUrlAsync("https://shop.example/shop", fresh: true);
+
+        Assert.Equal((false, 2), (fresh.IsFromCache, _server.Requests.Count));
+    }
+
+    [Fact]
     public async Task A_batch_reports_progress_and_keeps_failures()
     {
         var steps = new List<int>();

@@ -65,7 +65,7 @@ public sealed class ScrapeScheduleRunner : IDisposable
                     .OrderByDescending(s => s.CapturedAt).FirstOrDefaultAsync(ct);
                 if (last != null && last.CapturedAt.AddMinutes(Math.Max(1, schedule.IntervalMinutes)) > DateTime.UtcNow) continue;
 
-                var result = await _scraper.ScrapeUrlAsync(url, ct);
+                var result = await _scraper.ScrapeUrlAsync(url, ct, fresh: true);
                 if (!result.IsSuccess) continue;
 
                 var text = result.CleanedContent ?? string.Empty;

@@ -9,7 +9,7 @@ using TorreTix.Data.Entities;
 namespace TorreTix.Web.Services;
 
 /// <summary>
-/// Scrapes pages: the cleaned text of a URL (cached in ContentCache for <see cref="CacheLifetime"/>),
+/// Scrapes pages: the cleaned text of a URL (cached in ContentCache for <see cref="CacheLifetime"/>; a fresh scrape skips the cache),
 /// a batch of URLs with progress, and the text of the elements that CSS selectors match.
 /// </summary>
 public class WebScrapingService
@@ -30,7 +30,7 @@ public class WebScrapingService
         _dbFactory = dbFactory;
     }
 
-    public async Task<ScrapedContent> ScrapeUrlAsync(string url, CancellationToken ct = default)
+    public async Task<ScrapedContent> ScrapeUrlAsync(string url, CancellationToken ct = default, bool fresh = false)
     {
         try
         {
@@ -38,7 +38,7 @@ public class WebScrapingService
             {
                 var cached = await db.ContentCache.AsNoTracking()
                     .FirstOrDefaultAsync(c => c.Url == url && c.ExpiresAt > DateTime.UtcNow, ct);
-                if (cached is not null)
+                if (cached is not null && !fresh)
                     return new ScrapedContent(cached.Title ?? string.Empty, cached.CleanedContent ?? string.Empty,
                         url, IsFromCache: true, IsSuccess: true, ErrorMessage: string.Empty);
             }
