@@ -118,7 +118,7 @@ public class WordPressTests
         var post = new WordPressPost
         {
             Title = "Hello", Content = "<p>Hi</p>", Slug = "hello", Status = WordPressPostStatus.Publish,
-            CategoryIds = [1], TagIds = [7], FeaturedMediaId = 42,
+            CategoryIds = [1], TagIds = [7], FeaturedMediaId = 42, OgTitle = "Hello, card", OgDescription = "Hi", OgImageUrl = "https://img.example/c.png",
         };
 
         var result = await _api.CreatePostAsync(_site, post);
@@ -128,6 +128,7 @@ public class WordPressTests
         Assert.Equal((true, "https://blog.example/hello/", 99), (result.Success, result.PostUrl, result.PostId));
         Assert.Equal(("publish", "standard", "hello", 42), (sent.GetProperty("status").GetString(), sent.GetProperty("format").GetString(),
             sent.GetProperty("slug").GetString(), sent.GetProperty("featured_media").GetInt32()));
+        Assert.Equal("""{"og_title":"Hello, card","og_description":"Hi","og_image_url":"https://img.example/c.png"}""", sent.GetProperty("meta").GetRawText());
         Assert.Equal((false, "Content, title, and excerpt are empty."), (failed.Success, failed.ErrorMessage));
     }
 

@@ -101,6 +101,7 @@ public class WordPressApiService
             ["format"] = post.Format.ToString().ToLowerInvariant(),
             ["categories"] = post.CategoryIds,
             ["tags"] = post.TagIds,
+            ["meta"] = new Dictionary<string, string?> { ["og_title"] = post.OgTitle, ["og_description"] = post.OgDescription, ["og_image_url"] = post.OgImageUrl },
         };
         if (!string.IsNullOrWhiteSpace(post.Slug)) body["slug"] = post.Slug;
         if (post.FeaturedMediaId > 0) body["featured_media"] = post.FeaturedMediaId;
