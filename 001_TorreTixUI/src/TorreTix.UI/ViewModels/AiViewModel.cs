@@ -364,6 +364,7 @@ public partial class AiViewModel : ObservableObject
     [RelayCommand]
     private async Task RunTask()
     {
+        UpdateModelStatus();
         if (!IsModelLoaded || string.IsNullOrWhiteSpace(InputText) || IsGenerating)
             return;
 
