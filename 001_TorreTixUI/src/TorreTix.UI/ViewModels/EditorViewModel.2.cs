@@ -811,5 +811,21 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         return await _annotationRepo.SaveAsync(entity);
     }
 
+    /// <summary>
+    /// Saves the tab's document under a new path and keys all its annotations by that path,
+    /// resolved ones hidden from the panel included.
+    /// </summary>
+    private async Task SaveTabAsAsync(DocumentTabViewModel tab, string path)
+    {
+        var oldPath = tab.Document.FilePath;
+        await _documentService.SaveFileAsAsync(tab.Document, path);
+        if (_annotationRepo is null) return;
+        foreach (var entity in await _annotationRepo.GetForDocumentAsync(oldPath, tab.TabId))
+        {
+            entity.DocumentPath = path;
+            await _annotationRepo.SaveAsync(entity);
+        }
+    }
+
     #endregion
 }

@@ -448,7 +448,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
                     if (hasPath)
                         await _documentService.SaveFileAsync(tab.Document);
                     else
-                        await _documentService.SaveFileAsAsync(tab.Document, path!);
+                        await SaveTabAsAsync(tab, path!);
                     tab.IsDirty = false;
                 }
                 catch (Exception ex)
@@ -507,9 +507,8 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             // Sync content before saving — the Document.Content may still hold
             // the original/loaded content even though the tab has been edited
             SelectedTab.Document.Content = SelectedTab.Content;
-            await _documentService.SaveFileAsAsync(SelectedTab.Document, path);
+            await SaveTabAsAsync(SelectedTab, path);
             SelectedTab.IsDirty = false;
-            foreach (var annotation in Annotations) await PersistAnnotationAsync(annotation); // keyed by the new path now
             UpdateDocumentTypeDisplay();
             UpdateTitle();
             TouchRecentFile(path);
@@ -550,7 +549,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
                         SelectedTab = tab;
                         var path = _fileDialogService.ShowSaveFileDialog(BuildSaveFilter(tab), tab.Document.FileName);
                         if (path is null) return;
-                        await _documentService.SaveFileAsAsync(tab.Document, path);
+                        await SaveTabAsAsync(tab, path);
                     }
                     tab.IsDirty = false;
                 }
