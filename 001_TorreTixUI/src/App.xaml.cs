@@ -15,6 +15,7 @@ using TorreTix.UI.Services;
 using TorreTix.UI.Themes;
 using TorreTix.UI.ViewModels;
 using TorreTix.Web.Services;
+using TorreTix.Web.Services.CloudProviders;
 
 namespace TorreTix.UI;
 
@@ -139,6 +140,14 @@ public partial class App : Application
         services.AddSingleton<SnippetSourceAdapter>();
         services.AddSingleton<ISnippetSource>(sp => sp.GetRequiredService<SnippetSourceAdapter>());
         services.AddSingleton<ICloudSyncStateStore, CloudSyncStateStoreAdapter>();
+        services.AddSingleton(sp =>
+        {
+            var settings = sp.GetRequiredService<ISettingsService>();
+            return new GoogleDriveProvider(settings.Get("GoogleDriveClientId", string.Empty),
+                settings.GetSecret("GoogleDriveClientSecret") ?? string.Empty);
+        });
+        services.AddSingleton<ICloudStorageProvider>(sp => sp.GetRequiredService<GoogleDriveProvider>());
+        services.AddSingleton<CloudSyncService>();
 
         // View models: one per section for the whole session; the palette's is new each time it opens
         services.AddSingleton<EditorViewModel>();

@@ -5,11 +5,12 @@ using TorreTix.Core.Interfaces;
 using TorreTix.Core.Logging;
 using TorreTix.Core.Services;
 using TorreTix.UI.Services;
+using TorreTix.Web.Services.CloudProviders;
 
 namespace TorreTix.UI.ViewModels;
 
 /// <summary>
-/// Settings page: spell/grammar checking, editor preferences, theme, licence and AI provider keys.
+/// Settings page: spell/grammar checking, editor preferences, theme, licence, AI provider keys and Google Drive sync.
 /// Values are kept through <see cref="ISettingsService"/> under the keys the other view models read.
 /// </summary>
 public partial class SettingsViewModel : ObservableObject
@@ -19,6 +20,7 @@ public partial class SettingsViewModel : ObservableObject
     private readonly IThemeService _theme;
     private readonly AnthropicLlmService _anthropic;
     private readonly OpenAiLlmService _openAi;
+    private readonly GoogleDriveProvider _drive;
 
     [ObservableProperty] private bool _isSpellCheckEnabled;
     [ObservableProperty] private bool _isGrammarCheckEnabled;
@@ -45,6 +47,10 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private string _openAiModel;
     [ObservableProperty] private string _openAiBaseUrl;
 
+    [ObservableProperty] private string _googleDriveClientId;
+    [ObservableProperty] private string _googleDriveClientSecret = string.Empty;
+    [ObservableProperty] private string _googleDriveAccount = string.Empty;
+
     [ObservableProperty] private string _statusText = string.Empty;
 
     public IReadOnlyList<AppTheme> AvailableThemes { get; } = Enum.GetValues<AppTheme>();
@@ -52,13 +58,14 @@ public partial class SettingsViewModel : ObservableObject
     public event EventHandler? EditorSettingsSaved;
 
     public SettingsViewModel(ISettingsService settings, ILicenseService license, IThemeService theme,
-        AnthropicLlmService anthropic, OpenAiLlmService openAi)
+        AnthropicLlmService anthropic, OpenAiLlmService openAi, GoogleDriveProvider drive)
     {
         _settings = settings;
         _license = license;
         _theme = theme;
         _anthropic = anthropic;
         _openAi = openAi;
+        _drive = drive;
 
         _isSpellCheckEnabled = settings.Get("SpellCheckEnabled", true);
         _isGrammarCheckEnabled = settings.Get("GrammarCheckEnabled", true);
@@ -73,8 +80,10 @@ public partial class SettingsViewModel : ObservableObject
         _anthropicModel = settings.Get("AnthropicModel", "claude-sonnet-4-5");
         _openAiModel = settings.Get("OpenAiModel", "gpt-4o-mini");
         _openAiBaseUrl = settings.Get("OpenAiBaseUrl", openAi.BaseUrl);
+        _googleDriveClientId = settings.Get("GoogleDriveClientId", string.Empty);
 
         RefreshLicense();
+        RefreshGoogleDrive();
     }
 
     partial void OnIsSpellCheckEnabledChanged(bool value) => _settings.Set("SpellCheckEnabled", value);
@@ -117,6 +126,37 @@ public partial class SettingsViewModel : ObservableObject
         OpenAiApiKey = string.Empty;
         StatusText = "AI provider settings saved";
     }
+
+    /// <summary>Keeps the Google Drive OAuth client; the provider is made with it at the next start.</summary>
+    [RelayCommand]
+    private void SaveGoogleDriveClient()
+    {
+        _settings.Set("GoogleDriveClientId", GoogleDriveClientId.Trim());
+        if (!string.IsNullOrWhiteSpace(GoogleDriveClientSecret))
+            _settings.SetSecret("GoogleDriveClientSecret", GoogleDriveClientSecret.Trim());
+        GoogleDriveClientSecret = string.Empty;
+        StatusText = "Google Drive client saved; it is used from the next start of TorreTix";
+    }
+
+    [RelayCommand]
+    private async Task SignInGoogleDrive()
+    {
+        StatusText = await _drive.SignInAsync(CancellationToken.None)
+            ? string.Empty
+            : "Google Drive sign-in did not complete (a newly saved client id and secret are used from the next start)";
+        RefreshGoogleDrive();
+    }
+
+    [RelayCommand]
+    private async Task SignOutGoogleDrive()
+    {
+        await _drive.SignOutAsync();
+        RefreshGoogleDrive();
+    }
+
+    private void RefreshGoogleDrive() => GoogleDriveAccount = _drive.IsSignedIn
+        ? $"Signed in as {_drive.AccountEmail ?? "a Google account"}"
+        : "Not signed in";
 
     [RelayCommand]
     private async Task ActivateLicense()
