@@ -10,7 +10,7 @@ using TorreTix.UI.Views;
 namespace TorreTix.UI;
 
 /// <summary>
-/// The main window: activity bar, the current section's view, toast, cloud-sync status and the
+/// The main window: activity bar, the current section's view, toast, cloud-sync status and conflicts, the
 /// command palette (Ctrl+Shift+P); Ctrl+Shift+F opens the file search. Closing asks to save dirty documents first.
 /// </summary>
 public partial class MainWindow : Window
@@ -28,6 +28,16 @@ public partial class MainWindow : Window
         _autoSave = autoSave;
         DataContext = vm;
         vm.CommandPaletteRequested += (_, _) => new CommandPaletteWindow(_paletteFactory()) { Owner = this }.Show();
+        vm.SyncConflictRequested += (_, conflict) => new Window
+        {
+            Title = "Sync conflict",
+            Width = 820,
+            SizeToContent = SizeToContent.Height,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            ShowInTaskbar = false,
+            Owner = this,
+            Content = new Views.Popups.SyncConflictPopup(conflict),
+        }.ShowDialog();
         InputBindings.Add(new KeyBinding(new RelayCommand(() => GlobalSearchView.ShowWindow(this)),
             Key.F, ModifierKeys.Control | ModifierKeys.Shift));
         Closing += OnClosing;

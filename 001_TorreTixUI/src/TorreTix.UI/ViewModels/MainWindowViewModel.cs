@@ -1,9 +1,11 @@
 using System.ComponentModel;
+using System.IO;
 using System.Windows.Input;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TorreTix.Core.Enums;
+using TorreTix.Core.Services;
 
 namespace TorreTix.UI.ViewModels;
 
@@ -31,6 +33,7 @@ public partial class MainWindowViewModel : ObservableObject
     private string _cloudSyncTooltip = "No cloud sync activity";
 
     private readonly DispatcherTimer _toastTimer;
+    private readonly CloudSyncService _cloudSync;
     private readonly Lazy<EditorViewModel> _editorViewModel;
     private readonly Lazy<SpintaxViewModel> _spintaxViewModel;
     private readonly Lazy<EmailMarketingViewModel> _emailMarketingViewModel;
@@ -76,8 +79,10 @@ public partial class MainWindowViewModel : ObservableObject
         Lazy<WordPressViewModel> wordPressViewModel,
         Lazy<ScraperViewModel> scraperViewModel,
         Lazy<TemplateManagerViewModel> templateManagerViewModel,
-        Lazy<SettingsViewModel> settingsViewModel)
+        Lazy<SettingsViewModel> settingsViewModel,
+        CloudSyncService cloudSync)
     {
+        _cloudSync = cloudSync;
         _editorViewModel = editorViewModel;
         _spintaxViewModel = spintaxViewModel;
         _emailMarketingViewModel = emailMarketingViewModel;
@@ -132,6 +137,38 @@ public partial class MainWindowViewModel : ObservableObject
             EmailMarketingViewModel.SpintaxText = email.Body;
             NavigateToSection(ActivitySection.EmailMarketing);
         };
+
+        EditorViewModel.FileSaved += SyncSavedFileAsync;
+    }
+
+    /// <summary>Raised when a cloud sync conflict needs the user's choice; the view shows it and returns once chosen.</summary>
+    public event EventHandler<SyncConflictViewModel>? SyncConflictRequested;
+
+    /// <summary>
+    /// Syncs a document the editor saved with the signed-in cloud provider, under its TorreTix folder, and
+    /// shows the outcome in the status bar; a conflict is settled as the user chooses.
+    /// </summary>
+    private async Task SyncSavedFileAsync(string path)
+    {
+        var provider = _cloudSync.Providers.FirstOrDefault(p => p.IsSignedIn);
+        if (provider is null) return;
+        var name = Path.GetFileName(path);
+        var remotePath = "TorreTix/" + name;
+        CloudSyncState = "Syncing";
+        CloudSyncTooltip = $"Syncing {name} with {provider.DisplayName}";
+        var result = await _cloudSync.SyncFileAsync(path, provider.ProviderId, remotePath, CancellationToken.None);
+        if (result.Conflict)
+        {
+            CloudSyncState = "Conflict";
+            CloudSyncTooltip = $"{name} was changed both here and on {provider.DisplayName}";
+            var conflict = new SyncConflictViewModel(path, remotePath, provider.DisplayName, result.LocalContent!, result.RemoteContent!);
+            SyncConflictRequested?.Invoke(this, conflict);
+            if (conflict.Choice is not { } choice) return;
+            result = await _cloudSync.ResolveConflictAsync(path, provider.ProviderId, remotePath, choice, conflict.MergedContent, CancellationToken.None);
+            if (result.Success && choice == ConflictResolution.KeepRemote) await EditorViewModel.ReloadFileAsync(path);
+        }
+        CloudSyncState = result.Success ? "Synced" : "Error";
+        CloudSyncTooltip = result.Success ? $"{name} synced with {provider.DisplayName} at {DateTime.Now:t}" : result.Error ?? "Sync failed";
     }
 
     private SettingsViewModel BridgeSettings(SettingsViewModel settings)

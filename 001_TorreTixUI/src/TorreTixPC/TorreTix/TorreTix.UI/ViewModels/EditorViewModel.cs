@@ -403,12 +403,32 @@ public partial class EditorViewModel : ObservableObject, IDisposable
                 await _documentService.SaveFileAsync(SelectedTab.Document);
                 SelectedTab.IsDirty = false;
                 UpdateTitle();
+                await OnFileSavedAsync(SelectedTab.Document.FilePath);
             }
             catch (Exception ex)
             {
                 _dialogService?.ShowError($"Failed to save file: {ex.Message}", "Error");
             }
         }
+    }
+
+    /// <summary>
+    /// Raised after the editor writes a document to disk (Save, Save As, save on close) with its path;
+    /// the save waits for the handler, so the cloud sync of a save on exit ends before the window closes.
+    /// </summary>
+    public event Func<string, Task>? FileSaved;
+
+    private Task OnFileSavedAsync(string path) => FileSaved?.Invoke(path) ?? Task.CompletedTask;
+
+    /// <summary>Reads an open document again from disk, e.g. after the cloud sync kept the remote copy.</summary>
+    public async Task ReloadFileAsync(string path)
+    {
+        var tab = Tabs.FirstOrDefault(t => string.Equals(t.Document.FilePath, path, StringComparison.OrdinalIgnoreCase));
+        if (tab is null) return;
+        tab.Content = (await _documentService.OpenFileAsync(path)).Content;
+        tab.IsDirty = false;
+        if (tab == SelectedTab) OnPropertyChanged(nameof(SelectedTab)); // the view puts the tab's text back into the editor
+        UpdateTitle();
     }
 
     private static string BuildSaveFilter(DocumentTabViewModel tab) => tab.Document.DocumentType switch
@@ -459,6 +479,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
 
                 TouchRecentFile(tab.Document.FilePath, persist: false);
                 touchedRecentFiles = true;
+                await OnFileSavedAsync(tab.Document.FilePath!);
             }
         }
         finally
@@ -512,6 +533,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             UpdateDocumentTypeDisplay();
             UpdateTitle();
             TouchRecentFile(path);
+            await OnFileSavedAsync(path);
         }
         catch (Exception ex)
         {
@@ -559,6 +581,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
                     return;
                 }
                 TouchRecentFile(tab.Document.FilePath);
+                await OnFileSavedAsync(tab.Document.FilePath!);
             }
         }
 
