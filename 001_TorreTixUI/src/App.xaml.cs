@@ -196,7 +196,11 @@ public partial class App : Application
             var thesaurus = Services.GetRequiredService<IThesaurusService>();
             _ = Task.Run(() =>
             {
-                try { thesaurus.Load(wordNet.DataDirectory); }
+                try
+                {
+                    thesaurus.Load(wordNet.DataDirectory);
+                    Dispatcher.Invoke(() => Services.GetRequiredService<ThesaurusViewModel>().RefreshWordNetStatus());
+                }
                 catch (Exception ex) { FileLogger.LogError(ex, "App.OnStartup: WordNet"); }
             });
         }

@@ -116,6 +116,14 @@ public partial class ThesaurusViewModel : ObservableObject
         ? "Offline dictionary ready"
         : IsWordNetInstalled ? "Offline dictionary available" : "Online only — download for richer results";
 
+    /// <summary>Shows the WordNet state anew, after a download or the start's load.</summary>
+    public void RefreshWordNetStatus()
+    {
+        OnPropertyChanged(nameof(IsWordNetInstalled));
+        OnPropertyChanged(nameof(IsWordNetLoaded));
+        OnPropertyChanged(nameof(WordNetStatusDisplay));
+    }
+
     /// <summary>Active LLM adapter used for thesaurus AI suggestions.</summary>
     private ILlmService ActiveLlmService => LlmPromptBuilder.SelectActive(_builtInLlm, _ollamaLlm);
 
@@ -370,9 +378,7 @@ public partial class ThesaurusViewModel : ObservableObject
             await _wordNetDataService.DownloadAsync(progress);
             _thesaurusService.Load(_wordNetDataService.DataDirectory);
 
-            OnPropertyChanged(nameof(IsWordNetInstalled));
-            OnPropertyChanged(nameof(IsWordNetLoaded));
-            OnPropertyChanged(nameof(WordNetStatusDisplay));
+            RefreshWordNetStatus();
             StatusText = "WordNet downloaded and loaded";
             DownloadProgress = string.Empty;
         }
