@@ -12,7 +12,8 @@ namespace TorreTix.UI.Services;
 /// </summary>
 public class DocumentService : IDocumentService
 {
-    public DocumentModel CreateNew() => new() { DocumentType = DocumentType.PlainText };
+    /// <summary>A new document is Markdown, the mode the editor writes it in.</summary>
+    public DocumentModel CreateNew() => new() { DocumentType = DocumentType.Markdown };
 
     public async Task<DocumentModel> OpenFileAsync(string filePath)
     {
