@@ -108,8 +108,10 @@ public class ExportTests
             Assert.Equal(["One", "Two & three"], ReadParagraphs(path, out _).Select(p => p.InnerText).Where(t => t.Length > 0));
 
             new DocxExportService().ExportToDocx("a\r\nb", ExportFormat.PlainText, path,
-                bibliography: BibTexParser.Parse("@misc{w, title = {Page}, year = {2024}}"));
-            Assert.Equal(["a", "b", "Bibliography", "\"Page\". (accessed 2024)."], ReadParagraphs(path, out _).Select(p => p.InnerText));
+                bibliography: BibTexParser.Parse("@article{w, title = {Page}, journal = {Word Journal}, year = {2024}}"));
+            var paragraphs = ReadParagraphs(path, out _);
+            Assert.Equal(["a", "b", "Bibliography", "\"Page\". Word Journal, 2024."], paragraphs.Select(p => p.InnerText));
+            Assert.NotNull(paragraphs[3].Descendants<Run>().Single(r => r.InnerText == "Word Journal").RunProperties!.Italic);
         }
         finally { File.Delete(path); }
     }

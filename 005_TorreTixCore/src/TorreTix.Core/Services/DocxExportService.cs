@@ -65,7 +65,8 @@ public class DocxExportService
             {
                 AppendRun(NewParagraph(body, paragraphs, content.Length), "Bibliography", new Format(Bold: true, HalfPoints: 28));
                 foreach (var entry in bibliography!)
-                    AppendRun(NewParagraph(body, paragraphs, content.Length), CitationRenderingService.FormatEntry(entry), new Format());
+                    AppendInlines(NewParagraph(body, paragraphs, content.Length), Markdown.Parse(CitationRenderingService.FormatEntry(entry), Pipeline)
+                        .Descendants<ParagraphBlock>().FirstOrDefault()?.Inline, new Format());
             }
         }
 
