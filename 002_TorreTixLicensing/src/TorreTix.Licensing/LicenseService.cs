@@ -10,7 +10,7 @@ namespace TorreTix.Licensing;
 
 public class LicenseService : ILicenseService
 {
-    private const string ApiBase = "https://license-server.example/api/license";
+    private const string DefaultApiBase = "https://license-server.example/api/license";
     private const int GracePeriodDays = 7;
     private const int ValidationIntervalHours = 24;
 
@@ -24,6 +24,9 @@ public class LicenseService : ILicenseService
     public string LicenseKey => _settings.GetSecret("LicenseKey");
     public DateTime? ExpiresAt { get; private set; }
     public string StatusMessage { get; private set; }
+
+    /// <summary>The licence server's API address: the "LicenseServerUrl" setting, else the product's server.</summary>
+    private string ApiBase => _settings.Get("LicenseServerUrl", DefaultApiBase);
 
     /// <summary>
     /// Parses an ISO 8601 timestamp stored in settings into a UTC DateTime. Uses DateTime.TryParse

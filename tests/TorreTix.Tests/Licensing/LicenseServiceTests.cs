@@ -39,6 +39,17 @@ public sealed class LicenseServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task Activate_AsksTheServerTheSettingNames()
+    {
+        _settings.Set("LicenseServerUrl", "http://127.0.0.1:5080/api/license");
+        var server = new RefusingLicenseServer();
+
+        await Service(server).ActivateAsync("TTX-1234-5678");
+
+        Assert.Equal("http://127.0.0.1:5080/api/license/activate", server.LastAddress?.AbsoluteUri);
+    }
+
+    [Fact]
     public async Task Validate_NoKey_IsFreeWithoutAskingServer()
     {
         var server = new RefusingLicenseServer();

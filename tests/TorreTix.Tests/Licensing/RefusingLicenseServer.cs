@@ -5,11 +5,13 @@ internal sealed class RefusingLicenseServer : HttpMessageHandler
 {
     public bool Offline { get; init; }
     public List<string> Calls { get; } = new();
+    public Uri? LastAddress { get; private set; }
 
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         var action = request.RequestUri!.Segments[^1];
         Calls.Add(action);
+        LastAddress = request.RequestUri;
         if (Offline)
             throw new HttpRequestException("No route to host");
         var body = action == "deactivate" ? """{"success":false}""" : """{"valid":false,"error":"Unknown key"}""";
