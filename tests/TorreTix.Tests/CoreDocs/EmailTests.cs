@@ -149,6 +149,10 @@ public class InboxPreviewTests
         Assert.DoesNotContain("<script", html);
         Assert.DoesNotContain("javascript:", html);
         Assert.Contains("(no subject)", InboxPreviewRenderer.BuildPreviewHtml(null, null, " ", ""));
+
+        var open = InboxPreviewRenderer.Sanitize(
+            "<p class=\"lead\">Hi <a href=\"mailto:ana@example.com\">reply</a></p><iframe src=\"https://example.com/form\"></iframe><p>Bye<script>track()");
+        Assert.Equal("<p class=\"lead\">Hi <a href=\"mailto:ana@example.com\">reply</a></p><p>Bye</p>", open);
     }
 
     [Fact]

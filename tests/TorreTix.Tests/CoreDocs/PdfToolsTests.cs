@@ -114,15 +114,27 @@ public sealed class PdfEditingTests : PdfFolder
     public void Find_replace_and_redact_cover_the_found_words()
     {
         var path = MakePdf("a.pdf", "Invoice for Acme Corp");
+        Dictionary<string, UglyToad.PdfPig.Core.PdfRectangle> words;
+        using (var original = PigDocument.Open(path))
+            words = original.GetPage(1).GetWords().ToDictionary(w => w.Text, w => w.BoundingBox);
 
-        var replaced = Save("r.pdf", _pdf.FindAndReplaceText(path, "Acme Corp", "Zenith"));
-        Assert.Contains("Zenith", _pdf.ExtractText(replaced));
+        static string Words(byte[] pdf)
+        {
+            using var doc = PigDocument.Open(pdf);
+            return string.Join(" ", doc.GetPage(1).GetWords().Select(w => w.Text));
+        }
+        Assert.Equal("Invoice for Zenith", Words(_pdf.FindAndReplaceText(path, "Acme Corp", "Zenith")));
 
         using var redacted = PigDocument.Open(_pdf.RedactText(path, "Acme"));
         var page = redacted.GetPage(1);
-        var word = page.GetWords().First(w => w.Text == "Acme").BoundingBox;
+        var word = words["Acme"];
         Assert.Contains(page.Paths, p => p.IsFilled && p.GetBoundingRectangle() is { } r
             && r.Left <= word.Left && r.Right >= word.Right && r.Bottom <= word.Bottom && r.Top >= word.Top);
+        Assert.Equal(new[] { "Invoice", "for", "Corp" }, page.GetWords().Select(w => w.Text));
+        Assert.Equal(words["Corp"].Left, page.GetWords().Last().BoundingBox.Left, 1);
+
+        var catalog = MakePdf("c.pdf", "Cat and Catalog");
+        Assert.Equal("Dog and Catalog", Words(_pdf.FindAndReplaceText(catalog, "Cat", "Dog")));
 
         Assert.Throws<InvalidOperationException>(() => _pdf.RedactText(path, "Globex"));
         Assert.Throws<ArgumentOutOfRangeException>(() => _pdf.FindAndReplaceText(path, "Acme", "X", pageNumber: 2));

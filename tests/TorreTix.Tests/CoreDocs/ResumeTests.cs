@@ -27,7 +27,8 @@ public class ResumeTests
             new() { JobTitle = "Lead Engineer", Company = "Engines Ltd", StartDate = new DateTime(2020, 1, 1), IsCurrent = true,
                     BulletPoints = ["Shipped the difference engine"] }
         ],
-        EducationEntries = [new() { Degree = "BSc", FieldOfStudy = "Mathematics", Institution = "London University", GraduationDate = new DateTime(2015, 6, 1) }],
+        EducationEntries = [new() { Degree = "BSc", FieldOfStudy = "Mathematics", Institution = "London University", GraduationDate = new DateTime(2015, 6, 1),
+                                    Highlights = ["First-class honours"] }],
         Skills = [new() { Name = "Python", Category = "Languages" }, new() { Name = "Rust", Category = "Languages" }]
     };
 
@@ -42,6 +43,11 @@ public class ResumeTests
         Assert.Contains("BSc in Mathematics", html);
         Assert.Contains("<strong>Languages:</strong> Python, Rust", html);
         Assert.DoesNotContain("<h2>Projects</h2>", html);
+
+        var links = Sample();
+        links.PersonalInfo.LinkedInUrl = "java\nscript:alert(1)";
+        links.PersonalInfo.WebsiteUrl = "vbscript:msgbox(1)";
+        Assert.Contains("<a href=\"#\">LinkedIn</a> | <a href=\"#\">Website</a>", _render.RenderToHtml(links));
     }
 
     [Fact]
@@ -83,6 +89,7 @@ public class ResumeTests
             var text = doc.MainDocumentPart!.Document.Body!.InnerText;
             Assert.StartsWith("Ada <Lovelace>ada@example.com | 555-0100", text);
             Assert.Contains("Shipped the difference engine", text);
+            Assert.Contains("• First-class honours", text);
             Assert.Equal(_render.RenderToPlainText(Sample()), File.ReadAllText(txt));
         }
         finally

@@ -26,8 +26,9 @@ public static class GpuDetectionService
             if (!long.TryParse(ramStr, out var ram))
                 ram = 0;
 
-            if (ram <= 0)
-                ram = EstimateVramFromName(name);
+            // AdapterRAM is a 32-bit value that tops out near 4 GB, so a larger card is estimated from its name
+            if (ram <= 0 || ram >= 0xFFF00000)
+                ram = Math.Max(ram, EstimateVramFromName(name));
 
             var isNvidia = name.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase);
             return new GpuInfo(name, ram, isNvidia);

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using Ganss.Xss;
 
 namespace TorreTix.Core.Services;
 
@@ -19,6 +20,16 @@ public static class InboxPreviewRenderer
     private static readonly Regex JavaScriptUrlRegex = new(
         @"javascript\s*:",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+    // Allowlist: only known-safe elements, attributes, CSS and link schemes stay, which the regexes alone
+    // cannot promise (an unclosed script, other active elements, encoded schemes). The mail's own style
+    // sheet, classes, mailto links and comments are kept.
+    private static readonly HtmlSanitizer BodySanitizer = new()
+    {
+        AllowedTags = { "style" }, AllowedAttributes = { "class" }, AllowedSchemes = { "mailto" }
+    };
+
+    static InboxPreviewRenderer() => BodySanitizer.RemovingComment += (_, e) => e.Cancel = true;
 
     public static string BuildPreviewHtml(
         string? fromName,
@@ -64,7 +75,7 @@ public static class InboxPreviewRenderer
         body = ScriptBlockRegex.Replace(body, string.Empty);
         body = OnEventAttrRegex.Replace(body, string.Empty);
         body = JavaScriptUrlRegex.Replace(body, "blocked:");
-        return body;
+        return BodySanitizer.Sanitize(body);
     }
 
     private static string BaseStyles() =>

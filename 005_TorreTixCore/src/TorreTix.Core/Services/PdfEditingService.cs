@@ -1,6 +1,9 @@
+using System.Numerics;
 using System.Text;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Content;
+using PdfSharp.Pdf.Content.Objects;
 using PdfSharp.Pdf.IO;
 using PigPdfDocument = UglyToad.PdfPig.PdfDocument;
 
@@ -16,6 +19,17 @@ public class PdfEditingService
         double Top,
         string FontName,
         double FontSize);
+
+    // The text parameters of the graphics state, saved by q and restored by Q.
+    private record struct TextState(
+        Matrix3x2 Ctm,
+        string Font,
+        double FontSize,
+        double CharSpacing,
+        double WordSpacing,
+        double Scale,
+        double Leading,
+        double Rise);
 
     static PdfEditingService()
     {
@@ -204,7 +218,7 @@ public class PdfEditingService
         if (string.IsNullOrWhiteSpace(searchText))
             throw new ArgumentException("Search text cannot be empty.", nameof(searchText));
 
-        var matches = FindTextMatches(filePath, searchText, pageNumber);
+        var matches = FindTextMatches(filePath, searchText, pageNumber, wholeWords: true);
         if (matches.Count == 0)
         {
             string scope = pageNumber.HasValue ? $"page {pageNumber}" : "any page";
@@ -217,6 +231,7 @@ public class PdfEditingService
         {
             var page = document.Pages[byPage.Key];
             double pageHeight = page.Height.Point;
+            RemoveTextInAreas(page, byPage.Select(m => AreaOf(m, 0.10)).ToList());
             using var gfx = XGraphics.FromPdfPage(page);
 
             foreach (var match in byPage)
@@ -265,6 +280,7 @@ public class PdfEditingService
         {
             var page = document.Pages[byPage.Key];
             double pageHeight = page.Height.Point;
+            RemoveTextInAreas(page, byPage.Select(m => AreaOf(m, 0.15)).ToList());
             using var gfx = XGraphics.FromPdfPage(page);
 
             foreach (var match in byPage)
@@ -368,7 +384,11 @@ public class PdfEditingService
         return SaveToBytes(output);
     }
 
-    private static List<TextMatch> FindTextMatches(string filePath, string searchText, int? pageNumber)
+    private static readonly char[] WordPunctuation = ".,;:!?\"'()[]{}".ToCharArray();
+
+    // Redaction matches a search word inside longer words too; replacing matches whole words only (a
+    // page word's surrounding punctuation aside), so that no longer word is overwritten.
+    private static List<TextMatch> FindTextMatches(string filePath, string searchText, int? pageNumber, bool wholeWords = false)
     {
         using var document = PigPdfDocument.Open(filePath);
         var results = new List<TextMatch>();
@@ -394,7 +414,11 @@ public class PdfEditingService
                 bool match = true;
                 for (int j = 0; j < searchWords.Length; j++)
                 {
-                    if (!words[i + j].Text.Contains(searchWords[j], StringComparison.OrdinalIgnoreCase))
+                    var text = words[i + j].Text;
+                    if (wholeWords
+                        ? !text.Equals(searchWords[j], StringComparison.OrdinalIgnoreCase)
+                          && !text.Trim(WordPunctuation).Equals(searchWords[j], StringComparison.OrdinalIgnoreCase)
+                        : !text.Contains(searchWords[j], StringComparison.OrdinalIgnoreCase))
                     {
                         match = false;
                         break;
@@ -435,6 +459,186 @@ public class PdfEditingService
 
         return results;
     }
+
+    // A match's box grown by its padding, in the page's own (bottom-up) coordinates.
+    private static XRect AreaOf(TextMatch match, double paddingShare)
+    {
+        var padding = (match.Top - match.Bottom) * paddingShare;
+        return new XRect(match.Left - padding, match.Bottom - padding,
+            match.Right - match.Left + padding * 2, match.Top - match.Bottom + padding * 2);
+    }
+
+    /// <summary>
+    /// Takes out of the page's content stream every glyph whose middle lies in one of the areas, so that
+    /// text can no longer be extracted or copied. Each glyph taken out leaves a TJ displacement of its own
+    /// advance, so the text beside it keeps its place. Text inside form XObjects is not reached.
+    /// </summary>
+    private static void RemoveTextInAreas(PdfPage page, IReadOnlyList<XRect> areas)
+    {
+        var fonts = page.Resources.Elements.GetDictionary("/Font");
+        var metrics = new Dictionary<string, (int Bytes, Func<int, double> Width)>();
+        var sequence = ContentReader.ReadContent(page);
+        var saved = new Stack<TextState>();
+        var state = new TextState(Matrix3x2.Identity, string.Empty, 0, 0, 0, 1, 0, 0);
+        Matrix3x2 textMatrix = Matrix3x2.Identity, lineMatrix = Matrix3x2.Identity;
+        bool changed = false;
+
+        for (int k = 0; k < sequence.Count; k++)
+        {
+            if (sequence[k] is not COperator op) continue;
+            var args = op.Operands;
+            switch (op.Name)
+            {
+                case "q": saved.Push(state); break;
+                case "Q": if (saved.Count > 0) state = saved.Pop(); break;
+                case "cm": state.Ctm = MatrixOf(args) * state.Ctm; break;
+                case "BT": textMatrix = lineMatrix = Matrix3x2.Identity; break;
+                case "Tc": state.CharSpacing = NumberOf(args[0]); break;
+                case "Tw": state.WordSpacing = NumberOf(args[0]); break;
+                case "Tz": state.Scale = NumberOf(args[0]) / 100; break;
+                case "TL": state.Leading = NumberOf(args[0]); break;
+                case "Ts": state.Rise = NumberOf(args[0]); break;
+                case "Tf": state.Font = ((CName)args[0]).Name; state.FontSize = NumberOf(args[1]); break;
+                case "Tm": textMatrix = lineMatrix = MatrixOf(args); break;
+                case "TD":
+                case "Td":
+                    if (op.Name == "TD") state.Leading = -NumberOf(args[1]);
+                    textMatrix = lineMatrix = Matrix3x2.CreateTranslation((float)NumberOf(args[0]), (float)NumberOf(args[1])) * lineMatrix;
+                    break;
+                case "T*":
+                case "'":
+                case "\"":
+                case "Tj":
+                case "TJ":
+                    if (op.Name == "\"")
+                    {
+                        state.WordSpacing = NumberOf(args[0]);
+                        state.CharSpacing = NumberOf(args[1]);
+                    }
+                    if (op.Name is "T*" or "'" or "\"")
+                        textMatrix = lineMatrix = Matrix3x2.CreateTranslation(0, (float)-state.Leading) * lineMatrix;
+                    if (op.Name == "T*" || state.FontSize == 0) break;
+
+                    if (!metrics.TryGetValue(state.Font, out var font))
+                        metrics[state.Font] = font = FontMetrics(fonts?.Elements.GetDictionary(state.Font));
+                    var items = op.Name == "TJ" && args[0] is CArray array ? array.ToList() : [args[^1]];
+                    var kept = new CArray();
+                    var removed = false;
+                    foreach (var item in items)
+                    {
+                        if (item is not CString text)
+                        {
+                            textMatrix = Matrix3x2.CreateTranslation((float)(-NumberOf(item) / 1000 * state.FontSize * state.Scale), 0) * textMatrix;
+                            kept.Add(item);
+                            continue;
+                        }
+
+                        var run = new StringBuilder();
+                        for (int c = 0; c + font.Bytes <= text.Value.Length; c += font.Bytes)
+                        {
+                            int code = font.Bytes == 1 ? text.Value[c] : text.Value[c] << 8 | text.Value[c + 1];
+                            double glyphWidth = font.Width(code) / 1000 * state.FontSize;
+                            double advance = (glyphWidth + state.CharSpacing + (font.Bytes == 1 && code == 32 ? state.WordSpacing : 0)) * state.Scale;
+                            var middle = Vector2.Transform(
+                                new Vector2((float)(glyphWidth * state.Scale / 2), (float)(state.FontSize * 0.3 + state.Rise)),
+                                textMatrix * state.Ctm);
+                            if (areas.Any(a => a.Contains(middle.X, middle.Y)))
+                            {
+                                if (run.Length > 0) kept.Add(new CString { Value = run.ToString(), CStringType = text.CStringType });
+                                run.Clear();
+                                kept.Add(new CReal { Value = -advance * 1000 / (state.FontSize * state.Scale) });
+                                removed = true;
+                            }
+                            else
+                            {
+                                run.Append(text.Value, c, font.Bytes);
+                            }
+                            textMatrix = Matrix3x2.CreateTranslation((float)advance, 0) * textMatrix;
+                        }
+                        if (run.Length > 0) kept.Add(new CString { Value = run.ToString(), CStringType = text.CStringType });
+                    }
+                    if (!removed) break;
+
+                    // ' and " have moved to the next line and set the spacing above; a TJ shows what is left.
+                    var shown = OpCodes.OperatorFromName("TJ");
+                    shown.Operands.Add(kept);
+                    sequence[k] = shown;
+                    if (op.Name is "'" or "\"")
+                    {
+                        sequence.Insert(k++, OpCodes.OperatorFromName("T*"));
+                        if (op.Name == "\"")
+                        {
+                            sequence.Insert(k++, OperatorWith("Tw", args[0]));
+                            sequence.Insert(k++, OperatorWith("Tc", args[1]));
+                        }
+                    }
+                    changed = true;
+                    break;
+            }
+        }
+
+        if (changed)
+            page.Contents.ReplaceContent(sequence);
+    }
+
+    private static COperator OperatorWith(string name, CObject operand)
+    {
+        var op = OpCodes.OperatorFromName(name);
+        op.Operands.Add(operand);
+        return op;
+    }
+
+    private static double NumberOf(CObject value) => value switch
+    {
+        CInteger i => i.Value,
+        CReal r => r.Value,
+        _ => 0
+    };
+
+    private static Matrix3x2 MatrixOf(CSequence args) => new(
+        (float)NumberOf(args[0]), (float)NumberOf(args[1]), (float)NumberOf(args[2]),
+        (float)NumberOf(args[3]), (float)NumberOf(args[4]), (float)NumberOf(args[5]));
+
+    // The code length and the glyph widths (in thousandths of the font size) of a page font: a Type0
+    // font's codes are two bytes wide with widths from its descendant's /W, a simple font's one byte
+    // with widths from /Widths; a code with no width takes the font's missing width.
+    private static (int Bytes, Func<int, double> Width) FontMetrics(PdfDictionary? font)
+    {
+        if (font?.Elements.GetName("/Subtype") == "/Type0")
+        {
+            var descendant = font.Elements.GetArray("/DescendantFonts")?.Elements.GetDictionary(0);
+            double defaultWidth = descendant?.Elements.ContainsKey("/DW") == true ? descendant.Elements.GetReal("/DW") : 1000;
+            var widths = new Dictionary<int, double>();
+            var w = descendant?.Elements.GetArray("/W");
+            for (int i = 0; w is not null && i + 1 < w.Elements.Count; i += 2)
+            {
+                int first = w.Elements.GetInteger(i);
+                if (Resolve(w.Elements[i + 1]) is PdfArray list)
+                {
+                    for (int j = 0; j < list.Elements.Count; j++) widths[first + j] = list.Elements.GetReal(j);
+                }
+                else if (i + 2 < w.Elements.Count)
+                {
+                    int last = w.Elements.GetInteger(i + 1);
+                    for (int cid = first; cid <= last; cid++) widths[cid] = w.Elements.GetReal(i + 2);
+                    i++;
+                }
+            }
+            return (2, code => widths.TryGetValue(code, out var width) ? width : defaultWidth);
+        }
+
+        var descriptor = font?.Elements.GetDictionary("/FontDescriptor");
+        double missing = descriptor?.Elements.ContainsKey("/MissingWidth") == true
+            ? descriptor.Elements.GetReal("/MissingWidth")
+            : descriptor?.Elements.ContainsKey("/AvgWidth") == true ? descriptor.Elements.GetReal("/AvgWidth") : 500;
+        int firstChar = font?.Elements.GetInteger("/FirstChar") ?? 0;
+        var simpleWidths = font?.Elements.GetArray("/Widths");
+        return (1, code => simpleWidths is not null && code >= firstChar && code - firstChar < simpleWidths.Elements.Count
+            ? simpleWidths.Elements.GetReal(code - firstChar)
+            : missing);
+    }
+
+    private static PdfItem? Resolve(PdfItem? item) => item is PdfSharp.Pdf.Advanced.PdfReference reference ? reference.Value : item;
 
     private static string NormalizeFontName(string pdfFontName)
     {

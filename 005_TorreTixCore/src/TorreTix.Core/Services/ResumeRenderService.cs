@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -426,6 +427,8 @@ public class ResumeRenderService
                         AppendDocxSubtitle(body, edu.Institution);
                         if (!string.IsNullOrWhiteSpace(edu.GPA))
                             body.Append(new Paragraph(new Run(new Text($"GPA: {edu.GPA}"))));
+                        foreach (var h in edu.Highlights)
+                            AppendDocxBullet(body, h);
                     }
                 }
                 break;
@@ -549,9 +552,11 @@ public class ResumeRenderService
 
     private static string EscapeUrl(string url)
     {
-        // Prevent javascript: URI injection
-        if (url.TrimStart().StartsWith("javascript:", StringComparison.OrdinalIgnoreCase) ||
-            url.TrimStart().StartsWith("data:", StringComparison.OrdinalIgnoreCase))
+        // Only web and mail links: any other scheme (javascript:, data:, ...), even one broken up by
+        // whitespace or control characters that a browser drops, becomes "#"
+        var scheme = Regex.Match(string.Concat(url.Where(c => !char.IsWhiteSpace(c) && !char.IsControl(c))),
+            @"^([a-zA-Z][a-zA-Z0-9+.\-]*):");
+        if (scheme.Success && scheme.Groups[1].Value.ToLowerInvariant() is not ("http" or "https" or "mailto"))
             return "#";
         return WebUtility.HtmlEncode(url);
     }
