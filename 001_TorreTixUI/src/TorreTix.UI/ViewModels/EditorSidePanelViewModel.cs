@@ -629,7 +629,9 @@ public partial class EditorSidePanelViewModel : ObservableObject
                 Title = PublishTitle,
                 Content = content,
                 Status = PublishStatusChoice == "publish" ? WordPressPostStatus.Publish : WordPressPostStatus.Draft,
-                Slug = string.IsNullOrWhiteSpace(PublishSeoSlug) ? null : PublishSeoSlug
+                Slug = string.IsNullOrWhiteSpace(PublishSeoSlug) ? null : PublishSeoSlug,
+                OgTitle = string.IsNullOrWhiteSpace(PublishSeoTitle) ? null : PublishSeoTitle,
+                OgDescription = string.IsNullOrWhiteSpace(PublishSeoDescription) ? null : PublishSeoDescription
             };
             var result = await _wordPressApiService.CreatePostAsync(PublishSelectedSite, post, _publishCts.Token);
             PublishSuccess = result.Success;

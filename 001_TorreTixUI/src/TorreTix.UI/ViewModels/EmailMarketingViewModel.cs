@@ -280,9 +280,10 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
             {
                 await _repository.SaveAsync(SelectedCampaign);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Persistence failure is non-fatal
+                StatusText = $"Save failed: {ex.Message}";
+                return;
             }
         }
 
@@ -357,9 +358,10 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
             {
                 await _repository.DeleteAsync(campaign.Id);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Non-fatal
+                StatusText = $"Delete failed: {ex.Message}";
+                return;
             }
         }
 

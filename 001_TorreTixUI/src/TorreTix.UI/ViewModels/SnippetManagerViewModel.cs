@@ -175,6 +175,7 @@ public partial class SnippetManagerViewModel : ObservableObject
             };
 
             await _repository.SaveAsync(entity);
+            EditingId = entity.Id;
             StatusText = $"Saved: {entity.Trigger}";
             await LoadSnippets();
         }

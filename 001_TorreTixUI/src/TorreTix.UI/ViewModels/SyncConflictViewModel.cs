@@ -55,7 +55,7 @@ public partial class SyncConflictViewModel : ObservableObject
             LocalMeta = HumanSize(localBytes.Length) + " (in memory)";
         }
         RemoteMeta = HumanSize(remoteBytes.Length) + " on " + providerDisplayName;
-        DiffSummary = SummariseDiff(LocalPreview, RemotePreview);
+        DiffSummary = SummariseDiff(Encoding.UTF8.GetString(localBytes), Encoding.UTF8.GetString(remoteBytes));
     }
 
     [RelayCommand]
@@ -70,7 +70,7 @@ public partial class SyncConflictViewModel : ObservableObject
     [RelayCommand]
     private void ViewDiff()
     {
-        var lines = TextDiffService.DiffLines(LocalPreview, RemotePreview);
+        var lines = TextDiffService.DiffLines(Encoding.UTF8.GetString(_localBytes), Encoding.UTF8.GetString(_remoteBytes));
         var sb = new StringBuilder();
         int changed = 0;
         foreach (var l in lines)

@@ -742,6 +742,7 @@ public partial class ResumeBuilderViewModel : ObservableObject, IDisposable
 
         var resume = AssembleCurrentResume();
         var currentJson = SerializeResume(resume);
+        var resumeId = _currentResumeId;
 
         // a) Snapshot the pre-tailor version (best-effort).
         var before = ComputeMatchScore(JobDescriptionText, resume);
@@ -822,6 +823,11 @@ public partial class ResumeBuilderViewModel : ObservableObject, IDisposable
         }
 
         if (superseded) return;
+        if (_currentResumeId != resumeId)
+        {
+            AiStatusText = "Another resume was opened while tailoring; left it unchanged";
+            return;
+        }
 
         // c) Parse the rewritten resume JSON defensively.
         var rewritten = TryParseRewrittenResume(finalText);
