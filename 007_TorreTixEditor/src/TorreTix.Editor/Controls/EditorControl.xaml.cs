@@ -223,8 +223,8 @@ public partial class EditorControl : UserControl
         ClearGhostText();
         _suppressTextChanged = true;
         TextEditor.Document.Insert(TextEditor.CaretOffset, pending);
-        _suppressTextChanged = false;
         Text = TextEditor.Text;
+        _suppressTextChanged = false;
         IsModified = true;
         TextContentChanged?.Invoke(this, EventArgs.Empty);
         return pending;
