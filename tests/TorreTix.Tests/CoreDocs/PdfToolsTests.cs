@@ -1,3 +1,4 @@
+using System.Text;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using SkiaSharp;
@@ -138,6 +139,41 @@ public sealed class PdfEditingTests : PdfFolder
 
         Assert.Throws<InvalidOperationException>(() => _pdf.RedactText(path, "Globex"));
         Assert.Throws<ArgumentOutOfRangeException>(() => _pdf.FindAndReplaceText(path, "Acme", "X", pageNumber: 2));
+    }
+
+    [Fact]
+    public void Redact_and_replace_in_a_standard_font_take_out_only_the_found_letters_line_by_line()
+    {
+        const string content = "BT /F1 12 Tf 14 TL 72 700 Td (Dear Mr John) Tj T* (Smith, thanks) Tj ET";
+        var objects = new[]
+        {
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>",
+            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"
+        };
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (int i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(pdf.Length);
+            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+        var xref = pdf.Length;
+        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
+        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        var path = Save("helvetica.pdf", Encoding.ASCII.GetBytes(pdf.ToString()));
+
+        using var redacted = PigDocument.Open(_pdf.RedactText(path, "John Smith"));
+        var page = redacted.GetPage(1);
+        Assert.Equal(new[] { "Dear", "Mr", "thanks" }, page.GetWords().Select(w => w.Text));
+        Assert.Equal(2, page.Paths.Count(p => p.IsFilled));
+
+        using var replaced = PigDocument.Open(_pdf.FindAndReplaceText(path, "Smith", "Jones"));
+        Assert.Equal(new[] { "Dear", "Mr", "John", ",", "thanks", "Jones" }, replaced.GetPage(1).GetWords().Select(w => w.Text));
+        Assert.Throws<InvalidOperationException>(() => _pdf.FindAndReplaceText(path, "John Smith", "Jane"));
     }
 }
 

@@ -134,6 +134,9 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private EmailCampaign? _selectedCampaign;
 
+    // The campaign the form holds (set by Load, New and Save); the list's selection may point at another.
+    private EmailCampaign? _loadedCampaign;
+
     [ObservableProperty]
     private string _campaignName = string.Empty;
 
@@ -239,6 +242,7 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
         SpintaxText = string.Empty;
         SelectedTemplate = EmailTemplateType.ColdOutreach;
         SelectedCampaign = null;
+        _loadedCampaign = null;
         PreviewText = string.Empty;
         PreviewVariants.Clear();
         SubjectLineVariants.Clear();
@@ -251,14 +255,14 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private async Task SaveCampaignAsync()
     {
-        if (SelectedCampaign != null)
+        if (_loadedCampaign != null)
         {
-            SelectedCampaign.Name = CampaignName;
-            SelectedCampaign.FromName = FromName;
-            SelectedCampaign.SubjectLine = SubjectSpintaxText;
-            SelectedCampaign.BodyContent = SpintaxText;
-            SelectedCampaign.TemplateType = SelectedTemplate;
-            SelectedCampaign.ModifiedAt = DateTime.UtcNow;
+            _loadedCampaign.Name = CampaignName;
+            _loadedCampaign.FromName = FromName;
+            _loadedCampaign.SubjectLine = SubjectSpintaxText;
+            _loadedCampaign.BodyContent = SpintaxText;
+            _loadedCampaign.TemplateType = SelectedTemplate;
+            _loadedCampaign.ModifiedAt = DateTime.UtcNow;
         }
         else
         {
@@ -271,14 +275,14 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
                 TemplateType = SelectedTemplate
             };
             Campaigns.Add(campaign);
-            SelectedCampaign = campaign;
+            _loadedCampaign = SelectedCampaign = campaign;
         }
 
         if (_repository != null)
         {
             try
             {
-                await _repository.SaveAsync(SelectedCampaign);
+                await _repository.SaveAsync(_loadedCampaign);
             }
             catch (Exception ex)
             {
@@ -294,7 +298,7 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
     private void LoadCampaign(EmailCampaign? campaign)
     {
         if (campaign == null) return;
-        SelectedCampaign = campaign;
+        _loadedCampaign = SelectedCampaign = campaign;
         CampaignName = campaign.Name;
         FromName = campaign.FromName;
         SubjectSpintaxText = campaign.SubjectLine;
@@ -322,12 +326,12 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
             foreach (var finding in result.Findings)
                 SpamFindings.Add(finding);
 
-            if (SelectedCampaign != null)
+            if (_loadedCampaign != null)
             {
-                SelectedCampaign.DeliverabilityScore = result.Score;
-                SelectedCampaign.LastScoredAt = DateTime.UtcNow;
-                if (_repository != null && SelectedCampaign.Id > 0)
-                    _ = PersistScoreAsync(SelectedCampaign);
+                _loadedCampaign.DeliverabilityScore = result.Score;
+                _loadedCampaign.LastScoredAt = DateTime.UtcNow;
+                if (_repository != null && _loadedCampaign.Id > 0)
+                    _ = PersistScoreAsync(_loadedCampaign);
             }
         }
         catch (Exception)
@@ -554,8 +558,7 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
             return;
         }
 
-        await RunAiAsync(input, LlmTask.EmailSubjectLine);
-        if (!string.IsNullOrWhiteSpace(AiResultText))
+        if (await RunAiAsync(input, LlmTask.EmailSubjectLine) && !string.IsNullOrWhiteSpace(AiResultText))
         {
             SubjectSpintaxText = AiResultText.TrimStart();
         }
@@ -574,8 +577,7 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
             return;
         }
 
-        await RunAiAsync(input, LlmTask.EmailBody);
-        if (!string.IsNullOrWhiteSpace(AiResultText))
+        if (await RunAiAsync(input, LlmTask.EmailBody) && !string.IsNullOrWhiteSpace(AiResultText))
         {
             SpintaxText = AiResultText.TrimStart();
         }
@@ -587,13 +589,14 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
         _aiCancellation.Cancel();
     }
 
-    private async Task RunAiAsync(string inputText, LlmTask task)
+    // True when the whole answer came; a cancelled or failed run leaves only part of it in AiResultText.
+    private async Task<bool> RunAiAsync(string inputText, LlmTask task)
     {
         ILlmService? llm = ActiveLlmService;
         if (llm == null)
         {
             AiStatusText = "No AI model loaded";
-            return;
+            return false;
         }
 
         CancellationToken ct = _aiCancellation.Restart();
@@ -631,6 +634,7 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
 
             AiResultText = result;
             AiStatusText = string.IsNullOrWhiteSpace(AiResultText) ? "No output" : "Done";
+            return true;
         }
         catch (OperationCanceledException)
         {
@@ -644,6 +648,7 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
         {
             IsAiGenerating = false;
         }
+        return false;
     }
 
     [RelayCommand]
@@ -721,11 +726,11 @@ public partial class EmailMarketingViewModel : ObservableObject, IDisposable
             SendReportText = $"Sent: {report.TotalSent}, Failed: {report.TotalFailed}, Duration: {report.Duration:mm\\:ss}";
             SendStatusText = report.TotalFailed == 0 ? "All emails sent!" : $"{report.TotalSent} sent, {report.TotalFailed} failed";
 
-            if (_sendLogRepo != null && SelectedCampaign != null && SelectedCampaign.Id > 0)
+            if (_sendLogRepo != null && _loadedCampaign != null && _loadedCampaign.Id > 0)
             {
                 try
                 {
-                    await _sendLogRepo.LogBatchAsync(SelectedCampaign.Id, report.Results);
+                    await _sendLogRepo.LogBatchAsync(_loadedCampaign.Id, report.Results);
                 }
                 catch { }
             }

@@ -11,8 +11,9 @@ public static class GpuDetectionService
     {
         try
         {
+            // An NVIDIA card is taken first: a laptop lists its integrated graphics before it.
             var output = RunPowerShell(
-                "Get-CimInstance Win32_VideoController | Select-Object -First 1 Name, AdapterRAM | ForEach-Object { $_.Name + '|' + $_.AdapterRAM }");
+                "Get-CimInstance Win32_VideoController | Sort-Object { $_.Name -notmatch 'NVIDIA' } | Select-Object -First 1 Name, AdapterRAM | ForEach-Object { $_.Name + '|' + $_.AdapterRAM }");
 
             if (string.IsNullOrWhiteSpace(output))
                 return null;

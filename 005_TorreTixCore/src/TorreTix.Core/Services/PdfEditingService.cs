@@ -5,6 +5,10 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.Content.Objects;
 using PdfSharp.Pdf.IO;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Fonts.Encodings;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using PigEncoding = UglyToad.PdfPig.Fonts.Encodings.Encoding;
 using PigPdfDocument = UglyToad.PdfPig.PdfDocument;
 
 namespace TorreTix.Core.Services;
@@ -387,7 +391,8 @@ public class PdfEditingService
     private static readonly char[] WordPunctuation = ".,;:!?\"'()[]{}".ToCharArray();
 
     // Redaction matches a search word inside longer words too; replacing matches whole words only (a
-    // page word's surrounding punctuation aside), so that no longer word is overwritten.
+    // page word's surrounding punctuation aside, which stays on the page), so that no longer word is
+    // overwritten, and only a phrase on one line.
     private static List<TextMatch> FindTextMatches(string filePath, string searchText, int? pageNumber, bool wholeWords = false)
     {
         using var document = PigPdfDocument.Open(filePath);
@@ -423,6 +428,11 @@ public class PdfEditingService
                         match = false;
                         break;
                     }
+                    if (wholeWords && j > 0 && OnNewLine(words, i + j))
+                    {
+                        match = false;
+                        break;
+                    }
                 }
 
                 if (match)
@@ -435,7 +445,17 @@ public class PdfEditingService
                     for (int j = 0; j < searchWords.Length; j++)
                     {
                         var word = words[i + j];
-                        var bbox = word.BoundingBox;
+                        // A phrase that wraps onto the next line is redacted line by line, not as one box over both.
+                        if (j > 0 && OnNewLine(words, i + j))
+                        {
+                            results.Add(new TextMatch(pi - 1, left, bottom, right, top, fontName, fontSize));
+                            left = bottom = double.MaxValue;
+                            right = top = double.MinValue;
+                        }
+                        // A word matched without its punctuation keeps it: the box holds the matched letters only.
+                        var bbox = wholeWords && !word.Text.Equals(searchWords[j], StringComparison.OrdinalIgnoreCase)
+                            ? LettersBox(word.Letters.SkipWhile(IsPunctuation).Reverse().SkipWhile(IsPunctuation))
+                            : word.BoundingBox;
                         left = Math.Min(left, bbox.Left);
                         bottom = Math.Min(bottom, bbox.Bottom);
                         right = Math.Max(right, bbox.Right);
@@ -459,6 +479,16 @@ public class PdfEditingService
 
         return results;
     }
+
+    private static bool OnNewLine(List<Word> words, int index) =>
+        Math.Abs(words[index].Letters[0].StartBaseLine.Y - words[index - 1].Letters[0].StartBaseLine.Y)
+        > words[index].BoundingBox.Height / 2;
+
+    private static bool IsPunctuation(Letter letter) => letter.Value.Length == 1 && WordPunctuation.Contains(letter.Value[0]);
+
+    private static UglyToad.PdfPig.Core.PdfRectangle LettersBox(IEnumerable<Letter> letters) => new(
+        letters.Min(l => l.BoundingBox.Left), letters.Min(l => l.BoundingBox.Bottom),
+        letters.Max(l => l.BoundingBox.Right), letters.Max(l => l.BoundingBox.Top));
 
     // A match's box grown by its padding, in the page's own (bottom-up) coordinates.
     private static XRect AreaOf(TextMatch match, double paddingShare)
@@ -601,7 +631,8 @@ public class PdfEditingService
 
     // The code length and the glyph widths (in thousandths of the font size) of a page font: a Type0
     // font's codes are two bytes wide with widths from its descendant's /W, a simple font's one byte
-    // with widths from /Widths; a code with no width takes the font's missing width.
+    // with widths from /Widths (a standard font without them: its Adobe metrics); a code with no width
+    // takes the font's missing width.
     private static (int Bytes, Func<int, double> Width) FontMetrics(PdfDictionary? font)
     {
         if (font?.Elements.GetName("/Subtype") == "/Type0")
@@ -633,6 +664,25 @@ public class PdfEditingService
             : descriptor?.Elements.ContainsKey("/AvgWidth") == true ? descriptor.Elements.GetReal("/AvgWidth") : 500;
         int firstChar = font?.Elements.GetInteger("/FirstChar") ?? 0;
         var simpleWidths = font?.Elements.GetArray("/Widths");
+
+        // One of the standard fonts may come without /Widths: its widths are then the Adobe metrics.
+        var standard = simpleWidths is null && font?.Elements.GetName("/BaseFont") is { Length: > 1 } baseFont
+            ? Standard14.GetAdobeFontMetrics(baseFont[1..])
+            : null;
+        if (standard is not null)
+        {
+            PigEncoding? encoding = font!.Elements.GetName("/Encoding") switch
+            {
+                "/WinAnsiEncoding" => WinAnsiEncoding.Instance,
+                "/MacRomanEncoding" => MacRomanEncoding.Instance,
+                _ => null
+            };
+            var byOwnCode = standard.CharacterMetrics.Values.Where(c => c.CharacterCode >= 0)
+                .GroupBy(c => c.CharacterCode).ToDictionary(g => g.Key, g => g.First().Width.X);
+            return (1, code => encoding is not null
+                ? standard.CharacterMetrics.TryGetValue(encoding.GetName(code), out var metric) ? metric.Width.X : missing
+                : byOwnCode.TryGetValue(code, out var width) ? width : missing);
+        }
         return (1, code => simpleWidths is not null && code >= firstChar && code - firstChar < simpleWidths.Elements.Count
             ? simpleWidths.Elements.GetReal(code - firstChar)
             : missing);
