@@ -644,7 +644,7 @@ public class PdfEditingService
             for (int i = 0; w is not null && i + 1 < w.Elements.Count; i += 2)
             {
                 int first = w.Elements.GetInteger(i);
-                if (Resolve(w.Elements[i + 1]) is PdfArray list)
+                if (w.Elements.GetArray(i + 1) is { } list)
                 {
                     for (int j = 0; j < list.Elements.Count; j++) widths[first + j] = list.Elements.GetReal(j);
                 }
@@ -687,8 +687,6 @@ public class PdfEditingService
             ? simpleWidths.Elements.GetReal(code - firstChar)
             : missing);
     }
-
-    private static PdfItem? Resolve(PdfItem? item) => item is PdfSharp.Pdf.Advanced.PdfReference reference ? reference.Value : item;
 
     private static string NormalizeFontName(string pdfFontName)
     {
