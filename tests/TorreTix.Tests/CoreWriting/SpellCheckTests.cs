@@ -13,11 +13,11 @@ public class SpellCheckTests
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
         {
-            var candidate = Path.Combine(dir.FullName, "001_TorreTixUI", "Dictionaries");
+            var candidate = Path.Combine(dir.FullName, "src", "TorreTix.UI", "Dictionaries");
             if (File.Exists(Path.Combine(candidate, "en_US.dic")))
                 return candidate;
         }
-        throw new DirectoryNotFoundException("001_TorreTixUI/Dictionaries not found above the test output");
+        throw new DirectoryNotFoundException("src/TorreTix.UI/Dictionaries not found above the test output");
     }
 
     private static HunspellSpellCheckService Loaded()
