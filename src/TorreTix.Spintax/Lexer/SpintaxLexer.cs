@@ -121,20 +121,20 @@ public class SpintaxLexer
 
     private void TryReadWeight(List<Token> tokens)
     {
-        var tempPos = _pos;
-        while (tempPos < _input.Length && char.IsDigit(_input[tempPos])) tempPos++;
+        var digitsEnd = _pos;
+        while (digitsEnd < _input.Length && char.IsDigit(_input[digitsEnd])) digitsEnd++;
 
-        if (tempPos > _pos && tempPos < _input.Length && _input[tempPos] == '%')
+        if (digitsEnd > _pos && digitsEnd < _input.Length && _input[digitsEnd] == '%')
         {
             var startPos = _pos;
             var line = _line;
             var col = _column;
 
-            var numStr = _input[_pos..tempPos];
-            for (int i = _pos; i < tempPos; i++) Advance();
+            var digits = _input[_pos..digitsEnd];
+            for (int i = _pos; i < digitsEnd; i++) Advance();
             Advance(); // Skip '%'
 
-            tokens.Add(new Token(TokenType.WeightPercent, numStr, startPos, line, col));
+            tokens.Add(new Token(TokenType.WeightPercent, digits, startPos, line, col));
         }
     }
 
