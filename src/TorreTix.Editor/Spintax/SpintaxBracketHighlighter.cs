@@ -18,9 +18,9 @@ public class SpintaxBracketHighlighter : IBackgroundRenderer
     static SpintaxBracketHighlighter()
     {
         HighlightBrush.Freeze();
-        var pen = new SolidColorBrush(Color.FromRgb(86, 156, 214));
-        pen.Freeze();
-        HighlightPen = new Pen(pen, 1);
+        var brush = new SolidColorBrush(Color.FromRgb(86, 156, 214));
+        brush.Freeze();
+        HighlightPen = new Pen(brush, 1);
         HighlightPen.Freeze();
     }
 
