@@ -39,9 +39,7 @@ public class FocusModeRenderer : DocumentColorizingTransformer, IBackgroundRende
         if (!IsEnabled || CurrentContext?.Document == null)
             return;
 
-        var (paraStart, paraEnd) = FindParagraphBounds(CurrentContext.Document, _caretOffset);
-        _paraStart = paraStart;
-        _paraEnd = paraEnd;
+        (_paraStart, _paraEnd) = FindParagraphBounds(CurrentContext.Document, _caretOffset);
 
         int lineStart = line.Offset;
         int lineEnd = line.EndOffset;
