@@ -12,6 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using TorreTix.Core.Constants;
 using TorreTix.Core.Enums;
 using TorreTix.Core.Interfaces;
 using TorreTix.Core.Models;
@@ -154,13 +155,13 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     #region Zoom Commands
 
     [RelayCommand]
-    private void ZoomIn()    => ZoomLevel = Math.Min(3.0, Math.Round(ZoomLevel + ZoomStep, 2));
+    private void ZoomIn()    => ZoomLevel = Math.Min(MaxZoom, Math.Round(ZoomLevel + ZoomStep, 2));
 
     [RelayCommand]
-    private void ZoomOut()   => ZoomLevel = Math.Max(0.5, Math.Round(ZoomLevel - ZoomStep, 2));
+    private void ZoomOut()   => ZoomLevel = Math.Max(MinZoom, Math.Round(ZoomLevel - ZoomStep, 2));
 
     [RelayCommand]
-    private void ZoomReset() => ZoomLevel = 1.0;
+    private void ZoomReset() => ZoomLevel = AppConstants.ZoomDefaultLevel;
 
     [RelayCommand]
     private void ToggleOutlinePanel()

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using TorreTix.Core.Constants;
 using TorreTix.Core.Interfaces;
 using TorreTix.Core.Enums;
 using TorreTix.Core.Models;
@@ -197,8 +198,8 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         IsGrammarCheckEnabled = _settingsService.Get<bool>("GrammarCheckEnabled", true);
         IsInlineCompletionEnabled = _settingsService.Get<bool>("InlineCompletionEnabled", false);
         IsPomodoroEnabled = _settingsService.Get<bool>("PomodoroEnabled", false);
-        PomodoroWorkMinutes = _settingsService.Get<int>("PomodoroWorkMinutes", 25);
-        PomodoroBreakMinutes = _settingsService.Get<int>("PomodoroBreakMinutes", 5);
+        PomodoroWorkMinutes = _settingsService.Get<int>("PomodoroWorkMinutes", AppConstants.DefaultPomodoroWorkMinutes);
+        PomodoroBreakMinutes = _settingsService.Get<int>("PomodoroBreakMinutes", AppConstants.DefaultPomodoroBreakMinutes);
         PomodoroSecondsLeft = PomodoroWorkMinutes * 60;
         UpdatePomodoroTimeDisplay();
 
@@ -230,7 +231,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
                 if (path.Length == 0) continue;
                 _recentPaths.Add(path);
                 RecentFiles.Add(new RecentFileEntry(path));
-                if (_recentPaths.Count >= 8) break;
+                if (_recentPaths.Count >= MaxRecentFiles) break;
             }
         }
 
@@ -274,7 +275,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
 
         _recentPaths.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
         _recentPaths.Insert(0, path);
-        if (_recentPaths.Count > 8) _recentPaths.RemoveRange(8, _recentPaths.Count - 8);
+        if (_recentPaths.Count > MaxRecentFiles) _recentPaths.RemoveRange(MaxRecentFiles, _recentPaths.Count - MaxRecentFiles);
 
         var existing = RecentFiles.FirstOrDefault(r =>
             string.Equals(r.FullPath, path, StringComparison.OrdinalIgnoreCase));
