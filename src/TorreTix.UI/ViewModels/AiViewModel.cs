@@ -159,13 +159,11 @@ public partial class AiViewModel : ObservableObject
                 return;
             }
 
-            var info = gpu.IsNvidia && cudaAvailable
+            GpuInfoText = gpu.IsNvidia && cudaAvailable
                 ? $"GPU: {gpu.Name} ({gpu.VramLabel}) — CUDA ready"
                 : gpu.IsNvidia
                     ? $"GPU: {gpu.Name} ({gpu.VramLabel}) — install CUDA backend for GPU accel"
                     : $"GPU: {gpu.Name} ({gpu.VramLabel}) — CPU mode (NVIDIA required for GPU)";
-
-            GpuInfoText = info;
 
             if (gpu.IsNvidia && cudaAvailable && GpuLayerCount == 0)
             {

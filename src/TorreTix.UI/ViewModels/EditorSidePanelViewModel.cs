@@ -263,8 +263,7 @@ public partial class EditorSidePanelViewModel : ObservableObject
         var progress = new Progress<(int Current, int Total, string FileName, long BytesDownloaded, long TotalBytes)>(p =>
         {
             var fileProgress = p.TotalBytes > 0 ? (double)p.BytesDownloaded / p.TotalBytes : 0;
-            var overall = ((p.Current - 1 + fileProgress) / p.Total) * 100.0;
-            WordNetDownloadProgress = overall;
+            WordNetDownloadProgress = ((p.Current - 1 + fileProgress) / p.Total) * 100.0;
             WordNetDownloadStatusText = $"Downloading {p.FileName} ({p.Current}/{p.Total})...";
         });
 
@@ -841,8 +840,7 @@ public partial class EditorSidePanelViewModel : ObservableObject
         if (ChatConversationId is null && _chatRepository is not null)
         {
             var title = input.Length > 50 ? input[..50] + "..." : input;
-            var convId = await _chatRepository.CreateConversationAsync(title);
-            ChatConversationId = convId;
+            ChatConversationId = await _chatRepository.CreateConversationAsync(title);
         }
 
         var userMsg = new AiMessage { Role = "user", Content = input };

@@ -81,8 +81,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             {
                 try
                 {
-                    var id = await _sessionRepository.StartSessionAsync(SelectedTab?.Document.FilePath);
-                    _activeSessionId = id;
+                    _activeSessionId = await _sessionRepository.StartSessionAsync(SelectedTab?.Document.FilePath);
                 }
                 catch { _activeSessionId = null; }
             }
@@ -326,14 +325,13 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             try
             {
                 var prompt = llm.BuildPrompt(Core.Enums.LlmTask.SpintaxGenerate, text);
-                var resultTask = System.Threading.Tasks.Task.Run(async () =>
+                var result = await System.Threading.Tasks.Task.Run(async () =>
                 {
                     var sb = new System.Text.StringBuilder();
                     await foreach (var tok in llm.GenerateStreamingAsync(prompt, ct))
                         sb.Append(tok);
                     return sb.ToString();
                 });
-                var result = await resultTask;
                 // LLMs sometimes prepend blank lines — strip leading whitespace.
                 if (!string.IsNullOrWhiteSpace(result))
                     return result.TrimStart();

@@ -733,8 +733,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             {
                 try
                 {
-                    var sessionId = await _sessionRepository.StartSessionAsync(SelectedTab?.Document.FilePath);
-                    _activeSessionId = sessionId;
+                    _activeSessionId = await _sessionRepository.StartSessionAsync(SelectedTab?.Document.FilePath);
                 }
                 catch { _activeSessionId = null; }
             }
@@ -762,7 +761,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         // If a work session was in progress, record partial completion
         if (PomodoroPhase == PomodoroPhase.Work && _activeSessionId.HasValue && _sessionRepository is not null)
         {
-            var sessionId = _activeSessionId!.Value;
+            var sessionId = _activeSessionId.Value;
             var wordsWritten = Math.Max(0, WordCount - _pomodoroPhaseStartWordCount);
             var elapsedSeconds = (int)(DateTime.UtcNow - _pomodoroPhaseStartTime).TotalSeconds;
             try

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.IO;
-using System.Windows.Input;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -215,8 +214,7 @@ public partial class MainWindowViewModel : ObservableObject
                 SpintaxViewModel.SendToEditorRequested += (s, text) => SendTextToEditor(text, "Spintax Studio");
                 SpintaxViewModel.ImportFromEditorRequested += (s, _) =>
                 {
-                    var current = EditorViewModel.SelectedTab?.Content ?? string.Empty;
-                    SpintaxViewModel.PendingImportText = current;
+                    SpintaxViewModel.PendingImportText = EditorViewModel.SelectedTab?.Content ?? string.Empty;
                     NavigateToSection(ActivitySection.Spintax);
                 };
                 break;
@@ -248,7 +246,7 @@ public partial class MainWindowViewModel : ObservableObject
     private void SendTextToEditor(string text, string sourceName)
     {
         if (!EditorViewModel.HasDocument)
-            ((ICommand)EditorViewModel.NewDocumentCommand).Execute(null);
+            EditorViewModel.NewDocumentCommand.Execute(null);
         EditorViewModel.PendingInsertText = text;
         NavigateToSection(ActivitySection.Editor);
         ShowToastNotification($"Text inserted from {sourceName}");

@@ -1002,7 +1002,7 @@ namespace TorreTix.UI.ViewModels
                     StatusText = $"OCR page {t.Page}/{t.Total}";
                 });
 
-                var result = await _ocrService!.OcrPdfAsync(CurrentFilePath, progress);
+                var result = await _ocrService.OcrPdfAsync(CurrentFilePath, progress);
                 if (result.IsSuccess)
                 {
                     OcrResultText = result.FullText;
@@ -1049,7 +1049,7 @@ namespace TorreTix.UI.ViewModels
                         StatusText = $"Downloading OCR data: {t.Received * 100 / t.Total}%";
                 });
 
-                await _tessdataService!.DownloadEnglishAsync(progress);
+                await _tessdataService.DownloadEnglishAsync(progress);
                 IsTessdataInstalled = _tessdataService.IsInstalled();
                 StatusText = IsTessdataInstalled ? "OCR data installed" : "OCR data download finished but file not found";
             }

@@ -50,7 +50,7 @@ public partial class SnippetManagerViewModel : ObservableObject
         _repository = repository;
     }
 
-    public SnippetManagerViewModel() : this((SnippetRepository?)null)
+    public SnippetManagerViewModel() : this(null)
     {
     }
 

@@ -214,8 +214,7 @@ public partial class SpintaxViewModel : ObservableObject, IDisposable
         {
             var text = SpintaxText;
             // Run off the UI thread — 100+ spintax pipelines add up.
-            var report = await Task.Run(() => BuildDistributionReport(text));
-            DistributionReport = report;
+            DistributionReport = await Task.Run(() => BuildDistributionReport(text));
         }
         catch (Exception ex)
         {
