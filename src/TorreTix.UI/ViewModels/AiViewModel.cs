@@ -95,7 +95,7 @@ public partial class AiViewModel : ObservableObject
         TargetTone = _settingsService.Get("AiTargetTone", "Professional");
 
         RefreshCatalog();
-        DetectGpuAsync();
+        DetectGpu();
         UpdateCanAttachImages();
 
         if (_personaRepository is not null)
@@ -146,7 +146,7 @@ public partial class AiViewModel : ObservableObject
         _settingsService.Set("LastUsedPersonaId", value?.Id ?? 0);
     }
 
-    private void DetectGpuAsync()
+    private void DetectGpu()
     {
         _ = Task.Run(() =>
         {

@@ -118,11 +118,11 @@ public partial class BrowserViewModel : ObservableObject
             var scheme = url[..colonIdx];
             if (scheme.Length > 0 && scheme.All(char.IsLetter))
             {
-                var scheme_lower = scheme.ToLowerInvariant();
+                var lowerScheme = scheme.ToLowerInvariant();
                 // Only allow http, https, and about: — block everything else
-                if (scheme_lower != "http" && scheme_lower != "https" && scheme_lower != "about")
+                if (lowerScheme != "http" && lowerScheme != "https" && lowerScheme != "about")
                 {
-                    StatusText = $"Blocked URL scheme: {scheme_lower}:";
+                    StatusText = $"Blocked URL scheme: {lowerScheme}:";
                     return;
                 }
             }

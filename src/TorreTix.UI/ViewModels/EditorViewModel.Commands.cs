@@ -578,12 +578,12 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             _ => ".txt"
         };
 
-        var dlgFilter2 = $"{targetFormat} Files (*{ext})|*{ext}|All Files (*.*)|*.*";
-        var defaultName2 = Path.GetFileNameWithoutExtension(SelectedTab.Document.FileName) + ext;
-        var path2 = _fileDialogService.ShowSaveFileDialog(dlgFilter2, defaultName2);
-        if (path2 is null) return;
+        var filter = $"{targetFormat} Files (*{ext})|*{ext}|All Files (*.*)|*.*";
+        var fileName = Path.GetFileNameWithoutExtension(SelectedTab.Document.FileName) + ext;
+        var savePath = _fileDialogService.ShowSaveFileDialog(filter, fileName);
+        if (savePath is null) return;
 
-        File.WriteAllText(path2, result);
+        File.WriteAllText(savePath, result);
     }
 
     [RelayCommand]

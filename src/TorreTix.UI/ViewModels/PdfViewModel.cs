@@ -294,13 +294,13 @@ namespace TorreTix.UI.ViewModels
             if (_editingService == null || _fileDialogService == null) return;
 
             var filter = "PDF Files (*.pdf)|*.pdf";
-            var file2 = _fileDialogService.ShowOpenFileDialog(filter);
-            if (string.IsNullOrEmpty(file2)) return;
+            var otherFile = _fileDialogService.ShowOpenFileDialog(filter);
+            if (string.IsNullOrEmpty(otherFile)) return;
 
             var files = new List<string>();
             if (HasDocument && File.Exists(CurrentFilePath))
                 files.Add(CurrentFilePath);
-            files.Add(file2);
+            files.Add(otherFile);
 
             if (files.Count < 2)
             {
