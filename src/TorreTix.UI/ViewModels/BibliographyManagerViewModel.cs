@@ -10,7 +10,7 @@ namespace TorreTix.UI.ViewModels;
 
 /// <summary>
 /// BibliographyManagerViewModel — ビブリオグラフィ管理 ViewModel
-/// 記事をまたぐグローバル文献DB (PRD LITERATURE — Global Research Library)
+/// 記事をまたぐグローバル文献DB
 /// </summary>
 public partial class BibliographyManagerViewModel : ObservableObject
 {

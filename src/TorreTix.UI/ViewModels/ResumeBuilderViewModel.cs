@@ -33,7 +33,7 @@ public partial class ResumeBuilderViewModel : ObservableObject, IDisposable
     private ILlmService? ActiveLlmService =>
         LlmPromptBuilder.SelectActive(_builtInLlm, _ollamaLlm);
 
-    // ── 4.1 Resume list & metadata ──
+    // ── Resume list & metadata ──
 
     public ObservableCollection<Resume> Resumes { get; } = new();
 
@@ -52,7 +52,7 @@ public partial class ResumeBuilderViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private ResumeTemplate _selectedTemplate;
 
-    // ── 4.2 Personal Info ──
+    // ── Personal Info ──
 
     [ObservableProperty]
     private string _fullName = string.Empty;
@@ -75,32 +75,32 @@ public partial class ResumeBuilderViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private string _summary = string.Empty;
 
-    // ── 4.3 Work Experience ──
+    // ── Work Experience ──
 
     public ObservableCollection<WorkExperience> WorkExperiences { get; } = new();
 
-    // ── 4.4 Education ──
+    // ── Education ──
 
     public ObservableCollection<Education> EducationEntries { get; } = new();
 
-    // ── 4.5 Skills ──
+    // ── Skills ──
 
     public ObservableCollection<Skill> Skills { get; } = new();
 
-    // ── 4.6 Certifications ──
+    // ── Certifications ──
 
     public ObservableCollection<Certification> Certifications { get; } = new();
 
-    // ── 4.7 Projects ──
+    // ── Projects ──
 
     public ObservableCollection<Project> Projects { get; } = new();
 
-    // ── 4.8 Resume Preview ──
+    // ── Resume Preview ──
 
     [ObservableProperty]
     private string _previewHtml = string.Empty;
 
-    // ── 4.9 Job Description Analyzer ──
+    // ── Job Description Analyzer ──
 
     [ObservableProperty]
     private string _statusText = "Ready";

@@ -9,7 +9,7 @@ using TorreTix.Core.Services;
 namespace TorreTix.UI.ViewModels;
 
 /// <summary>
-/// v2.2 conflict-resolution dialog VM. Shows two side-by-side previews
+/// Conflict-resolution dialog VM. Shows two side-by-side previews
 /// (local file + remote file bytes) with Keep Local/Keep Remote/Keep Both
 /// buttons. The user's choice bubbles back via <see cref="Choice"/>.
 /// </summary>
