@@ -44,14 +44,12 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     // Writing streak
     [ObservableProperty] private string _streakDisplayText = "";
 
-    // ── Zoom level ──
-
     /// <summary>Editor preferences (font, spacing, margins, etc.) loaded from settings.</summary>
     public TorreTix.UI.Services.EditorPreferences EditorPreferences { get; private set; } =
         TorreTix.UI.Services.EditorPreferences.Defaults;
 
     // Linked entries ("Wiki" sidebar panel) - incoming backlinks to the
-    // current document. Updated by LoadBacklinksAsync <-> SelectedTab.
+    // current document. Updated by LoadBacklinksForActiveTabAsync <-> SelectedTab.
     public ObservableCollection<BacklinkEntity> IncomingBacklinks { get; } = new();
 
     // Annotations panel
