@@ -12,6 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using TorreTix.Core.Constants;
 using TorreTix.Core.Enums;
 using TorreTix.Core.Interfaces;
 using TorreTix.Core.Models;
@@ -80,8 +81,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             {
                 try
                 {
-                    var id = await _sessionRepository.StartSessionAsync(SelectedTab?.Document.FilePath);
-                    _activeSessionId = id;
+                    _activeSessionId = await _sessionRepository.StartSessionAsync(SelectedTab?.Document.FilePath);
                 }
                 catch { _activeSessionId = null; }
             }
@@ -154,13 +154,13 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     #region Zoom Commands
 
     [RelayCommand]
-    private void ZoomIn()    => ZoomLevel = Math.Min(3.0, Math.Round(ZoomLevel + ZoomStep, 2));
+    private void ZoomIn()    => ZoomLevel = Math.Min(MaxZoom, Math.Round(ZoomLevel + ZoomStep, 2));
 
     [RelayCommand]
-    private void ZoomOut()   => ZoomLevel = Math.Max(0.5, Math.Round(ZoomLevel - ZoomStep, 2));
+    private void ZoomOut()   => ZoomLevel = Math.Max(MinZoom, Math.Round(ZoomLevel - ZoomStep, 2));
 
     [RelayCommand]
-    private void ZoomReset() => ZoomLevel = 1.0;
+    private void ZoomReset() => ZoomLevel = AppConstants.ZoomDefaultLevel;
 
     [RelayCommand]
     private void ToggleOutlinePanel()
@@ -325,14 +325,13 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             try
             {
                 var prompt = llm.BuildPrompt(Core.Enums.LlmTask.SpintaxGenerate, text);
-                var resultTask = System.Threading.Tasks.Task.Run(async () =>
+                var result = await System.Threading.Tasks.Task.Run(async () =>
                 {
                     var sb = new System.Text.StringBuilder();
                     await foreach (var tok in llm.GenerateStreamingAsync(prompt, ct))
                         sb.Append(tok);
                     return sb.ToString();
                 });
-                var result = await resultTask;
                 // LLMs sometimes prepend blank lines — strip leading whitespace.
                 if (!string.IsNullOrWhiteSpace(result))
                     return result.TrimStart();
@@ -579,12 +578,12 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             _ => ".txt"
         };
 
-        var dlgFilter2 = $"{targetFormat} Files (*{ext})|*{ext}|All Files (*.*)|*.*";
-        var defaultName2 = Path.GetFileNameWithoutExtension(SelectedTab.Document.FileName) + ext;
-        var path2 = _fileDialogService.ShowSaveFileDialog(dlgFilter2, defaultName2);
-        if (path2 is null) return;
+        var filter = $"{targetFormat} Files (*{ext})|*{ext}|All Files (*.*)|*.*";
+        var fileName = Path.GetFileNameWithoutExtension(SelectedTab.Document.FileName) + ext;
+        var savePath = _fileDialogService.ShowSaveFileDialog(filter, fileName);
+        if (savePath is null) return;
 
-        File.WriteAllText(path2, result);
+        File.WriteAllText(savePath, result);
     }
 
     [RelayCommand]
