@@ -247,7 +247,7 @@ public class GoogleDriveProvider : ICloudStorageProvider
             var response = await list.ExecuteAsync(ct);
             var folder = (remoteFolder ?? string.Empty).TrimEnd('/');
             return (response.Files ?? new List<Google.Apis.Drive.v3.Data.File>())
-                .Where(f => f.MimeType != "application/vnd.google-apps.folder")
+                .Where(f => f.MimeType != FolderMimeType)
                 .Select(f =>
                     new CloudFileInfo(
                         $"{folder}/{f.Name}".TrimStart('/'),
