@@ -103,15 +103,15 @@ public class WritingSessionRepository
         var today = DateTime.UtcNow.Date;
 
         // Pull recent rows ordered descending to calculate streak efficiently.
-        var metGoalDates = await db.WritingDayStats
+        var recentRows = await db.WritingDayStats
             .Where(s => s.Date <= today)
             .OrderByDescending(s => s.Date)
             .Take(2000)
             .ToListAsync();
 
-        if (metGoalDates.Count == 0) return 0;
+        if (recentRows.Count == 0) return 0;
 
-        var dateMap = metGoalDates.ToDictionary(r => r.Date, r => r);
+        var dateMap = recentRows.ToDictionary(r => r.Date, r => r);
 
         // The streak can start from today or yesterday (if today has no row yet).
         var startDate = today;
