@@ -40,8 +40,8 @@ public class AutoSaveService : IDisposable
         _repository = repository;
         _editorVm = editorVm;
 
-        var tempDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        _autoSaveDir = Path.Combine(tempDir, "TorreTix", "autosave");
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        _autoSaveDir = Path.Combine(appData, "TorreTix", "autosave");
         Directory.CreateDirectory(_autoSaveDir);
 
         _timer = new DispatcherTimer

@@ -1942,12 +1942,12 @@ public partial class EditorView : UserControl
     {
         ICSharpCode.AvalonEdit.Rendering.TextView textView = editor.TextArea.TextView;
         int caretLine = editor.Document.GetLineByOffset(editor.CaretOffset).LineNumber;
-        int visibleLines = (int)(textView.VisualLines.Count / 2.0);
+        int halfVisibleLines = (int)(textView.VisualLines.Count / 2.0);
         int topLine = textView.VisualLines.Count > 0
             ? textView.VisualLines[0].FirstDocumentLine.LineNumber
             : 1;
 
-        int targetTop = caretLine - visibleLines;
+        int targetTop = caretLine - halfVisibleLines;
         if (targetTop >= 1 && Math.Abs(targetTop - topLine) > 1)
         {
             editor.ScrollToLine(caretLine);
@@ -2105,14 +2105,14 @@ public partial class EditorView : UserControl
         _completionCts = new CancellationTokenSource();
         CancellationToken ct = _completionCts.Token;
 
-        EditorViewModel? vmToken = ViewModel;
+        EditorViewModel? viewModel = ViewModel;
 
-        if (vmToken is null)
+        if (viewModel is null)
         {
             return;
         }
 
-        vmToken.IsCompletionGenerating = true;
+        viewModel.IsCompletionGenerating = true;
 
         try
         {
@@ -2120,7 +2120,7 @@ public partial class EditorView : UserControl
             int tokenCount = 0;
             const int maxTokens = 50;
 
-            await foreach (string token in vmToken.GenerateInlineCompletionAsync(beforeContext, ct))
+            await foreach (string token in viewModel.GenerateInlineCompletionAsync(beforeContext, ct))
             {
                 if (ct.IsCancellationRequested)
                 {
@@ -2149,7 +2149,7 @@ public partial class EditorView : UserControl
         }
         finally
         {
-            vmToken.IsCompletionGenerating = false;
+            viewModel.IsCompletionGenerating = false;
         }
     }
 

@@ -17,8 +17,8 @@ public partial class FindReplacePanel
         {
             if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))
             {
-                if (DataContext is FindReplaceViewModel vm1)
-                    vm1.FindPreviousCommand.Execute(null);
+                if (DataContext is FindReplaceViewModel vm)
+                    vm.FindPreviousCommand.Execute(null);
             }
             else
             {
