@@ -1,5 +1,6 @@
 using System.IO;
 using System.Windows.Threading;
+using TorreTix.Core.Constants;
 using TorreTix.Core.Logging;
 using TorreTix.Data.Entities;
 using TorreTix.Data.Services;
@@ -46,7 +47,7 @@ public class AutoSaveService : IDisposable
 
         _timer = new DispatcherTimer
         {
-            Interval = TimeSpan.FromSeconds(60)
+            Interval = TimeSpan.FromSeconds(AppConstants.DefaultAutoSaveIntervalSeconds)
         };
         _timer.Tick += OnTick;
 

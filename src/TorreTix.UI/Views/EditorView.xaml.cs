@@ -1716,7 +1716,7 @@ public partial class EditorView : UserControl
             return;
         }
 
-        IReadOnlyList<TorreTix.Data.Entities.WritingDayStatsEntity> allStats = await ViewModel.GetCalendarStatsAsync(35);
+        IReadOnlyList<TorreTix.Data.Entities.WritingDayStatsEntity> allStats = await ViewModel.GetCalendarStatsAsync(StreakCalendarPopup.DaysShown);
 
         var popup = new StreakCalendarPopup(
             ViewModel.CurrentStreak,
@@ -2250,15 +2250,14 @@ public partial class EditorView : UserControl
                 return;
             }
 
-            const string CursorSentinel = "\0__SNIPPET_CURSOR__\0";
-            int sentinelIdx = expansion.IndexOf(CursorSentinel, StringComparison.Ordinal);
+            int sentinelIdx = expansion.IndexOf(SnippetExpansionService.CursorMarker, StringComparison.Ordinal);
 
             string clean;
             int caretPosition;
 
             if (sentinelIdx >= 0)
             {
-                clean = expansion.Remove(sentinelIdx, CursorSentinel.Length);
+                clean = expansion.Remove(sentinelIdx, SnippetExpansionService.CursorMarker.Length);
                 caretPosition = sentinelIdx;
             }
             else
