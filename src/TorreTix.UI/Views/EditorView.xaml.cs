@@ -198,8 +198,7 @@ public partial class EditorView : UserControl
     {
         if (ViewModel?.SelectedTab is not null)
         {
-            string text = PrimaryEditor.GetAvalonEditor().Text;
-            ViewModel.SelectedTab.Content = text;
+            ViewModel.SelectedTab.Content = PrimaryEditor.GetAvalonEditor().Text;
         }
 
         if (ViewModel is not null)
