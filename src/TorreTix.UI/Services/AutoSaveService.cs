@@ -1,5 +1,6 @@
 using System.IO;
 using System.Windows.Threading;
+using TorreTix.Core.Constants;
 using TorreTix.Core.Logging;
 using TorreTix.Data.Entities;
 using TorreTix.Data.Services;
@@ -40,13 +41,13 @@ public class AutoSaveService : IDisposable
         _repository = repository;
         _editorVm = editorVm;
 
-        var tempDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        _autoSaveDir = Path.Combine(tempDir, "TorreTix", "autosave");
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        _autoSaveDir = Path.Combine(appData, "TorreTix", "autosave");
         Directory.CreateDirectory(_autoSaveDir);
 
         _timer = new DispatcherTimer
         {
-            Interval = TimeSpan.FromSeconds(60)
+            Interval = TimeSpan.FromSeconds(AppConstants.DefaultAutoSaveIntervalSeconds)
         };
         _timer.Tick += OnTick;
 

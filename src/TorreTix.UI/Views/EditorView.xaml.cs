@@ -198,8 +198,7 @@ public partial class EditorView : UserControl
     {
         if (ViewModel?.SelectedTab is not null)
         {
-            string text = PrimaryEditor.GetAvalonEditor().Text;
-            ViewModel.SelectedTab.Content = text;
+            ViewModel.SelectedTab.Content = PrimaryEditor.GetAvalonEditor().Text;
         }
 
         if (ViewModel is not null)
@@ -1716,7 +1715,7 @@ public partial class EditorView : UserControl
             return;
         }
 
-        IReadOnlyList<TorreTix.Data.Entities.WritingDayStatsEntity> allStats = await ViewModel.GetCalendarStatsAsync(35);
+        IReadOnlyList<TorreTix.Data.Entities.WritingDayStatsEntity> allStats = await ViewModel.GetCalendarStatsAsync(StreakCalendarPopup.DaysShown);
 
         var popup = new StreakCalendarPopup(
             ViewModel.CurrentStreak,
@@ -1942,12 +1941,12 @@ public partial class EditorView : UserControl
     {
         ICSharpCode.AvalonEdit.Rendering.TextView textView = editor.TextArea.TextView;
         int caretLine = editor.Document.GetLineByOffset(editor.CaretOffset).LineNumber;
-        int visibleLines = (int)(textView.VisualLines.Count / 2.0);
+        int halfVisibleLines = (int)(textView.VisualLines.Count / 2.0);
         int topLine = textView.VisualLines.Count > 0
             ? textView.VisualLines[0].FirstDocumentLine.LineNumber
             : 1;
 
-        int targetTop = caretLine - visibleLines;
+        int targetTop = caretLine - halfVisibleLines;
         if (targetTop >= 1 && Math.Abs(targetTop - topLine) > 1)
         {
             editor.ScrollToLine(caretLine);
@@ -2105,14 +2104,14 @@ public partial class EditorView : UserControl
         _completionCts = new CancellationTokenSource();
         CancellationToken ct = _completionCts.Token;
 
-        EditorViewModel? vmToken = ViewModel;
+        EditorViewModel? viewModel = ViewModel;
 
-        if (vmToken is null)
+        if (viewModel is null)
         {
             return;
         }
 
-        vmToken.IsCompletionGenerating = true;
+        viewModel.IsCompletionGenerating = true;
 
         try
         {
@@ -2120,7 +2119,7 @@ public partial class EditorView : UserControl
             int tokenCount = 0;
             const int maxTokens = 50;
 
-            await foreach (string token in vmToken.GenerateInlineCompletionAsync(beforeContext, ct))
+            await foreach (string token in viewModel.GenerateInlineCompletionAsync(beforeContext, ct))
             {
                 if (ct.IsCancellationRequested)
                 {
@@ -2149,7 +2148,7 @@ public partial class EditorView : UserControl
         }
         finally
         {
-            vmToken.IsCompletionGenerating = false;
+            viewModel.IsCompletionGenerating = false;
         }
     }
 
@@ -2250,15 +2249,14 @@ public partial class EditorView : UserControl
                 return;
             }
 
-            const string CursorSentinel = "\0__SNIPPET_CURSOR__\0";
-            int sentinelIdx = expansion.IndexOf(CursorSentinel, StringComparison.Ordinal);
+            int sentinelIdx = expansion.IndexOf(SnippetExpansionService.CursorMarker, StringComparison.Ordinal);
 
             string clean;
             int caretPosition;
 
             if (sentinelIdx >= 0)
             {
-                clean = expansion.Remove(sentinelIdx, CursorSentinel.Length);
+                clean = expansion.Remove(sentinelIdx, SnippetExpansionService.CursorMarker.Length);
                 caretPosition = sentinelIdx;
             }
             else
