@@ -35,7 +35,7 @@ public class DocxExportService
         }
         else if (sourceFormat == ExportFormat.Html)
         {
-            content = ExportService.HtmlToPlainTextStatic(
+            content = ExportService.HtmlToPlainText(
                 Regex.Replace(content, @"<(br|/p|/h[1-6]|/li|/div|/tr)\b[^>]*>", "\n", RegexOptions.IgnoreCase));
         }
 

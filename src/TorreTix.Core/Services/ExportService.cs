@@ -18,7 +18,7 @@ public class ExportService
         {
             (ExportFormat.Markdown, ExportFormat.Html) => MarkdownToHtml(content),
             (ExportFormat.Markdown, ExportFormat.PlainText) => MarkdownToPlainText(content),
-            (ExportFormat.Html, ExportFormat.PlainText) => HtmlToPlainTextStatic(content),
+            (ExportFormat.Html, ExportFormat.PlainText) => HtmlToPlainText(content),
             (ExportFormat.PlainText, ExportFormat.Html) => PlainTextToHtml(content),
             (ExportFormat.PlainText, ExportFormat.Markdown) => content,
             (ExportFormat.Html, ExportFormat.Markdown) => content,
@@ -37,7 +37,7 @@ public class ExportService
     public static string MarkdownToPlainText(string markdown)
         => Markdown.ToPlainText(markdown, Pipeline);
 
-    public static string HtmlToPlainTextStatic(string html)
+    public static string HtmlToPlainText(string html)
     {
         var stripped = System.Text.RegularExpressions.Regex.Replace(html, @"<[^>]+>", "");
         return WebUtility.HtmlDecode(stripped).Trim();

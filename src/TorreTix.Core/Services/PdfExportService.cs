@@ -61,7 +61,7 @@ public class PdfExportService
         }
 
         if (sourceFormat == ExportFormat.Html)
-            content = ExportService.HtmlToPlainTextStatic(HtmlLineEnd.Replace(content, "\n"));
+            content = ExportService.HtmlToPlainText(HtmlLineEnd.Replace(content, "\n"));
 
         blocks.AddRange(ParagraphBreak.Split(content)
             .Where(p => !string.IsNullOrWhiteSpace(p))
@@ -92,7 +92,7 @@ public class PdfExportService
                     blocks.Add(new Block(string.Empty, Style.Rule, indent));
                     break;
                 case LeafBlock leaf:
-                    var text = leaf.Inline is null ? ExportService.HtmlToPlainTextStatic(leaf.Lines.ToString()) : InlineText(leaf.Inline);
+                    var text = leaf.Inline is null ? ExportService.HtmlToPlainText(leaf.Lines.ToString()) : InlineText(leaf.Inline);
                     if (text.Length > 0) blocks.Add(new Block(text, Style.Body, indent));
                     break;
                 case ListBlock list:

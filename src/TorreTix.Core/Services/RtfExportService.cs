@@ -25,7 +25,7 @@ public class RtfExportService
         var rtfBody = sourceFormat switch
         {
             ExportFormat.Markdown => ConvertMarkdownBody(content),
-            ExportFormat.Html => ConvertPlainTextBody(ExportService.HtmlToPlainTextStatic(content)),
+            ExportFormat.Html => ConvertPlainTextBody(ExportService.HtmlToPlainText(content)),
             _ => ConvertPlainTextBody(content),
         };
 
