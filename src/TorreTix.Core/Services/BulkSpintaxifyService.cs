@@ -43,9 +43,9 @@ public partial class BulkSpintaxifyService
             var synonyms = new List<string>();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { originalWord };
 
-            foreach (var result2 in thesaurusLookup)
+            foreach (var sense in thesaurusLookup)
             {
-                foreach (var syn in result2.Synonyms)
+                foreach (var syn in sense.Synonyms)
                 {
                     if (seen.Add(syn))
                     {

@@ -78,21 +78,21 @@ public static class CitationRenderingService
         if (ordered.Count == 0) return new CitationRenderResult(rewritten, Array.Empty<RenderedCitation>());
 
         // Append Bibliography block.
-        var sb2 = new StringBuilder(rewritten);
+        var output = new StringBuilder(rewritten);
         if (!rewritten.EndsWith("\n\n", StringComparison.Ordinal))
         {
-            if (rewritten.EndsWith("\n", StringComparison.Ordinal)) sb2.Append('\n');
-            else sb2.Append("\n\n");
+            if (rewritten.EndsWith("\n", StringComparison.Ordinal)) output.Append('\n');
+            else output.Append("\n\n");
         }
-        sb2.AppendLine("## Bibliography");
-        sb2.AppendLine();
+        output.AppendLine("## Bibliography");
+        output.AppendLine();
         foreach (var c in ordered)
         {
-            sb2.Append("[^").Append(c.Number).Append("]: ");
-            sb2.AppendLine(FormatEntry(c.Entry));
+            output.Append("[^").Append(c.Number).Append("]: ");
+            output.AppendLine(FormatEntry(c.Entry));
         }
 
-        return new CitationRenderResult(sb2.ToString(), ordered);
+        return new CitationRenderResult(output.ToString(), ordered);
     }
 
     /// <summary>

@@ -67,14 +67,14 @@ public class CloudSyncService
                         info.Etag, DateTime.UtcNow, localMtime, info.Size));
                     return SyncResult.Ok();
                 }
-                var localBytesX = await File.ReadAllBytesAsync(localPath, ct);
-                if (BytesEqual(localBytesX, remote.Value.Content))
+                var localContent = await File.ReadAllBytesAsync(localPath, ct);
+                if (BytesEqual(localContent, remote.Value.Content))
                 {
                     await _store.SaveAsync(new CloudSyncStateRecord(localPath, providerId, remotePath,
                         remote.Value.Info.Etag, DateTime.UtcNow, localMtime, remote.Value.Info.Size));
                     return SyncResult.Ok();
                 }
-                return SyncResult.ConflictWith(localBytesX, remote.Value.Content);
+                return SyncResult.ConflictWith(localContent, remote.Value.Content);
             }
 
             var localChanged = localMtime > state.LocalModifiedAtAtSync

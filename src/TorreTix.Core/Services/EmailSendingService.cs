@@ -30,13 +30,13 @@ public class EmailSendingService
                 ct.ThrowIfCancellationRequested();
                 var recipient = recipients[i];
 
-                var subVars = new Dictionary<string, string>(recipient.Variables)
+                var variables = new Dictionary<string, string>(recipient.Variables)
                 {
                     ["email"] = recipient.Email,
                     ["name"] = recipient.Name
                 };
-                var subject = engine.Generate(spintaxSubject, System.Random.Shared, subVars);
-                var body = engine.Generate(spintaxBody, System.Random.Shared, subVars);
+                var subject = engine.Generate(spintaxSubject, System.Random.Shared, variables);
+                var body = engine.Generate(spintaxBody, System.Random.Shared, variables);
 
                 var result = await sender.SendAsync(fromEmail, fromName, recipient.Email,
                     recipient.Name, subject, body, ct);

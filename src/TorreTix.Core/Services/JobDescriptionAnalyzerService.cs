@@ -170,7 +170,7 @@ public partial class JobDescriptionAnalyzerService
     private static void BoostRequirementsKeywords(string[] lines, Dictionary<string, (int, int, string)> keywords)
     {
         var inRequirements = false;
-        var requirementsLines = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var requirementTerms = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var line in lines)
         {
@@ -184,12 +184,12 @@ public partial class JobDescriptionAnalyzerService
                 foreach (var term in keywords.Keys)
                 {
                     if (ContainsKeyword(line, term))
-                        requirementsLines.Add(term);
+                        requirementTerms.Add(term);
                 }
             }
         }
 
-        foreach (var term in requirementsLines)
+        foreach (var term in requirementTerms)
         {
             if (keywords.TryGetValue(term, out var entry))
                 keywords[term] = (entry.Item1, Math.Max(entry.Item2, 3), entry.Item3);

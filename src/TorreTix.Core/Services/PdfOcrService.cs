@@ -102,7 +102,7 @@ public sealed class PdfOcrService : IDisposable
     private static string OcrPage(TesseractEngine engine, UglyToad.PdfPig.Content.Page page)
     {
         // Collect PNG-renderable images from the page, OCR each, join.
-        var images = new List<string>();
+        var imageTexts = new List<string>();
         try
         {
             foreach (var img in page.GetImages())
@@ -116,7 +116,7 @@ public sealed class PdfOcrService : IDisposable
                     using var tpage = engine.Process(pix);
                     var txt = tpage.GetText();
                     if (!string.IsNullOrWhiteSpace(txt))
-                        images.Add(txt.Trim());
+                        imageTexts.Add(txt.Trim());
                 }
                 catch (Exception ex)
                 {
@@ -131,8 +131,8 @@ public sealed class PdfOcrService : IDisposable
                                   "PdfOcrService.OcrPage");
         }
         // If no embedded images yielded text, fall back to extracting whatever text PdfPig could get.
-        if (images.Count > 0)
-            return string.Join(Environment.NewLine, images);
+        if (imageTexts.Count > 0)
+            return string.Join(Environment.NewLine, imageTexts);
         return page.Text ?? string.Empty;
     }
 

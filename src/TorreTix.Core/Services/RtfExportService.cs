@@ -44,8 +44,8 @@ public class RtfExportService
     private static string ConvertPlainTextBody(string text)
     {
         var sb = new StringBuilder();
-        var lines = text.Split(["\r\n\r\n", "\n\n"], StringSplitOptions.None);
-        foreach (var block in lines)
+        var blocks = text.Split(["\r\n\r\n", "\n\n"], StringSplitOptions.None);
+        foreach (var block in blocks)
         {
             var line = EscapeRtf(block.Replace("\r\n", "\n")).Replace("\n", @"\line ");
             sb.Append(@"\pard\fs22 ");

@@ -185,15 +185,15 @@ public sealed class SocialCardGeneratorService
                     var piece = string.Empty;
                     foreach (var ch in word)
                     {
-                        var trial2 = piece + ch;
-                        if (font.MeasureText(trial2) > maxWidth && piece.Length > 0)
+                        var extended = piece + ch;
+                        if (font.MeasureText(extended) > maxWidth && piece.Length > 0)
                         {
                             result.Add(piece);
                             piece = ch.ToString();
                         }
                         else
                         {
-                            piece = trial2;
+                            piece = extended;
                         }
                     }
                     current = piece;
