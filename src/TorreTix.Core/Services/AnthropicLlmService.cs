@@ -119,8 +119,7 @@ public class AnthropicLlmService : ILlmService
         }
 
         // Now reading asynchronously
-        var stream = await httpResponse.Content.ReadAsStreamAsync(ct);
-        await using var _ = stream;
+        await using var stream = await httpResponse.Content.ReadAsStreamAsync(ct);
         using var reader = new StreamReader(stream);
 
         string? line;

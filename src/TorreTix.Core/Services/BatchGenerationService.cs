@@ -207,8 +207,7 @@ public class BatchGenerationService
         IProgress<int>? progress,
         CancellationToken ct)
     {
-        var total = BigInteger.Min(engine.GetVariantCount(doc), new BigInteger(options.Count));
-        var totalCount = (int)total;
+        var totalCount = (int)BigInteger.Min(engine.GetVariantCount(doc), new BigInteger(options.Count));
 
         for (int i = 0; i < totalCount && variants.Count < options.Count; i++)
         {

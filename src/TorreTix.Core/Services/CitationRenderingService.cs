@@ -74,7 +74,7 @@ public static class CitationRenderingService
             return sb.ToString();
         }
 
-        var rewritten = CitationPattern.Replace(markdownSource, new MatchEvaluator(Replacement));
+        var rewritten = CitationPattern.Replace(markdownSource, Replacement);
         if (ordered.Count == 0) return new CitationRenderResult(rewritten, Array.Empty<RenderedCitation>());
 
         // Append Bibliography block.

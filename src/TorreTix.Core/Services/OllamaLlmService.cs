@@ -118,8 +118,7 @@ public class OllamaLlmService : ILlmService
                 $"{ProviderType} error {(int)response.StatusCode} {response.ReasonPhrase}: {ErrorMessage(errorBody) ?? errorBody}");
         }
 
-        var stream = await response.Content.ReadAsStreamAsync(ct);
-        await using var _ = stream;
+        await using var stream = await response.Content.ReadAsStreamAsync(ct);
         using var reader = new StreamReader(stream);
 
         string? line;

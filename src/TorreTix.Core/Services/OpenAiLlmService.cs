@@ -95,8 +95,7 @@ public class OpenAiLlmService : ILlmService
                 $"{ProviderType} API error {(int)response.StatusCode} {response.ReasonPhrase}: {snippet}");
         }
 
-        var stream = await response.Content.ReadAsStreamAsync(ct);
-        await using var _ = stream;
+        await using var stream = await response.Content.ReadAsStreamAsync(ct);
         using var reader = new StreamReader(stream);
 
         string? line;

@@ -73,8 +73,7 @@ public sealed class PdfOcrService : IDisposable
                 progress?.Report((p, pageCount));
 
                 var page = doc.GetPage(p);
-                string ocrText = OcrPage(engine, page);
-                pageTexts.Add(ocrText);
+                pageTexts.Add(OcrPage(engine, page));
             }
 
             sw.Stop();
