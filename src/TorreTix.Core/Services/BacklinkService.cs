@@ -58,7 +58,7 @@ public class BacklinkService
     public static async Task<string?> ResolveTitleToPathAsync(
         int workspaceId,
         string targetTitle,
-        TorreTix.Core.Services.IDocumentIndexLookup index)
+        IDocumentIndexLookup index)
     {
         if (string.IsNullOrWhiteSpace(targetTitle) || index is null)
         {

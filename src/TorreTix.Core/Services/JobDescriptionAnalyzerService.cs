@@ -9,13 +9,13 @@ namespace TorreTix.Core.Services;
 /// </summary>
 public partial class JobDescriptionAnalyzerService
 {
-    [System.Text.RegularExpressions.GeneratedRegex(@"[^a-zA-Z0-9#+./\-\s]")]
+    [GeneratedRegex(@"[^a-zA-Z0-9#+./\-\s]")]
     private static partial Regex NonWordCharsRegex();
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"\s+")]
+    [GeneratedRegex(@"\s+")]
     private static partial Regex WhitespaceRegex();
 
-    [System.Text.RegularExpressions.GeneratedRegex(
+    [GeneratedRegex(
         @"(?:required|requirements|must have|qualifications|minimum|essential)",
         RegexOptions.IgnoreCase)]
     private static partial Regex RequirementsSectionRegex();

@@ -29,7 +29,7 @@ public class PluginLoaderService
     public void ConfigurePlugin(string pluginId, IReadOnlyDictionary<string, string> settings)
     {
         var plugin = _plugins.FirstOrDefault(p => p.Id == pluginId);
-        var secretKeys = plugin?.Settings.Where(s => s.IsSecret).Select(s => s.Key).ToHashSet(System.StringComparer.OrdinalIgnoreCase) ?? new System.Collections.Generic.HashSet<string>();
+        var secretKeys = plugin?.Settings.Where(s => s.IsSecret).Select(s => s.Key).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? new HashSet<string>();
         foreach (var (key, value) in settings)
         {
             var settingKey = $"Plugin:{pluginId}:{key}";
