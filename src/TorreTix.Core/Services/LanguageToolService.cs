@@ -12,7 +12,7 @@ namespace TorreTix.Core.Services;
 /// </summary>
 public class LanguageToolService : ILanguageToolService
 {
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(TimeoutSeconds) };
 
     private const string ApiUrl = "https://api.languagetool.org/v2/check";
     private const int MaxUtf8Bytes = 20_000;
