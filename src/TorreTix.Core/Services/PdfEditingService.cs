@@ -409,9 +409,9 @@ public class PdfEditingService
             throw new ArgumentOutOfRangeException(nameof(pageNumber),
                 $"Page {pageNumber} is out of range. Document has {document.NumberOfPages} pages.");
 
-        for (int pi = startPage; pi <= endPage; pi++)
+        for (int p = startPage; p <= endPage; p++)
         {
-            var page = document.GetPage(pi);
+            var page = document.GetPage(p);
             var words = page.GetWords().ToList();
 
             for (int i = 0; i <= words.Count - searchWords.Length; i++)
@@ -448,7 +448,7 @@ public class PdfEditingService
                         // A phrase that wraps onto the next line is redacted line by line, not as one box over both.
                         if (j > 0 && OnNewLine(words, i + j))
                         {
-                            results.Add(new TextMatch(pi - 1, left, bottom, right, top, fontName, fontSize));
+                            results.Add(new TextMatch(p - 1, left, bottom, right, top, fontName, fontSize));
                             left = bottom = double.MaxValue;
                             right = top = double.MinValue;
                         }
@@ -472,7 +472,7 @@ public class PdfEditingService
                         }
                     }
 
-                    results.Add(new TextMatch(pi - 1, left, bottom, right, top, fontName, fontSize));
+                    results.Add(new TextMatch(p - 1, left, bottom, right, top, fontName, fontSize));
                 }
             }
         }

@@ -112,10 +112,10 @@ public sealed class PdfOcrService : IDisposable
                 {
                     // Pix.LoadFromMemory takes the PNG bytes; engine.Process takes the Pix and returns a Page.
                     using var pix = Pix.LoadFromMemory(pngBytes);
-                    using var tpage = engine.Process(pix);
-                    var txt = tpage.GetText();
-                    if (!string.IsNullOrWhiteSpace(txt))
-                        imageTexts.Add(txt.Trim());
+                    using var result = engine.Process(pix);
+                    var text = result.GetText();
+                    if (!string.IsNullOrWhiteSpace(text))
+                        imageTexts.Add(text.Trim());
                 }
                 catch (Exception ex)
                 {
