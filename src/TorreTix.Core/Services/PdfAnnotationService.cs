@@ -51,7 +51,7 @@ public class PdfAnnotationService
         if (string.IsNullOrWhiteSpace(searchText))
             throw new ArgumentException("Search text cannot be empty.", nameof(searchText));
 
-        // First pass: find text coordinates (UglyToad is read-only, returns point coordinates)
+        // First pass: find text coordinates (PdfPig is read-only, returns point coordinates)
         var matches = FindTextCoordinates(filePath, searchText, pageNumber);
         if (matches.Count == 0)
         {
