@@ -73,8 +73,7 @@ public sealed class PdfOcrService : IDisposable
                 progress?.Report((p, pageCount));
 
                 var page = doc.GetPage(p);
-                string ocrText = OcrPage(engine, page);
-                pageTexts.Add(ocrText);
+                pageTexts.Add(OcrPage(engine, page));
             }
 
             sw.Stop();
@@ -102,7 +101,7 @@ public sealed class PdfOcrService : IDisposable
     private static string OcrPage(TesseractEngine engine, UglyToad.PdfPig.Content.Page page)
     {
         // Collect PNG-renderable images from the page, OCR each, join.
-        var images = new List<string>();
+        var imageTexts = new List<string>();
         try
         {
             foreach (var img in page.GetImages())
@@ -113,10 +112,10 @@ public sealed class PdfOcrService : IDisposable
                 {
                     // Pix.LoadFromMemory takes the PNG bytes; engine.Process takes the Pix and returns a Page.
                     using var pix = Pix.LoadFromMemory(pngBytes);
-                    using var tpage = engine.Process(pix);
-                    var txt = tpage.GetText();
-                    if (!string.IsNullOrWhiteSpace(txt))
-                        images.Add(txt.Trim());
+                    using var result = engine.Process(pix);
+                    var text = result.GetText();
+                    if (!string.IsNullOrWhiteSpace(text))
+                        imageTexts.Add(text.Trim());
                 }
                 catch (Exception ex)
                 {
@@ -131,8 +130,8 @@ public sealed class PdfOcrService : IDisposable
                                   "PdfOcrService.OcrPage");
         }
         // If no embedded images yielded text, fall back to extracting whatever text PdfPig could get.
-        if (images.Count > 0)
-            return string.Join(Environment.NewLine, images);
+        if (imageTexts.Count > 0)
+            return string.Join(Environment.NewLine, imageTexts);
         return page.Text ?? string.Empty;
     }
 

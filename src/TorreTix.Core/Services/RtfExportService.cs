@@ -25,7 +25,7 @@ public class RtfExportService
         var rtfBody = sourceFormat switch
         {
             ExportFormat.Markdown => ConvertMarkdownBody(content),
-            ExportFormat.Html => ConvertPlainTextBody(ExportService.HtmlToPlainTextStatic(content)),
+            ExportFormat.Html => ConvertPlainTextBody(ExportService.HtmlToPlainText(content)),
             _ => ConvertPlainTextBody(content),
         };
 
@@ -44,8 +44,8 @@ public class RtfExportService
     private static string ConvertPlainTextBody(string text)
     {
         var sb = new StringBuilder();
-        var lines = text.Split(["\r\n\r\n", "\n\n"], StringSplitOptions.None);
-        foreach (var block in lines)
+        var blocks = text.Split(["\r\n\r\n", "\n\n"], StringSplitOptions.None);
+        foreach (var block in blocks)
         {
             var line = EscapeRtf(block.Replace("\r\n", "\n")).Replace("\n", @"\line ");
             sb.Append(@"\pard\fs22 ");
