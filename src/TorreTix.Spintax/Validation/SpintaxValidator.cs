@@ -419,7 +419,7 @@ public class SpintaxValidator
                 break;
 
             case ConditionalNode conditional:
-                ValidateConditional(conditional, diagnostics);
+                ValidateConditional(conditional, diagnostics, depth);
                 break;
 
             case VariableNode variable:
@@ -680,7 +680,7 @@ public class SpintaxValidator
         }
     }
 
-    private void ValidateConditional(ConditionalNode conditional, List<Diagnostic> diagnostics)
+    private void ValidateConditional(ConditionalNode conditional, List<Diagnostic> diagnostics, int depth)
     {
         // E010: Invalid conditional structure
         if (string.IsNullOrWhiteSpace(conditional.Variable) || string.IsNullOrWhiteSpace(conditional.Value))
@@ -714,9 +714,9 @@ public class SpintaxValidator
 
         // Recursively validate options
         foreach (var child in conditional.TrueOption.Children)
-            ValidateNode(child, diagnostics, 1);
+            ValidateNode(child, diagnostics, depth + 1);
         foreach (var child in conditional.FalseOption.Children)
-            ValidateNode(child, diagnostics, 1);
+            ValidateNode(child, diagnostics, depth + 1);
     }
 
     private void ValidateVariable(VariableNode variable, List<Diagnostic> diagnostics)
