@@ -90,6 +90,10 @@ public class VariantCounter
 
     private (int Min, int Max) GetConditionalLengthRange(ConditionalNode conditional)
     {
+        // A variable given to the counter fixes the branch, as in generation; otherwise either may be taken.
+        if (_variables.TryGetValue(conditional.Variable, out var actual))
+            return GetChildrenLengthRange(string.Equals(actual, conditional.Value, StringComparison.OrdinalIgnoreCase)
+                ? conditional.TrueOption.Children : conditional.FalseOption.Children);
         var trueRange = GetChildrenLengthRange(conditional.TrueOption.Children);
         var falseRange = GetChildrenLengthRange(conditional.FalseOption.Children);
         return (Math.Min(trueRange.Min, falseRange.Min), Math.Max(trueRange.Max, falseRange.Max));
