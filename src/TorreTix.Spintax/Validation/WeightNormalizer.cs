@@ -31,7 +31,10 @@ public static class WeightNormalizer
                     continue;
                 }
 
-                var group = spintaxText.Substring(i, close - i + 1);
+                // Groups nested inside are normalized first, whether or not this one is weighted.
+                var inner = Normalize(spintaxText.Substring(i + 1, close - i - 1));
+                groupsNormalized += inner.GroupsNormalized;
+                var group = "{" + inner.Text + "}";
                 var normalized = TryNormalizeGroup(group, out var didNormalize);
                 if (didNormalize)
                 {
