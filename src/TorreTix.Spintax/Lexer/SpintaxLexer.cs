@@ -65,6 +65,8 @@ public class SpintaxLexer
                     continue;
 
                 case '\\':
+                    // Only metacharacters are escaped; any other backslash is kept as text, as within a run.
+                    if (_pos + 1 < _input.Length && _input[_pos + 1] is not ('%' or '\\' or '{' or '|' or '}')) break;
                     tokens.Add(ReadEscaped());
                     continue;
 
