@@ -252,7 +252,7 @@ public partial class EditorControl : UserControl
         }
         catch
         {
-            GhostTextBlock.Visibility = Visibility.Collapsed;
+            ClearGhostText(); // a suggestion the user cannot see must not be accepted
         }
     }
 }
