@@ -87,7 +87,7 @@ public class BibliographyRepository
         return BibTexParser.Serialize(entries.Select(EntityToBib).ToList());
     }
 
-    /// <summary>The BibTeX form of an entry: its stored fields, overridden by the columns the manager edits.</summary>
+    /// <summary>The BibTeX form of an entry: its stored fields, overridden (or, when cleared, removed) by the columns the manager edits.</summary>
     public static BibEntry EntityToBib(BibliographyEntryEntity e)
     {
         Dictionary<string, string> fields;
@@ -102,7 +102,8 @@ public class BibliographyRepository
         fields = new Dictionary<string, string>(fields, StringComparer.OrdinalIgnoreCase);
         SetField(fields, "title", e.Title);
         SetField(fields, AltName(fields, "author", "editor"), e.Authors);
-        SetField(fields, "year", e.Year?.ToString());
+        if (e.Year is not null || int.TryParse(fields.GetValueOrDefault("year"), out _)) // a year no column holds ("n.d.") stays
+            SetField(fields, "year", e.Year?.ToString());
         SetField(fields, AltName(fields, "journal", "booktitle"), e.Journal);
         SetField(fields, "url", e.Url);
         SetField(fields, "doi", e.Doi);
@@ -116,6 +117,7 @@ public class BibliographyRepository
     private static void SetField(Dictionary<string, string> fields, string name, string? value)
     {
         if (!string.IsNullOrWhiteSpace(value)) fields[name] = value;
+        else fields.Remove(name);
     }
 
     private static void Fill(BibliographyEntryEntity e, BibEntry bib)
