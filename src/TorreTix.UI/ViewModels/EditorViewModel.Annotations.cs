@@ -107,7 +107,8 @@ namespace TorreTix.UI.ViewModels
             }
             if (_annotationRepo != null)
             {
-                try { await _annotationRepo.DeleteAsync(ann.Id); } catch { }
+                try { await _annotationRepo.DeleteAsync(ann.Id); }
+                catch (Exception ex) { _dialogService?.ShowError($"Failed to delete annotation: {ex.Message}", "Error"); }
             }
             AnnotationsUpdated?.Invoke(this, EventArgs.Empty);
         }
