@@ -215,11 +215,13 @@ namespace TorreTix.UI.ViewModels
             {
                 foreach (var ann in moved)
                 {
-                    try { await _annotationRepo.UpdateRangeAsync(ann.Id, ann.RangeStart, ann.RangeLength); } catch { }
+                    try { await _annotationRepo.UpdateRangeAsync(ann.Id, ann.RangeStart, ann.RangeLength); }
+                    catch (Exception ex) { TorreTix.Core.Logging.FileLogger.LogError(ex, "EditorViewModel.OnTextChangedAdjustAnnotationsAsync"); }
                 }
                 foreach (int id in toDelete)
                 {
-                    try { await _annotationRepo.DeleteAsync(id); } catch { }
+                    try { await _annotationRepo.DeleteAsync(id); }
+                    catch (Exception ex) { TorreTix.Core.Logging.FileLogger.LogError(ex, "EditorViewModel.OnTextChangedAdjustAnnotationsAsync"); }
                 }
             }
         }
