@@ -379,8 +379,15 @@ public partial class NewsViewModel : ObservableObject
         var entries = feeds.Select(f => new OpmlExportEntry(f.Title, f.Url, null, f.FolderName)).ToList();
 
         var xml = _opmlService.ExportOpml(entries, "TorreTix Feed Subscriptions");
-        await File.WriteAllTextAsync(file, xml);
-        StatusText = $"Exported {entries.Count} feeds";
+        try
+        {
+            await File.WriteAllTextAsync(file, xml);
+            StatusText = $"Exported {entries.Count} feeds";
+        }
+        catch
+        {
+            StatusText = "Failed to export OPML";
+        }
     }
 
     [RelayCommand] private async Task Search() => await LoadArticlesAsync();
