@@ -203,6 +203,7 @@ public partial class NewsViewModel : ObservableObject
             if (!string.IsNullOrEmpty(feed.FolderName) && !Folders.Contains(feed.FolderName)) Folders.Add(feed.FolderName);
             StatusText = $"Added: {feed.Title}";
             await LoadArticlesAsync();
+            UpdateUnreadCount();
         }
         else
         {
@@ -263,6 +264,7 @@ public partial class NewsViewModel : ObservableObject
         var count = await _feedRefresh.RefreshFeedAsync(feed.Id);
         StatusText = count > 0 ? $"{count} new articles from {feed.Title}" : $"{feed.Title} — up to date";
         await LoadArticlesAsync();
+        UpdateUnreadCount();
     }
 
     [RelayCommand]
