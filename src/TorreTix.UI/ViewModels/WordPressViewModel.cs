@@ -474,7 +474,7 @@ public partial class WordPressViewModel : ObservableObject
             Sites.Clear();
             foreach (var s in sites) Sites.Add(s);
         }
-        catch { }
+        catch (Exception ex) { StatusText = $"Failed to load sites: {ex.Message}"; }
     }
 
     // ── SEO field change callbacks ──
