@@ -582,10 +582,12 @@ public partial class WordPressViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
+            AiResultText = string.Empty;
             AiStatusText = "Cancelled";
         }
         catch (Exception ex)
         {
+            AiResultText = string.Empty;
             AiStatusText = $"Error: {ex.Message}";
         }
         finally
