@@ -657,8 +657,6 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         ReadabilityLevel = readability.ReadabilityLevel;
 
         // Session word count from first content snapshot
-        if (_sessionStartWordCount == 0 && WordCount > 0)
-            _sessionStartWordCount = WordCount;
         SessionWordCount = Math.Max(0, WordCount - _sessionStartWordCount);
 
         // Goal progress
