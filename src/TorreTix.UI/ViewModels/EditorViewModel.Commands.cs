@@ -583,7 +583,14 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         var savePath = _fileDialogService.ShowSaveFileDialog(filter, fileName);
         if (savePath is null) return;
 
-        File.WriteAllText(savePath, result);
+        try
+        {
+            File.WriteAllText(savePath, result);
+        }
+        catch (Exception ex)
+        {
+            _dialogService?.ShowError("Export failed: " + ex.Message, "Export Error");
+        }
     }
 
     [RelayCommand]
