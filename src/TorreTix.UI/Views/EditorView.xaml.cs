@@ -453,7 +453,7 @@ public partial class EditorView : UserControl
         TextDocument document = textEditor.Document;
         int caretOffset = textEditor.CaretOffset;
 
-        if (caretOffset <= 0 || caretOffset > document.TextLength)
+        if (caretOffset < 0 || caretOffset > document.TextLength)
         {
             return string.Empty;
         }
