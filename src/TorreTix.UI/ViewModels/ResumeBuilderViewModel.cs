@@ -957,7 +957,8 @@ public partial class ResumeBuilderViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Defensively extracts the first '{' .. last '}' substring of an LLM
     /// response and deserializes it into a <see cref="Resume"/>. Returns null
-    /// when no JSON object is found or deserialization fails.
+    /// when no JSON object is found, deserialization fails or the JSON sets the
+    /// personal info or a section list to null.
     /// </summary>
     private static Resume? TryParseRewrittenResume(string? text)
     {
@@ -970,7 +971,9 @@ public partial class ResumeBuilderViewModel : ObservableObject, IDisposable
         var json = text[start..(end + 1)];
         try
         {
-            return System.Text.Json.JsonSerializer.Deserialize<Resume>(json, JsonOptions);
+            var resume = System.Text.Json.JsonSerializer.Deserialize<Resume>(json, JsonOptions);
+            return resume is { PersonalInfo: not null, WorkExperiences: not null, EducationEntries: not null,
+                Skills: not null, Certifications: not null, Projects: not null } ? resume : null;
         }
         catch
         {
