@@ -13,8 +13,16 @@ internal static class SystemSpeechAdapter
     public static object? CreateEngine(Action<string> onFinal, Action<string> onInterim)
     {
         var engine = new SpeechRecognitionEngine();
-        engine.LoadGrammar(new DictationGrammar());
-        engine.SetInputToDefaultAudioDevice();
+        try
+        {
+            engine.LoadGrammar(new DictationGrammar());
+            engine.SetInputToDefaultAudioDevice();
+        }
+        catch
+        {
+            engine.Dispose();
+            throw;
+        }
         engine.SpeechHypothesized += (_, e) => onInterim(e.Result.Text);
         engine.SpeechRecognized += (_, e) => onFinal(e.Result.Text);
         return engine;
