@@ -583,7 +583,14 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         var savePath = _fileDialogService.ShowSaveFileDialog(filter, fileName);
         if (savePath is null) return;
 
-        File.WriteAllText(savePath, result);
+        try
+        {
+            File.WriteAllText(savePath, result);
+        }
+        catch (Exception ex)
+        {
+            _dialogService?.ShowError("Export failed: " + ex.Message, "Export Error");
+        }
     }
 
     [RelayCommand]
@@ -657,8 +664,6 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         ReadabilityLevel = readability.ReadabilityLevel;
 
         // Session word count from first content snapshot
-        if (_sessionStartWordCount == 0 && WordCount > 0)
-            _sessionStartWordCount = WordCount;
         SessionWordCount = Math.Max(0, WordCount - _sessionStartWordCount);
 
         // Goal progress

@@ -474,7 +474,7 @@ public partial class WordPressViewModel : ObservableObject
             Sites.Clear();
             foreach (var s in sites) Sites.Add(s);
         }
-        catch { }
+        catch (Exception ex) { StatusText = $"Failed to load sites: {ex.Message}"; }
     }
 
     // ── SEO field change callbacks ──
@@ -582,10 +582,12 @@ public partial class WordPressViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
+            AiResultText = string.Empty;
             AiStatusText = "Cancelled";
         }
         catch (Exception ex)
         {
+            AiResultText = string.Empty;
             AiStatusText = $"Error: {ex.Message}";
         }
         finally
