@@ -122,7 +122,7 @@ public partial class JobDescriptionAnalyzerService
             suggestions.Add("Good match! Consider adding a few more keywords to stand out.");
         }
 
-        if (keywords.All(k => k.IsPresent))
+        if (keywords.Count > 0 && keywords.All(k => k.IsPresent))
         {
             suggestions.Add("Excellent match! Your resume covers all identified keywords.");
         }
