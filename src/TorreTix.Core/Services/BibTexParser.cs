@@ -53,7 +53,7 @@ public static class BibTexParser
             if (string.IsNullOrEmpty(key))
             {
                 // Malformed - skip past the entry block.
-                i = SkipBalancedBlock(stripped, i);
+                i = SkipBalancedBlock(stripped, stripped.LastIndexOf('{', keyStart - 1));
                 continue;
             }
 
