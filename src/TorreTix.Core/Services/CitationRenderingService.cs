@@ -128,7 +128,7 @@ public static class CitationRenderingService
             if (!string.IsNullOrEmpty(journal)) sb.Append(", ");
             sb.Append(year);
         }
-        if (sb.Length > 0 && sb[^1] != '.') sb.Append('.');
+        if (sb.Length > 0 && sb[^1] is not ('.' or ' ')) sb.Append('.');
         var doi = GetField(f, "doi");
         if (!string.IsNullOrEmpty(doi)) sb.Append(' ').Append(doi).Append('.');
         return sb.ToString().Trim();
@@ -148,7 +148,7 @@ public static class CitationRenderingService
             if (!string.IsNullOrEmpty(publisher)) sb.Append(", ");
             sb.Append(year);
         }
-        if (sb.Length > 0 && sb[^1] != '.') sb.Append('.');
+        if (sb.Length > 0 && sb[^1] is not ('.' or ' ')) sb.Append('.');
         return sb.ToString().Trim();
     }
 
@@ -166,7 +166,7 @@ public static class CitationRenderingService
             if (!string.IsNullOrEmpty(url)) sb.Append(' ');
             sb.Append("(accessed ").Append(year).Append(')');
         }
-        if (sb.Length > 0 && sb[^1] != '.') sb.Append('.');
+        if (sb.Length > 0 && sb[^1] is not ('.' or ' ')) sb.Append('.');
         return sb.ToString().Trim();
     }
 
