@@ -162,9 +162,11 @@ public class CloudSyncService
                     if (!dl.HasValue) return SyncResult.Fail("Remote file not found.");
                     var conflictPath = BuildConflictPath(localPath);
                     await File.WriteAllBytesAsync(conflictPath, dl.Value.Content, ct);
+                    var pushed = await provider.UploadAsync(remotePath, await File.ReadAllBytesAsync(localPath, ct), null, ct);
+                    if (pushed is null) return SyncResult.Fail("Upload failed.");
                     await _store.SaveAsync(new CloudSyncStateRecord(localPath, providerId, remotePath,
-                        dl.Value.Info.Etag, DateTime.UtcNow, File.GetLastWriteTimeUtc(localPath),
-                        new FileInfo(localPath).Length));
+                        pushed.Etag, DateTime.UtcNow, File.GetLastWriteTimeUtc(localPath),
+                        pushed.Size));
                     return SyncResult.Ok();
                 }
                 case ConflictResolution.Merged:
