@@ -37,7 +37,7 @@ public class WordNetThesaurusService : IThesaurusService
                 .ToList();
 
             var synonyms = synSet.Words
-                .Where(w => !w.Equals(word, StringComparison.OrdinalIgnoreCase))
+                .Where(w => !w.Equals(normalized, StringComparison.OrdinalIgnoreCase))
                 .Select(w => w.Replace('_', ' '))
                 .ToList();
 
