@@ -63,14 +63,21 @@ public sealed class SnippetExpansionService
             var name = match.Groups["name"].Value.ToLowerInvariant();
             var format = match.Groups["format"].Success ? match.Groups["format"].Value : null;
 
-            return name switch
+            try
             {
-                "now" => now.ToString(format ?? "yyyy-MM-dd HH:mm"),
-                "today" or "date" => now.ToString(format ?? "yyyy-MM-dd"),
-                "time" => now.ToString(format ?? "HH:mm"),
-                "year" => now.ToString(format ?? "yyyy"),
-                "cursor" => CursorMarker,
-                _ => match.Value,
-            };
+                return name switch
+                {
+                    "now" => now.ToString(format ?? "yyyy-MM-dd HH:mm"),
+                    "today" or "date" => now.ToString(format ?? "yyyy-MM-dd"),
+                    "time" => now.ToString(format ?? "HH:mm"),
+                    "year" => now.ToString(format ?? "yyyy"),
+                    "cursor" => CursorMarker,
+                    _ => match.Value,
+                };
+            }
+            catch (FormatException)
+            {
+                return match.Value;
+            }
         });
 }
