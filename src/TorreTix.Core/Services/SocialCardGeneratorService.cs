@@ -49,8 +49,8 @@ public sealed class SocialCardGeneratorService
             canvas.DrawText(WrapText(opts.BrandText!, font, Width - 2 * Padding)[0], Padding, Padding + brandSize - 6f, font, paint);
         }
 
-        // Title block — vertically centered between brand row and author row.
-        var titleRect = new SKRect(Padding, 130, Width - Padding, Height - 170);
+        // Title block — vertically centered between brand row and subtitle row, or author row when there is no subtitle.
+        var titleRect = new SKRect(Padding, 130, Width - Padding, string.IsNullOrWhiteSpace(opts.Subtitle) ? Height - 170 : Height - 210);
         var title = Truncate(opts.Title ?? string.Empty, 220);
         DrawWrappedText(canvas, title, titleRect, textColor,
             candidateSizes: new[] { 84f, 72f, 64f, 56f, 48f, 42f },
