@@ -413,6 +413,8 @@ public class PdfEditingService
         {
             var page = document.GetPage(p);
             var words = page.GetWords().ToList();
+            // The extractor measures from the crop box's corner; PDFsharp draws from the page's own origin.
+            var (dx, dy) = (page.CropBox.Bounds.Left, page.CropBox.Bounds.Bottom);
 
             for (int i = 0; i <= words.Count - searchWords.Length; i++)
             {
@@ -448,7 +450,7 @@ public class PdfEditingService
                         // A phrase that wraps onto the next line is redacted line by line, not as one box over both.
                         if (j > 0 && OnNewLine(words, i + j))
                         {
-                            results.Add(new TextMatch(p - 1, left, bottom, right, top, fontName, fontSize));
+                            results.Add(new TextMatch(p - 1, left + dx, bottom + dy, right + dx, top + dy, fontName, fontSize));
                             left = bottom = double.MaxValue;
                             right = top = double.MinValue;
                         }
@@ -472,7 +474,7 @@ public class PdfEditingService
                         }
                     }
 
-                    results.Add(new TextMatch(p - 1, left, bottom, right, top, fontName, fontSize));
+                    results.Add(new TextMatch(p - 1, left + dx, bottom + dy, right + dx, top + dy, fontName, fontSize));
                 }
             }
         }
