@@ -171,12 +171,18 @@ public class DocxExportService
                 case LineBreakInline:
                     paragraph.AppendChild(new Run(new Break()));
                     break;
+                case HtmlEntityInline entity:
+                    AppendRun(paragraph, entity.Transcoded.ToString(), format);
+                    break;
+                case AutolinkInline autolink:
+                    AppendRun(paragraph, autolink.Url, format);
+                    break;
                 case FootnoteLink link:
                     if (!link.IsBackLink)
                         AppendRun(paragraph, $"[{link.Footnote.Order}]", format);
                     break;
                 case EmphasisInline emphasis:
-                    AppendInlines(paragraph, emphasis, emphasis.DelimiterCount >= 2
+                    AppendInlines(paragraph, emphasis, emphasis.DelimiterChar is not ('*' or '_') ? format : emphasis.DelimiterCount >= 2
                         ? format with { Bold = true }
                         : format with { Italic = true });
                     break;
