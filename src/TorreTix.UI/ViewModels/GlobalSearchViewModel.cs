@@ -201,6 +201,7 @@ public partial class GlobalSearchViewModel : ObservableObject, IDisposable
         _searchDebounce.Stop();
         if (string.IsNullOrWhiteSpace(value))
         {
+            _searchCts.Cancel();
             Results.Clear();
             StatusText = string.Empty;
             return;
