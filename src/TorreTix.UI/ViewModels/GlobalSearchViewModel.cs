@@ -97,7 +97,6 @@ public partial class GlobalSearchViewModel : ObservableObject, IDisposable
     {
         var ws = CurrentWorkspace;
         if (ws == null || string.IsNullOrWhiteSpace(ws.RootPath)) return;
-        if (IsIndexing) return;
 
         IsIndexing = true;
         IndexProgressProcessed = 0;
@@ -121,7 +120,8 @@ public partial class GlobalSearchViewModel : ObservableObject, IDisposable
         }
         catch (OperationCanceledException)
         {
-            StatusText = "Indexing cancelled.";
+            // A run cancelled by a newer one leaves the status and busy flag to it.
+            if (!ct.IsCancellationRequested) StatusText = "Indexing cancelled.";
         }
         catch (Exception ex)
         {
@@ -129,7 +129,7 @@ public partial class GlobalSearchViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            IsIndexing = false;
+            if (!ct.IsCancellationRequested) IsIndexing = false;
         }
     }
 
