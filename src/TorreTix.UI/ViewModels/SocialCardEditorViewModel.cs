@@ -137,10 +137,12 @@ public partial class SocialCardEditorViewModel : ObservableObject
                 TextHex = TextHex,
                 AccentHex = string.IsNullOrWhiteSpace(AccentHex) ? null : AccentHex
             });
+            StatusText = string.Empty;
         }
         catch (Exception ex)
         {
             FileLogger.LogError(ex, "SocialCardEditorViewModel.Refresh");
+            PreviewBytes = null;
             StatusText = $"Render failed: {ex.Message}";
         }
     }
