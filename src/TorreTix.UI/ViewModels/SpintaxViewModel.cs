@@ -731,10 +731,8 @@ public partial class SpintaxViewModel : ObservableObject, IDisposable
             return;
         }
 
-        await RunAiAsync(SpintaxText, LlmTask.SpintaxGenerate);
-
         // Hold the result until the user accepts or discards it
-        if (!string.IsNullOrWhiteSpace(AiResultText))
+        if (await RunAiAsync(SpintaxText, LlmTask.SpintaxGenerate) && !string.IsNullOrWhiteSpace(AiResultText))
         {
             PendingAiResult = AiResultText.TrimStart();
             HasPendingAiResult = true;
@@ -779,15 +777,16 @@ public partial class SpintaxViewModel : ObservableObject, IDisposable
         _ => string.Empty
     };
 
-    private async Task RunAiAsync(string inputText, LlmTask task)
+    // True when the whole answer came; a cancelled or failed run leaves only part of it in AiResultText.
+    private async Task<bool> RunAiAsync(string inputText, LlmTask task)
     {
-        if (IsAiGenerating) return;
+        if (IsAiGenerating) return false;
 
         var llm = ActiveLlmService;
         if (llm is null)
         {
             AiStatusText = "No AI model loaded";
-            return;
+            return false;
         }
 
         _aiCts = new CancellationTokenSource();
@@ -833,6 +832,7 @@ public partial class SpintaxViewModel : ObservableObject, IDisposable
 
             AiResultText = result;
             AiStatusText = string.IsNullOrWhiteSpace(AiResultText) ? "No output" : "Done";
+            return true;
         }
         catch (OperationCanceledException)
         {
@@ -848,6 +848,7 @@ public partial class SpintaxViewModel : ObservableObject, IDisposable
             _aiCts?.Dispose();
             _aiCts = null;
         }
+        return false;
     }
 
     public void Dispose()
