@@ -134,6 +134,15 @@ public class AutoSaveService : IDisposable
                     await _repository.TouchEntryAsync(state.EntryId.Value);
                 }
 
+                // The tab was closed while this tick wrote it: its discard has already run without
+                // this file and entry, so drop them now.
+                if (!_editorVm.Tabs.Contains(tab))
+                {
+                    _state.AddOrUpdate(tab, state);
+                    await DiscardStateAsync(tab);
+                    continue;
+                }
+
                 // CRITICAL: LastSavedContent must reflect exactly what we
                 // wrote to disk, not whatever tab.Content happens to be now.
                 // Between the File.WriteAllTextAsync and this assignment any
