@@ -2265,6 +2265,13 @@ public partial class EditorView : UserControl
                 caretPosition = expansion.Length;
             }
 
+            // Typing during the lookup may have moved or changed the trigger word: replace it only
+            // when its old place still reads back as the word.
+            if (start + word.Length > doc.TextLength || doc.GetText(start, word.Length) != word)
+            {
+                return;
+            }
+
             doc.Replace(start, word.Length, clean);
             textEditor.CaretOffset = start + caretPosition;
 
