@@ -66,6 +66,7 @@ public partial class PdfView : UserControl
 
                 PdfWebView.CoreWebView2.Profile.PreferredColorScheme = CoreWebView2PreferredColorScheme.Auto;
                 _webViewInitialized = true;
+                PdfWebView.ZoomFactor = _vm.ZoomLevel / 100.0;
 
                 if (!string.IsNullOrEmpty(_vm.PendingFilePath))
                 {
