@@ -20,15 +20,19 @@ public partial class ActivityBar : UserControl
     {
         UpdateActiveStates();
         // Subscribe to ViewModel change to update active highlight when
-        // the section is changed programmatically.
+        // the section is changed programmatically. Loaded fires each time the
+        // control is shown again, so the handler is kept to one subscription.
         if (DataContext is MainWindowViewModel vm)
         {
-            vm.PropertyChanged += (_, args) =>
-            {
-                if (args.PropertyName == nameof(MainWindowViewModel.ActiveSection))
-                    UpdateActiveStates();
-            };
+            vm.PropertyChanged -= OnViewModelPropertyChanged;
+            vm.PropertyChanged += OnViewModelPropertyChanged;
         }
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
+    {
+        if (args.PropertyName == nameof(MainWindowViewModel.ActiveSection))
+            UpdateActiveStates();
     }
 
     private void Navigate(ActivitySection section)
