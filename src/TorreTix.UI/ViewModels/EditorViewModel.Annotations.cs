@@ -80,7 +80,15 @@ namespace TorreTix.UI.ViewModels
 
             if (_annotationRepo != null)
             {
-                try { await _annotationRepo.ResolveAsync(ann.Id, resolved.IsResolved); } catch { }
+                try
+                {
+                    await _annotationRepo.ResolveAsync(ann.Id, resolved.IsResolved);
+                }
+                catch (Exception ex)
+                {
+                    _dialogService?.ShowError($"Failed to update annotation: {ex.Message}", "Error");
+                    return;
+                }
             }
 
             // When the panel hides resolved annotations, resolving removes the row from view
