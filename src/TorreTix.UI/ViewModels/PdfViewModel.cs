@@ -242,8 +242,13 @@ namespace TorreTix.UI.ViewModels
                 PageRangeStart = 1;
                 PageRangeEnd = CurrentPageCount > 0 ? CurrentPageCount : 1;
             }
-            catch
+            catch (Exception ex)
             {
+                // Unreadable page count: drop the previous document's count and range.
+                TorreTix.Core.Logging.FileLogger.LogError(ex, "PdfViewModel.LoadPdf");
+                CurrentPageCount = 0;
+                PageRangeStart = 1;
+                PageRangeEnd = 1;
             }
 
             var fileInfo = new FileInfo(filePath);
