@@ -89,6 +89,9 @@ public partial class SyncConflictViewModel : ObservableObject
     {
         try
         {
+            // A strict decoder throws on bytes that are not UTF-8 (a binary file); the whole file is
+            // checked so a character cut at the 4096-byte mark is not taken for one.
+            new UTF8Encoding(false, true).GetCharCount(bytes);
             var truncated = bytes.Length <= 4096 ? bytes : bytes.Take(4096).ToArray();
             var s = Encoding.UTF8.GetString(truncated);
             if (bytes.Length > 4096) s += "\n…(truncated)…";
