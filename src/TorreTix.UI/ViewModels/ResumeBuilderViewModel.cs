@@ -882,7 +882,9 @@ public partial class ResumeBuilderViewModel : ObservableObject, IDisposable
             Versions.Clear();
             return;
         }
-        var versions = await _versionRepository.GetVersionsForResumeAsync(_currentResumeId);
+        var resumeId = _currentResumeId;
+        var versions = await _versionRepository.GetVersionsForResumeAsync(resumeId);
+        if (_currentResumeId != resumeId) return; // another resume was opened meanwhile
         Versions.Clear();
         foreach (var v in versions)
             Versions.Add(v);
