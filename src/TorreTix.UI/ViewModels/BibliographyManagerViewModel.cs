@@ -188,8 +188,8 @@ public partial class BibliographyManagerViewModel : ObservableObject
         {
             var bibTex = await File.ReadAllTextAsync(path);
             var count = await _repository.ImportBibTexAsync(bibTex, DocumentScopeId);
-            StatusText = $"Imported {count} entries";
             await LoadEntries();
+            StatusText = $"Imported {count} entries";
             EntriesChanged?.Invoke(this, EventArgs.Empty);
         }
         catch (Exception ex)
