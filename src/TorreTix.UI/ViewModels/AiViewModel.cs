@@ -601,7 +601,7 @@ public partial class AiViewModel : ObservableObject
             _activeConversationId = item.Id;
             SelectedConversation = item;
         }
-        catch (Exception) { }
+        catch (Exception ex) { StatusText = $"Failed to load conversation: {ex.Message}"; }
     }
 
     [RelayCommand]
