@@ -545,6 +545,7 @@ public partial class WordPressViewModel : ObservableObject
         var llm = ActiveLlmService;
         if (llm is null)
         {
+            AiResultText = string.Empty;
             AiStatusText = "No AI model loaded";
             return;
         }
